@@ -9,17 +9,17 @@ namespace BGAPI2
         /// Base hooks return false, zero or default, so Refresh does nothing until a subclass
         /// overrides them.
         /// </summary>
-        internal virtual bool UpdateBgapiObjects(System.UInt64 iTimeout)
+        internal virtual bool UpdateBgapiObjects(global::System.UInt64 iTimeout)
         {
             return false;
         }
 
-        internal virtual System.UInt32 NumberOfBgapiObjects()
+        internal virtual global::System.UInt32 NumberOfBgapiObjects()
         {
             return 0;
         }
 
-        internal virtual TKey GetId(System.UInt32 index)
+        internal virtual TKey GetId(global::System.UInt32 index)
         {
             return default(TKey);
         }
@@ -37,7 +37,7 @@ namespace BGAPI2
             return false;
         }
 
-        internal virtual void Refresh(System.UInt64 iTimeout)
+        internal virtual void Refresh(global::System.UInt64 iTimeout)
         {
             Bgapi2ObjectList<TKey, TValue> tmp = new Bgapi2ObjectList<TKey, TValue>();
 
@@ -45,9 +45,9 @@ namespace BGAPI2
             if (UpdateBgapiObjects(iTimeout))
             {
                 // first pass: create objects for all current ids
-                System.UInt32 i = NumberOfBgapiObjects();
+                global::System.UInt32 i = NumberOfBgapiObjects();
                 bool cont = false;
-                for (System.UInt32 i_obj = 0; i_obj < i; i_obj++)
+                for (global::System.UInt32 i_obj = 0; i_obj < i; i_obj++)
                 {
                     TKey id = GetId(i_obj);
                     // Duplicate ids overwrite, leaving the last created object for that id.

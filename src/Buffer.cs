@@ -13,7 +13,7 @@ namespace BGAPI2
     {
         #region Variables
 
-        private System.String mBufferId;                // The id of a buffer
+        private global::System.String mBufferId;                // The id of a buffer
         private BGAPI2.NodeMap mNodeTree = null;        // The nodemap of the buffer node tree
         private BGAPI2.NodeMap mNodeList = null;        // Flat list of nodes
         private BGAPI2.NodeMap mChunkNodeTree = null;   // Nodemap of nodes inside image payload
@@ -386,7 +386,7 @@ namespace BGAPI2
             // The native library writes the new handle into mpBuffer through the ref parameter.
             // Any status other than OK goes to ThrowBGAPI2Exception together with the library's
             // last error text and the name of this constructor.
-            if ((ret = BGAPI2_CreateBuffer(ref mpBuffer)) != (int)BGAPI2_RETURNVALUES.BGAPI2_RETURNVALUE_OK)
+            if ((ret = BGAPI2_CreateBuffer(ref mpBuffer)) != (int)Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -419,7 +419,7 @@ namespace BGAPI2
 
             Int32 ret = 0;
             // Creation here is identical to the parameterless constructor. Only mUserObj differs.
-            if ((ret = BGAPI2_CreateBuffer(ref mpBuffer)) != (int)BGAPI2_RETURNVALUES.BGAPI2_RETURNVALUE_OK)
+            if ((ret = BGAPI2_CreateBuffer(ref mpBuffer)) != (int)Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -447,7 +447,7 @@ namespace BGAPI2
             // The caller's memory pointer, its size in bytes and the private pointer are passed
             // through unchanged to the native create call. The memory itself is allocated by the
             // caller, not by this class.
-            if ((ret = BGAPI2_CreateBufferWithExternalMemory(ref mpBuffer, pUserBuffer, iSize, pPrivate)) != (int)BGAPI2_RETURNVALUES.BGAPI2_RETURNVALUE_OK)
+            if ((ret = BGAPI2_CreateBufferWithExternalMemory(ref mpBuffer, pUserBuffer, iSize, pPrivate)) != (int)Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -469,9 +469,9 @@ namespace BGAPI2
             Int32 ret = 0;
             // The native delete call writes back the user pointer that was handed over at
             // creation. It is received here into a local and not used afterwards.
-            IntPtr pUserObj = default(System.IntPtr);
+            IntPtr pUserObj = default(global::System.IntPtr);
             // The finalizer releases the native buffer through the handle stored at construction.
-            if ((ret = BGAPI2_DeleteBuffer(mpBuffer, ref pUserObj)) != (int)BGAPI2_RETURNVALUES.BGAPI2_RETURNVALUE_OK)
+            if ((ret = BGAPI2_DeleteBuffer(mpBuffer, ref pUserObj)) != (int)Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -494,7 +494,7 @@ namespace BGAPI2
             // This call uses mpDataStream, so the buffer must already be attached to a data stream
             // before it is queued. If the field is null, .NET raises a NullReferenceException on
             // this line before the native call is reached.
-            if ((ret = BGAPI2_DataStream_QueueBuffer(mpDataStream.getInternalPtr(), mpBuffer)) != (int)BGAPI2_RETURNVALUES.BGAPI2_RETURNVALUE_OK)
+            if ((ret = BGAPI2_DataStream_QueueBuffer(mpDataStream.getInternalPtr(), mpBuffer)) != (int)Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -905,7 +905,7 @@ namespace BGAPI2
                        Global.getInstance().GetLastError(),
                        MethodBase.GetCurrentMethod().ToString());
             }
-            else if ((ret = BGAPI2_DataStream_AnnounceBuffer(mpDataStream.getInternalPtr(), mpBuffer)) != (int)BGAPI2_RETURNVALUES.BGAPI2_RETURNVALUE_OK)
+            else if ((ret = BGAPI2_DataStream_AnnounceBuffer(mpDataStream.getInternalPtr(), mpBuffer)) != (int)Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -938,7 +938,7 @@ namespace BGAPI2
             Int32 ret = 0;
             // A zero handle is rejected with the status -1002 and a message naming the node,
             // before the native lookup is called.
-            if (mpBuffer == System.IntPtr.Zero)
+            if (mpBuffer == global::System.IntPtr.Zero)
             {
                 ThrowBGAPI2Exception.start(
                     -1002,
@@ -947,7 +947,7 @@ namespace BGAPI2
             }
             // The node name is passed as a new StringBuilder built from the string. The found
             // node's pointer is written into pNode and wrapped in a new Node on every call.
-            if ((ret = BGAPI2_Buffer_GetNode(mpBuffer, new StringBuilder(name), ref pNode)) != (int)BGAPI2_RETURNVALUES.BGAPI2_RETURNVALUE_OK)
+            if ((ret = BGAPI2_Buffer_GetNode(mpBuffer, new StringBuilder(name), ref pNode)) != (int)Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -963,14 +963,14 @@ namespace BGAPI2
             IntPtr pNodeMap = new IntPtr(0);
             Int32 ret = 0;
             // A zero handle is rejected with -1002 before the native call, as in GetNode.
-            if (mpBuffer == System.IntPtr.Zero)
+            if (mpBuffer == global::System.IntPtr.Zero)
             {
                 ThrowBGAPI2Exception.start(
                     -1002,
                     "Nodetree is not available, because the node interface is not inizialized. Possibly the object is not valid",
                     MethodBase.GetCurrentMethod().ToString());
             }
-            if ((ret = BGAPI2_Buffer_GetNodeMap(mpBuffer, ref pNodeMap)) != (int)BGAPI2_RETURNVALUES.BGAPI2_RETURNVALUE_OK)
+            if ((ret = BGAPI2_Buffer_GetNodeMap(mpBuffer, ref pNodeMap)) != (int)Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -989,7 +989,7 @@ namespace BGAPI2
             IntPtr pNodeMap = new IntPtr(0);
             Int32 ret = 0;
             // A zero handle is rejected with -1002 before the native call.
-            if (mpBuffer == System.IntPtr.Zero)
+            if (mpBuffer == global::System.IntPtr.Zero)
             {
                 ThrowBGAPI2Exception.start(
                     -1002,
@@ -998,7 +998,7 @@ namespace BGAPI2
             }
             // The flat list is read through BGAPI2_Buffer_GetNodeMapFlat, while GetNodeTree uses
             // BGAPI2_Buffer_GetNodeMap.
-            if ((ret = BGAPI2_Buffer_GetNodeMapFlat(mpBuffer, ref pNodeMap)) != (int)BGAPI2_RETURNVALUES.BGAPI2_RETURNVALUE_OK)
+            if ((ret = BGAPI2_Buffer_GetNodeMapFlat(mpBuffer, ref pNodeMap)) != (int)Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -1016,7 +1016,7 @@ namespace BGAPI2
             Int32 ret = 0;
             // No zero-handle check comes first here, so the handle goes to the native call as it
             // is. Any error comes back only through the returned status.
-            if ((ret = BGAPI2_Buffer_GetChunkNodeMapFlat(mpBuffer, ref pNodeMap)) != (int)BGAPI2_RETURNVALUES.BGAPI2_RETURNVALUE_OK)
+            if ((ret = BGAPI2_Buffer_GetChunkNodeMapFlat(mpBuffer, ref pNodeMap)) != (int)Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -1033,7 +1033,7 @@ namespace BGAPI2
         {
             IntPtr pBuffer = new IntPtr(0);
             Int32 ret = 0;
-            if ((ret = BGAPI2_Buffer_GetMemPtr(mpBuffer, ref pBuffer)) != (int)BGAPI2_RETURNVALUES.BGAPI2_RETURNVALUE_OK)
+            if ((ret = BGAPI2_Buffer_GetMemPtr(mpBuffer, ref pBuffer)) != (int)Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -1049,7 +1049,7 @@ namespace BGAPI2
         {
             UInt64 iMemSize = (ulong)0;
             Int32 ret = 0;
-            if ((ret = BGAPI2_Buffer_GetMemSize(mpBuffer, ref iMemSize)) != (int)BGAPI2_RETURNVALUES.BGAPI2_RETURNVALUE_OK)
+            if ((ret = BGAPI2_Buffer_GetMemSize(mpBuffer, ref iMemSize)) != (int)Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -1068,7 +1068,7 @@ namespace BGAPI2
             IntPtr pUErObject = new IntPtr(0);
             Int32 ret = 0;
 
-            if ((ret = BGAPI2_Buffer_GetUserPtr(mpBuffer, ref pUErObject)) != (int)BGAPI2_RETURNVALUES.BGAPI2_RETURNVALUE_OK)
+            if ((ret = BGAPI2_Buffer_GetUserPtr(mpBuffer, ref pUErObject)) != (int)Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -1086,7 +1086,7 @@ namespace BGAPI2
             ulong timestamp = (ulong)0;
             int ret = 0;
 
-            if ((ret = BGAPI2_Buffer_GetTimestamp(mpBuffer, ref timestamp)) != (int)BGAPI2_RETURNVALUES.BGAPI2_RETURNVALUE_OK)
+            if ((ret = BGAPI2_Buffer_GetTimestamp(mpBuffer, ref timestamp)) != (int)Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -1103,7 +1103,7 @@ namespace BGAPI2
             bool newData = false;
             int ret = 0;
 
-            if ((ret = BGAPI2_Buffer_GetNewData(mpBuffer, ref newData)) != (int)BGAPI2_RETURNVALUES.BGAPI2_RETURNVALUE_OK)
+            if ((ret = BGAPI2_Buffer_GetNewData(mpBuffer, ref newData)) != (int)Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -1119,7 +1119,7 @@ namespace BGAPI2
             bool isQueued = false;
             int ret = 0;
 
-            if ((ret = BGAPI2_Buffer_GetIsQueued(mpBuffer, ref isQueued)) != (int)BGAPI2_RETURNVALUES.BGAPI2_RETURNVALUE_OK)
+            if ((ret = BGAPI2_Buffer_GetIsQueued(mpBuffer, ref isQueued)) != (int)Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -1135,7 +1135,7 @@ namespace BGAPI2
             bool isAcquiring = false;
             int ret = 0;
 
-            if ((ret = BGAPI2_Buffer_GetIsAcquiring(mpBuffer, ref isAcquiring)) != (int)BGAPI2_RETURNVALUES.BGAPI2_RETURNVALUE_OK)
+            if ((ret = BGAPI2_Buffer_GetIsAcquiring(mpBuffer, ref isAcquiring)) != (int)Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -1151,7 +1151,7 @@ namespace BGAPI2
             bool isIncomplete = false;
             int ret = 0;
 
-            if ((ret = BGAPI2_Buffer_GetIsIncomplete(mpBuffer, ref isIncomplete)) != (int)BGAPI2_RETURNVALUES.BGAPI2_RETURNVALUE_OK)
+            if ((ret = BGAPI2_Buffer_GetIsIncomplete(mpBuffer, ref isIncomplete)) != (int)Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -1172,7 +1172,7 @@ namespace BGAPI2
             // fills a builder of that capacity. For example, if the first call reports 4, a
             // builder with capacity 4 is allocated and handed over. Both calls must check the
             // status, because a failed first call leaves isize at 0.
-            if ((ret = BGAPI2_Buffer_GetTLType( mpBuffer, null, ref isize)) != (int)BGAPI2_RETURNVALUES.BGAPI2_RETURNVALUE_OK)
+            if ((ret = BGAPI2_Buffer_GetTLType( mpBuffer, null, ref isize)) != (int)Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -1181,7 +1181,7 @@ namespace BGAPI2
             // narrowed to Int32 for the StringBuilder constructor. The same isize is passed again
             // by reference, so the native side can update it on the second call.
             StringBuilder pTLType = new StringBuilder((Int32)isize);
-            if ((ret = BGAPI2_Buffer_GetTLType( mpBuffer, pTLType, ref isize)) != (int)BGAPI2_RETURNVALUES.BGAPI2_RETURNVALUE_OK)
+            if ((ret = BGAPI2_Buffer_GetTLType( mpBuffer, pTLType, ref isize)) != (int)Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -1199,7 +1199,7 @@ namespace BGAPI2
             UInt64 iSize = 0;
             int ret = 0;
 
-            if ((ret = BGAPI2_Buffer_GetSizeFilled( mpBuffer, ref iSize)) != (int)BGAPI2_RETURNVALUES.BGAPI2_RETURNVALUE_OK)
+            if ((ret = BGAPI2_Buffer_GetSizeFilled( mpBuffer, ref iSize)) != (int)Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -1216,7 +1216,7 @@ namespace BGAPI2
             UInt64 iWidth = 0;
             int ret = 0;
 
-            if ((ret = BGAPI2_Buffer_GetWidth( mpBuffer, ref iWidth)) != (int)BGAPI2_RETURNVALUES.BGAPI2_RETURNVALUE_OK)
+            if ((ret = BGAPI2_Buffer_GetWidth( mpBuffer, ref iWidth)) != (int)Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -1232,7 +1232,7 @@ namespace BGAPI2
             UInt64 iHeight = 0;
             int ret = 0;
 
-            if ((ret = BGAPI2_Buffer_GetHeight( mpBuffer, ref iHeight)) != (int)BGAPI2_RETURNVALUES.BGAPI2_RETURNVALUE_OK)
+            if ((ret = BGAPI2_Buffer_GetHeight( mpBuffer, ref iHeight)) != (int)Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -1248,7 +1248,7 @@ namespace BGAPI2
             UInt64 iXOffset = 0;
             int ret = 0;
 
-            if ((ret = BGAPI2_Buffer_GetXOffset( mpBuffer, ref iXOffset)) != (int)BGAPI2_RETURNVALUES.BGAPI2_RETURNVALUE_OK)
+            if ((ret = BGAPI2_Buffer_GetXOffset( mpBuffer, ref iXOffset)) != (int)Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -1264,7 +1264,7 @@ namespace BGAPI2
             UInt64 iYOffset = 0;
             int ret = 0;
 
-            if ((ret = BGAPI2_Buffer_GetYOffset( mpBuffer, ref iYOffset)) != (int)BGAPI2_RETURNVALUES.BGAPI2_RETURNVALUE_OK)
+            if ((ret = BGAPI2_Buffer_GetYOffset( mpBuffer, ref iYOffset)) != (int)Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -1280,7 +1280,7 @@ namespace BGAPI2
             UInt64 iXPadding = 0;
             int ret = 0;
 
-            if ((ret = BGAPI2_Buffer_GetXPadding( mpBuffer, ref iXPadding)) != (int)BGAPI2_RETURNVALUES.BGAPI2_RETURNVALUE_OK)
+            if ((ret = BGAPI2_Buffer_GetXPadding( mpBuffer, ref iXPadding)) != (int)Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -1296,7 +1296,7 @@ namespace BGAPI2
             UInt64 iYPadding = 0;
             int ret = 0;
 
-            if ((ret = BGAPI2_Buffer_GetYPadding( mpBuffer, ref iYPadding)) != (int)BGAPI2_RETURNVALUES.BGAPI2_RETURNVALUE_OK)
+            if ((ret = BGAPI2_Buffer_GetYPadding( mpBuffer, ref iYPadding)) != (int)Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -1312,7 +1312,7 @@ namespace BGAPI2
             UInt64 iFrameID = 0;
             int ret = 0;
 
-            if ((ret = BGAPI2_Buffer_GetFrameID( mpBuffer, ref iFrameID)) != (int)BGAPI2_RETURNVALUES.BGAPI2_RETURNVALUE_OK)
+            if ((ret = BGAPI2_Buffer_GetFrameID( mpBuffer, ref iFrameID)) != (int)Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -1328,7 +1328,7 @@ namespace BGAPI2
             bool bImagePresent = false;
             int ret = 0;
 
-            if ((ret = BGAPI2_Buffer_GetImagePresent( mpBuffer, ref bImagePresent)) != (int)BGAPI2_RETURNVALUES.BGAPI2_RETURNVALUE_OK)
+            if ((ret = BGAPI2_Buffer_GetImagePresent( mpBuffer, ref bImagePresent)) != (int)Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -1344,7 +1344,7 @@ namespace BGAPI2
             UInt64 iImageOffset = 0;
             int ret = 0;
 
-            if ((ret = BGAPI2_Buffer_GetImageOffset( mpBuffer, ref iImageOffset)) != (int)BGAPI2_RETURNVALUES.BGAPI2_RETURNVALUE_OK)
+            if ((ret = BGAPI2_Buffer_GetImageOffset( mpBuffer, ref iImageOffset)) != (int)Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -1362,14 +1362,14 @@ namespace BGAPI2
 
             // This follows the same two-call pattern as GetBufferTLType. The first call, with a
             // null builder, only asks for the length of the payload type string.
-            if ((ret = BGAPI2_Buffer_GetPayloadType( mpBuffer, null, ref isize)) != (int)BGAPI2_RETURNVALUES.BGAPI2_RETURNVALUE_OK)
+            if ((ret = BGAPI2_Buffer_GetPayloadType( mpBuffer, null, ref isize)) != (int)Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
 
             StringBuilder pPayloadType = new StringBuilder((Int32)isize);
 
-            if ((ret = BGAPI2_Buffer_GetPayloadType( mpBuffer, pPayloadType, ref isize)) != (int)BGAPI2_RETURNVALUES.BGAPI2_RETURNVALUE_OK)
+            if ((ret = BGAPI2_Buffer_GetPayloadType( mpBuffer, pPayloadType, ref isize)) != (int)Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -1388,13 +1388,13 @@ namespace BGAPI2
 
             // This follows the same two-call pattern. The length is queried first with a null
             // builder, then the pixel format text is read into a builder sized from it.
-            if ((ret = BGAPI2_Buffer_GetPixelFormat( mpBuffer, null, ref isize)) != (int)BGAPI2_RETURNVALUES.BGAPI2_RETURNVALUE_OK)
+            if ((ret = BGAPI2_Buffer_GetPixelFormat( mpBuffer, null, ref isize)) != (int)Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
 
             StringBuilder pPixelFormat = new StringBuilder((Int32)isize);
-            if ((ret = BGAPI2_Buffer_GetPixelFormat( mpBuffer, pPixelFormat, ref isize)) != (int)BGAPI2_RETURNVALUES.BGAPI2_RETURNVALUE_OK)
+            if ((ret = BGAPI2_Buffer_GetPixelFormat( mpBuffer, pPixelFormat, ref isize)) != (int)Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -1412,7 +1412,7 @@ namespace BGAPI2
             int ret = 0;
 
             // The local is named as a payload size but receives the delivered image height.
-            if ((ret = BGAPI2_Buffer_GetDeliveredImageHeight( mpBuffer, ref iDeliveredPayloadSize)) != (int)BGAPI2_RETURNVALUES.BGAPI2_RETURNVALUE_OK)
+            if ((ret = BGAPI2_Buffer_GetDeliveredImageHeight( mpBuffer, ref iDeliveredPayloadSize)) != (int)Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -1429,7 +1429,7 @@ namespace BGAPI2
             int ret = 0;
 
             // The native call writes the delivered chunk payload size in bytes into this local.
-            if ((ret = BGAPI2_Buffer_GetDeliveredChunkPayloadSize( mpBuffer, ref iDeliveredChunkPayloadSize)) != (int)BGAPI2_RETURNVALUES.BGAPI2_RETURNVALUE_OK)
+            if ((ret = BGAPI2_Buffer_GetDeliveredChunkPayloadSize( mpBuffer, ref iDeliveredChunkPayloadSize)) != (int)Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -1447,7 +1447,7 @@ namespace BGAPI2
 
             // The local is named as delivered but holds the chunk layout ID returned by the native
             // call.
-            if ((ret = BGAPI2_Buffer_GetChunkLayoutID( mpBuffer, ref iDeliveredChunkLayoutID)) != (int)BGAPI2_RETURNVALUES.BGAPI2_RETURNVALUE_OK)
+            if ((ret = BGAPI2_Buffer_GetChunkLayoutID( mpBuffer, ref iDeliveredChunkLayoutID)) != (int)Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -1465,14 +1465,14 @@ namespace BGAPI2
 
             // This follows the same two-call pattern. The filename length is queried first, then
             // the text is read into a builder of that capacity.
-            if ((ret = BGAPI2_Buffer_GetFileName( mpBuffer, null, ref isize)) != (int)BGAPI2_RETURNVALUES.BGAPI2_RETURNVALUE_OK)
+            if ((ret = BGAPI2_Buffer_GetFileName( mpBuffer, null, ref isize)) != (int)Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
 
             StringBuilder pFileName = new StringBuilder((Int32)isize);
 
-            if ((ret = BGAPI2_Buffer_GetFileName( mpBuffer, pFileName, ref isize)) != (int)BGAPI2_RETURNVALUES.BGAPI2_RETURNVALUE_OK)
+            if ((ret = BGAPI2_Buffer_GetFileName( mpBuffer, pFileName, ref isize)) != (int)Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }

@@ -1,10 +1,10 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+
 namespace BGAPI2
 {
-    using System;
-    using System.Collections;
-    using System.Collections.Generic;
-    using System.Runtime.InteropServices;
-
     /// <summary>
     /// Keyed collection of the buffers announced on one data stream; the dictionary key is each
     /// buffer's Id after announcing.
@@ -114,7 +114,7 @@ namespace BGAPI2
 		    int nRet = 0;
             if ((nRet = BGAPI2_DataStream_FlushInputToOutputQueue(mpDataStream.getInternalPtr())) != (int)Result.SUCCESS)
 			{
-				ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(),System.Reflection.MethodBase.GetCurrentMethod().ToString());
+				ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(),global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 			}
         }
 
@@ -123,7 +123,7 @@ namespace BGAPI2
 			int nRet = 0;
 			if ((nRet = BGAPI2_DataStream_FlushAllToInputQueue(mpDataStream.getInternalPtr())) != (int)Result.SUCCESS)
 			{
-				ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(),System.Reflection.MethodBase.GetCurrentMethod().ToString());
+				ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(),global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 			}
         }
         
@@ -132,7 +132,7 @@ namespace BGAPI2
             int nRet = 0;
             if ((nRet = BGAPI2_DataStream_FlushUnqueuedToInputQueue(mpDataStream.getInternalPtr())) != (int)Result.SUCCESS)
 			{
-				ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(),System.Reflection.MethodBase.GetCurrentMethod().ToString());
+				ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(),global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 			}
         }
 
@@ -141,7 +141,7 @@ namespace BGAPI2
             int nRet = 0;
             if ((nRet = BGAPI2_DataStream_DiscardOutputBuffers(mpDataStream.getInternalPtr())) != (int)Result.SUCCESS)
             {
-                ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
         }
 
@@ -150,7 +150,7 @@ namespace BGAPI2
             int nRet = 0;
             if ((nRet = BGAPI2_DataStream_DiscardAllBuffers(mpDataStream.getInternalPtr())) != (int)Result.SUCCESS)
             {
-                ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
         }
 
@@ -187,7 +187,7 @@ namespace BGAPI2
             }
             if ((nRet = BGAPI2_DataStream_RevokeBuffer(this.mpDataStream.getInternalPtr(), buffer_ptr, ref phUserData)) != (int)Result.SUCCESS)
             {
-                ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
 
             // Buffer aus Liste entfernen
@@ -296,7 +296,7 @@ namespace BGAPI2
             int nRet = 0;
             if ((nRet = BGAPI2_DataStream_GetNumDelivered(this.mpDataStream.getInternalPtr(), ref num)) != 0)
             {
-                ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
             return num;
         }
@@ -307,7 +307,7 @@ namespace BGAPI2
             int nRet = 0;
             if ((nRet = BGAPI2_DataStream_GetNumUnderrun(this.mpDataStream.getInternalPtr(), ref num)) != 0)
             {
-                ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
             return num;
         }
@@ -318,7 +318,7 @@ namespace BGAPI2
             int nRet = 0;
             if ((nRet = BGAPI2_DataStream_GetNumAnnounced(this.mpDataStream.getInternalPtr(), ref num)) != 0)
             {
-                ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
             return num;
         }
@@ -329,7 +329,7 @@ namespace BGAPI2
             int nRet = 0;
             if ((nRet = BGAPI2_DataStream_GetNumQueued(this.mpDataStream.getInternalPtr(), ref num)) != 0)
             {
-                ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
             return num;
         }
@@ -340,7 +340,7 @@ namespace BGAPI2
             int nRet = 0;
             if ((nRet = BGAPI2_DataStream_GetNumAwaitDelivery(this.mpDataStream.getInternalPtr(), ref num)) != 0)
             {
-                ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
             return num;
         }
@@ -351,7 +351,7 @@ namespace BGAPI2
             int nRet = 0;
             if ((nRet = BGAPI2_DataStream_GetNumStarted(this.mpDataStream.getInternalPtr(), ref num)) != 0)
             {
-                ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
             return num;
         }

@@ -14,19 +14,19 @@ namespace BGAPI2
 		#region DllImports
 		
 		[DllImport("bgapi2_genicam.dll")]
-		static extern int BGAPI2_Interface_OpenDevice(IntPtr pInterface, System.Text.StringBuilder sDeviceID, ref IntPtr pphDevice);
+		static extern int BGAPI2_Interface_OpenDevice(IntPtr pInterface, global::System.Text.StringBuilder sDeviceID, ref IntPtr pphDevice);
 		
 		[DllImport("bgapi2_genicam.dll")]
-		static extern int BGAPI2_Interface_OpenDeviceExclusive(IntPtr pInterface, System.Text.StringBuilder sDeviceID, ref IntPtr pphDevice);
+		static extern int BGAPI2_Interface_OpenDeviceExclusive(IntPtr pInterface, global::System.Text.StringBuilder sDeviceID, ref IntPtr pphDevice);
 		
 		[DllImport("bgapi2_genicam.dll")]
-		static extern int BGAPI2_Interface_OpenDeviceReadOnly(IntPtr pInterface, System.Text.StringBuilder sDeviceID, ref IntPtr pphDevice);
+		static extern int BGAPI2_Interface_OpenDeviceReadOnly(IntPtr pInterface, global::System.Text.StringBuilder sDeviceID, ref IntPtr pphDevice);
 		
 		[DllImport("bgapi2_genicam.dll")]
 		static extern int BGAPI2_Interface_CloseDevice(IntPtr pInterface, IntPtr phDevice);
 		
 		[DllImport("bgapi2_genicam.dll")]
-		static extern int BGAPI2_Device_GetNode(IntPtr pDevice, System.Text.StringBuilder name, ref IntPtr ppCurNode);
+		static extern int BGAPI2_Device_GetNode(IntPtr pDevice, global::System.Text.StringBuilder name, ref IntPtr ppCurNode);
 
 		[DllImport("bgapi2_genicam.dll")]
 		static extern int BGAPI2_Device_GetNodeMap(IntPtr pDevice, ref IntPtr ppNodeMap);
@@ -35,7 +35,7 @@ namespace BGAPI2
 		static extern int BGAPI2_Device_GetNodeMapFlat(IntPtr pDevice, ref IntPtr ppNodeMap);
 		
 		[DllImport("bgapi2_genicam.dll")]
-		static extern int BGAPI2_Device_GetRemoteNode(IntPtr pDevice, System.Text.StringBuilder name, ref IntPtr ppCurNode);
+		static extern int BGAPI2_Device_GetRemoteNode(IntPtr pDevice, global::System.Text.StringBuilder name, ref IntPtr ppCurNode);
 
 		[DllImport("bgapi2_genicam.dll")]
 		static extern int BGAPI2_Device_GetRemoteNodeMap(IntPtr pDevice, ref IntPtr ppNodeMap);
@@ -44,46 +44,46 @@ namespace BGAPI2
 		static extern int BGAPI2_Device_GetRemoteNodeMapFlat(IntPtr pDevice, ref IntPtr ppNodeMap);
 		
 		[DllImport("bgapi2_genicam.dll")]
-		static extern int BGAPI2_Device_GetRemoteConfigurationFile(IntPtr pDevice, System.Text.StringBuilder pConfigFile, ref UInt64 piStringLength);
+		static extern int BGAPI2_Device_GetRemoteConfigurationFile(IntPtr pDevice, global::System.Text.StringBuilder pConfigFile, ref UInt64 piStringLength);
 		
 		[DllImport("bgapi2_genicam.dll")]
 		static extern int BGAPI2_Device_GetNumDataStreams(IntPtr pDevice, ref UInt32 piNumDataStreams);
 		
 		[DllImport("bgapi2_genicam.dll")]
-		static extern int BGAPI2_Device_GetVendor(IntPtr pDevice, System.Text.StringBuilder pVendor, ref UInt64 piStringLength);
+		static extern int BGAPI2_Device_GetVendor(IntPtr pDevice, global::System.Text.StringBuilder pVendor, ref UInt64 piStringLength);
 		
 		[DllImport("bgapi2_genicam.dll")]
-		static extern int BGAPI2_Interface_GetDeviceVendor(IntPtr pInterface, System.Text.StringBuilder sDeviceID, System.Text.StringBuilder pVendor, ref UInt64 piStringLength);
+		static extern int BGAPI2_Interface_GetDeviceVendor(IntPtr pInterface, global::System.Text.StringBuilder sDeviceID, global::System.Text.StringBuilder pVendor, ref UInt64 piStringLength);
 
 		[DllImport("bgapi2_genicam.dll")]
-		static extern int BGAPI2_Device_GetModel(IntPtr pDevice, System.Text.StringBuilder pModel, ref UInt64 piStringLength);
+		static extern int BGAPI2_Device_GetModel(IntPtr pDevice, global::System.Text.StringBuilder pModel, ref UInt64 piStringLength);
 
 		[DllImport("bgapi2_genicam.dll")]
-		static extern int BGAPI2_Interface_GetDeviceModel(IntPtr pInterface, System.Text.StringBuilder sDeviceID, System.Text.StringBuilder pModel, ref UInt64 piStringLength);
+		static extern int BGAPI2_Interface_GetDeviceModel(IntPtr pInterface, global::System.Text.StringBuilder sDeviceID, global::System.Text.StringBuilder pModel, ref UInt64 piStringLength);
 
 		[DllImport("bgapi2_genicam.dll")]
-		static extern int BGAPI2_Device_GetSerialNumber(IntPtr pDevice, System.Text.StringBuilder pSerialNumber, ref UInt64 piStringLength);
+		static extern int BGAPI2_Device_GetSerialNumber(IntPtr pDevice, global::System.Text.StringBuilder pSerialNumber, ref UInt64 piStringLength);
 		
 		[DllImport("bgapi2_genicam.dll")]
-		static extern int BGAPI2_Interface_GetDeviceSerialNumber(IntPtr pInterface, System.Text.StringBuilder sDeviceID, System.Text.StringBuilder pSerialNumber, ref UInt64 piStringLength);
+		static extern int BGAPI2_Interface_GetDeviceSerialNumber(IntPtr pInterface, global::System.Text.StringBuilder sDeviceID, global::System.Text.StringBuilder pSerialNumber, ref UInt64 piStringLength);
 
 		[DllImport("bgapi2_genicam.dll")]
-		static extern int BGAPI2_Device_GetTLType(IntPtr pDevice, System.Text.StringBuilder pTLType, ref UInt64 piStringLength);
+		static extern int BGAPI2_Device_GetTLType(IntPtr pDevice, global::System.Text.StringBuilder pTLType, ref UInt64 piStringLength);
 		
 		[DllImport("bgapi2_genicam.dll")]
-		static extern int BGAPI2_Interface_GetDeviceTLType(IntPtr pInterface, System.Text.StringBuilder sDeviceID, System.Text.StringBuilder pTLType, ref UInt64 piStringLength);
+		static extern int BGAPI2_Interface_GetDeviceTLType(IntPtr pInterface, global::System.Text.StringBuilder sDeviceID, global::System.Text.StringBuilder pTLType, ref UInt64 piStringLength);
 		
 		[DllImport("bgapi2_genicam.dll")]
-		static extern int BGAPI2_Device_GetDisplayName(IntPtr pDevice, System.Text.StringBuilder pDisplayname, ref UInt64 piStringLength);
+		static extern int BGAPI2_Device_GetDisplayName(IntPtr pDevice, global::System.Text.StringBuilder pDisplayname, ref UInt64 piStringLength);
 		
 		[DllImport("bgapi2_genicam.dll")]
-		static extern int BGAPI2_Interface_GetDeviceDisplayName(IntPtr pInterface, System.Text.StringBuilder sDeviceID, System.Text.StringBuilder pDisplayname, ref UInt64 piStringLength);
+		static extern int BGAPI2_Interface_GetDeviceDisplayName(IntPtr pInterface, global::System.Text.StringBuilder sDeviceID, global::System.Text.StringBuilder pDisplayname, ref UInt64 piStringLength);
 
 		[DllImport("bgapi2_genicam.dll")]
-		static extern int BGAPI2_Device_GetAccessStatus(IntPtr pDevice, System.Text.StringBuilder pAccessStatus, ref UInt64 piStringLength);
+		static extern int BGAPI2_Device_GetAccessStatus(IntPtr pDevice, global::System.Text.StringBuilder pAccessStatus, ref UInt64 piStringLength);
 		
 		[DllImport("bgapi2_genicam.dll")]
-		static extern int BGAPI2_Interface_GetDeviceAccessStatus(IntPtr pInterface, System.Text.StringBuilder sDeviceID, System.Text.StringBuilder pAccessStatus, ref UInt64 piStringLength);
+		static extern int BGAPI2_Interface_GetDeviceAccessStatus(IntPtr pInterface, global::System.Text.StringBuilder sDeviceID, global::System.Text.StringBuilder pAccessStatus, ref UInt64 piStringLength);
 		
 		[DllImport("bgapi2_genicam.dll")]
 		static extern int BGAPI2_Device_IsOpen(IntPtr pDevice, ref Boolean bIsOpen);
@@ -101,7 +101,7 @@ namespace BGAPI2
 		static extern int BGAPI2_Device_IsUpdateModeActive(IntPtr pDevice, ref Boolean pIsActive);
 				
 		[DllImport("bgapi2_genicam.dll")]
-		static extern int BGAPI2_Device_SetUpdateMode(IntPtr pDevice, Boolean bUpdateMode, System.Text.StringBuilder sCustomKey);
+		static extern int BGAPI2_Device_SetUpdateMode(IntPtr pDevice, Boolean bUpdateMode, global::System.Text.StringBuilder sCustomKey);
 		
 		[DllImport("bgapi2_genicam.dll")]
 		static extern int BGAPI2_Device_GetUpdateNodeMap(IntPtr pDevice, ref IntPtr ppNodeMap);
@@ -110,7 +110,7 @@ namespace BGAPI2
 		static extern int BGAPI2_Device_GetUpdateNodeMapFlat(IntPtr pDevice, ref IntPtr ppNodeMap);
 		
 		[DllImport("bgapi2_genicam.dll")]
-		static extern int BGAPI2_Device_GetUpdateConfigurationFile(IntPtr pDevice, System.Text.StringBuilder pConfigFile, ref UInt64 piStringLength);
+		static extern int BGAPI2_Device_GetUpdateConfigurationFile(IntPtr pDevice, global::System.Text.StringBuilder pConfigFile, ref UInt64 piStringLength);
 
 		#endregion
 				
@@ -162,7 +162,7 @@ namespace BGAPI2
 		/// set to polling before anything else, and the interface creates the native handle for
 		/// this id without opening it.
 		/// </summary>
-		internal Device(System.String deviceid, Interface pInterface)
+		internal Device(global::System.String deviceid, Interface pInterface)
 		{
 			this.EventMode = BGAPI2.Events.EventMode.POLLING;
 			
@@ -182,13 +182,13 @@ namespace BGAPI2
 		/// This constructor wraps a handle that already exists. mpInterface and mDeviceId stay
 		/// unset, so every path that goes through the parent interface has nothing to use here.
 		/// </summary>
-		internal Device(System.IntPtr pDevice)
+		internal Device(global::System.IntPtr pDevice)
 		{
 			mpDevice = pDevice;
 			mIsOpen = false;
 		}
 		
-		internal System.IntPtr getInternalPtr()
+		internal global::System.IntPtr getInternalPtr()
 		{
 			return mpDevice;
 		}
@@ -203,9 +203,9 @@ namespace BGAPI2
 			int pRetVal = 0;
 			// The device id is passed as a new StringBuilder because the import declares a
 			// StringBuilder parameter.
-			if((pRetVal = BGAPI2_Interface_OpenDevice(mpInterface.getInternalPtr(), new System.Text.StringBuilder(mDeviceId), ref newDevice)) != 0)
+			if((pRetVal = BGAPI2_Interface_OpenDevice(mpInterface.getInternalPtr(), new global::System.Text.StringBuilder(mDeviceId), ref newDevice)) != 0)
 			{
-				ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+				ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 			}
 			
 			mpDevice = newDevice;
@@ -220,9 +220,9 @@ namespace BGAPI2
 		{
 			IntPtr newDevice = new IntPtr(0);
 			int pRetVal = 0;
-			if((pRetVal = BGAPI2_Interface_OpenDeviceExclusive(mpInterface.getInternalPtr(), new System.Text.StringBuilder(mDeviceId), ref newDevice)) != 0)
+			if((pRetVal = BGAPI2_Interface_OpenDeviceExclusive(mpInterface.getInternalPtr(), new global::System.Text.StringBuilder(mDeviceId), ref newDevice)) != 0)
 			{
-				ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+				ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 			}
 			
 			mpDevice = newDevice;
@@ -237,9 +237,9 @@ namespace BGAPI2
 		{
 			IntPtr newDevice = new IntPtr(0);
 			int pRetVal = 0;
-			if((pRetVal = BGAPI2_Interface_OpenDeviceReadOnly(mpInterface.getInternalPtr(), new System.Text.StringBuilder(mDeviceId), ref newDevice)) != 0)
+			if((pRetVal = BGAPI2_Interface_OpenDeviceReadOnly(mpInterface.getInternalPtr(), new global::System.Text.StringBuilder(mDeviceId), ref newDevice)) != 0)
 			{
-				ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+				ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 			}
 			
 			mpDevice = newDevice;
@@ -253,7 +253,7 @@ namespace BGAPI2
 		/// </summary>
 		public void Close()
 		{
-			foreach(KeyValuePair<System.String, DataStream> de in myDataStreamList)
+			foreach(KeyValuePair<global::System.String, DataStream> de in myDataStreamList)
 			{
 				// Only streams that report open are closed, so streams that were already closed
 				// are skipped.
@@ -280,15 +280,15 @@ namespace BGAPI2
 			{
 				// An IException from unregistering is written to the console and swallowed, so the
 				// device close below still runs.
-				System.Console.WriteLine("Unexpected exception of type: " + ex.GetType() + System.Environment.NewLine
-                        + "Description: " + ex.GetErrorDescription() + System.Environment.NewLine
+				global::System.Console.WriteLine("Unexpected exception of type: " + ex.GetType() + global::System.Environment.NewLine
+                        + "Description: " + ex.GetErrorDescription() + global::System.Environment.NewLine
                         + "In Function: " + ex.GetFunctionName());
 			}
 			
 			// The interface closes the device using the handle stored by the last Open call.
 			if((pRetVal = BGAPI2_Interface_CloseDevice(mpInterface.getInternalPtr(), mpDevice)) != 0)
 			{
-				ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+				ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 			}
 
 			// The base handle is cleared so event code no longer refers to the closed device.
@@ -439,7 +439,7 @@ namespace BGAPI2
 				{
 					if((pRetVal = BGAPI2_Device_IsUpdateModeAvailable(mpDevice, ref result)) != 0)
 					{
-						ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+						ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 					}	
 				}
 				return result;
@@ -460,7 +460,7 @@ namespace BGAPI2
 				{
 					if((pRetVal = BGAPI2_Device_IsUpdateModeActive(mpDevice, ref result)) != 0)
 					{
-						ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+						ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 					}	
 				}
 				return result;
@@ -519,7 +519,7 @@ namespace BGAPI2
 			int pRetVal = 0;
 			if((pRetVal = BGAPI2_Device_StartStacking(mpDevice, bReplaceMode)) != 0)
 			{
-				ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+				ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 			}
 		}
 		
@@ -531,7 +531,7 @@ namespace BGAPI2
 			int pRetVal = 0;
 			if((pRetVal = BGAPI2_Device_WriteStack(mpDevice)) != 0)
 			{
-				ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+				ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 			}
 		}
 		
@@ -539,12 +539,12 @@ namespace BGAPI2
 		/// Switches update mode on or off. The custom key is passed to native code as a
 		/// StringBuilder built from sCustomKey.
 		/// </summary>
-		public void SetUpdateMode(Boolean bEnable, System.String sCustomKey)
+		public void SetUpdateMode(Boolean bEnable, global::System.String sCustomKey)
 		{
 			int pRetVal = 0;
-			if((pRetVal = BGAPI2_Device_SetUpdateMode(mpDevice, bEnable, new System.Text.StringBuilder(sCustomKey))) != 0)
+			if((pRetVal = BGAPI2_Device_SetUpdateMode(mpDevice, bEnable, new global::System.Text.StringBuilder(sCustomKey))) != 0)
 			{
-				ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+				ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 			}
 		}
 
@@ -576,12 +576,12 @@ namespace BGAPI2
 			// the requested node.
 			if(mpDevice == IntPtr.Zero)
 			{
-				ThrowBGAPI2Exception.start(-1002, "Node '" + name + "' is not available, because the node interface is not inizialized. Possibly the object is not opened.", System.Reflection.MethodBase.GetCurrentMethod().ToString());
+				ThrowBGAPI2Exception.start(-1002, "Node '" + name + "' is not available, because the node interface is not inizialized. Possibly the object is not opened.", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 			}
 			
-			if((pRetVal = BGAPI2_Device_GetNode(mpDevice, new System.Text.StringBuilder(name), ref newNode)) != 0)
+			if((pRetVal = BGAPI2_Device_GetNode(mpDevice, new global::System.Text.StringBuilder(name), ref newNode)) != 0)
 			{
-				ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+				ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 			}
 			
 			return new Node(newNode);
@@ -593,12 +593,12 @@ namespace BGAPI2
 			int pRetVal = 0;
 			if(mpDevice == IntPtr.Zero)
 			{
-				ThrowBGAPI2Exception.start(-1002, "Nodetree is not available, because the node interface is not inizialized. Possibly the object is not opened", System.Reflection.MethodBase.GetCurrentMethod().ToString());
+				ThrowBGAPI2Exception.start(-1002, "Nodetree is not available, because the node interface is not inizialized. Possibly the object is not opened", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 			}
 			
 			if((pRetVal = BGAPI2_Device_GetNodeMap(mpDevice, ref newNodeMap)) != 0)
 			{
-				ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+				ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 			}
 			
 			return new NodeMap(newNodeMap);
@@ -610,12 +610,12 @@ namespace BGAPI2
 			int pRetVal = 0;
 			if(mpDevice == IntPtr.Zero)
 			{
-				ThrowBGAPI2Exception.start(-1002, "Nodelist is not available, because the node interface is not inizialized. Possibly the object is not opened", System.Reflection.MethodBase.GetCurrentMethod().ToString());
+				ThrowBGAPI2Exception.start(-1002, "Nodelist is not available, because the node interface is not inizialized. Possibly the object is not opened", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 			}
 			
 			if((pRetVal = BGAPI2_Device_GetNodeMapFlat(mpDevice, ref newNodeMap)) != 0)
 			{
-				ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+				ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 			}
 			
 			return new NodeMap(newNodeMap);
@@ -628,9 +628,9 @@ namespace BGAPI2
 		{
 			IntPtr newNode = new IntPtr(0);
 			int pRetVal = 0;
-			if((pRetVal = BGAPI2_Device_GetRemoteNode(mpDevice, new System.Text.StringBuilder(name), ref newNode)) != 0)
+			if((pRetVal = BGAPI2_Device_GetRemoteNode(mpDevice, new global::System.Text.StringBuilder(name), ref newNode)) != 0)
 			{
-				ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+				ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 			}
 			
 			return new Node(newNode);
@@ -642,7 +642,7 @@ namespace BGAPI2
 			int pRetVal = 0;
 			if((pRetVal = BGAPI2_Device_GetRemoteNodeMap(mpDevice, ref newNodeMap)) != 0)
 			{
-				ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+				ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 			}
 			
 			return new NodeMap(newNodeMap);
@@ -658,7 +658,7 @@ namespace BGAPI2
 			int pRetVal = 0;
 			if((pRetVal = BGAPI2_Device_GetRemoteNodeMapFlat(mpDevice, ref newNodeMap)) != 0)
 			{
-				ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+				ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 			}
 			
 			return new NodeMap(newNodeMap);
@@ -675,13 +675,13 @@ namespace BGAPI2
 			int pRetVal = 0;
 			if((pRetVal = BGAPI2_Device_GetRemoteConfigurationFile(mpDevice, null, ref required)) != 0)
 			{
-				ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+				ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 			}
 			// The UInt64 length is cast to int for the StringBuilder capacity.
-			System.Text.StringBuilder pStrb = new System.Text.StringBuilder((int)required);
+			global::System.Text.StringBuilder pStrb = new global::System.Text.StringBuilder((int)required);
 			if((pRetVal = BGAPI2_Device_GetRemoteConfigurationFile(mpDevice, pStrb, ref required)) != 0)
 			{
-				ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+				ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 			}
 
 			return pStrb.ToString();		
@@ -693,7 +693,7 @@ namespace BGAPI2
 			int pRetVal = 0;
 			if((pRetVal = BGAPI2_Device_GetUpdateNodeMap(mpDevice, ref newNodeMap)) != 0)
 			{
-				ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+				ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 			}
 			
 			return new NodeMap(newNodeMap);
@@ -705,7 +705,7 @@ namespace BGAPI2
 			int pRetVal = 0;
 			if((pRetVal = BGAPI2_Device_GetUpdateNodeMapFlat(mpDevice, ref newNodeMap)) != 0)
 			{
-				ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+				ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 			}
 			
 			return new NodeMap(newNodeMap);
@@ -721,12 +721,12 @@ namespace BGAPI2
 			int pRetVal = 0;
 			if((pRetVal = BGAPI2_Device_GetUpdateConfigurationFile(mpDevice, null, ref required)) != 0)
 			{
-				ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+				ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 			}
-			System.Text.StringBuilder pStrb = new System.Text.StringBuilder((int)required);
+			global::System.Text.StringBuilder pStrb = new global::System.Text.StringBuilder((int)required);
 			if((pRetVal = BGAPI2_Device_GetUpdateConfigurationFile(mpDevice, pStrb, ref required)) != 0)
 			{
-				ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+				ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 			}
 
 			return pStrb.ToString();		
@@ -742,7 +742,7 @@ namespace BGAPI2
 			
 			if((pRetVal = BGAPI2_Device_GetNumDataStreams(mpDevice, ref retval)) != 0)
 			{
-				ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+				ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 			}
 			
 			return retval;
@@ -760,14 +760,14 @@ namespace BGAPI2
 				int pRetVal = 0;
 				// The first call passes a null buffer only to learn the length. Each call builds a
 				// new StringBuilder for the id.
-				if((pRetVal = BGAPI2_Interface_GetDeviceVendor(mpInterface.getInternalPtr(), new System.Text.StringBuilder(mDeviceId), null, ref required)) != 0)
+				if((pRetVal = BGAPI2_Interface_GetDeviceVendor(mpInterface.getInternalPtr(), new global::System.Text.StringBuilder(mDeviceId), null, ref required)) != 0)
 				{
-					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 				}
-				System.Text.StringBuilder pStrb = new System.Text.StringBuilder((int)required);
-				if((pRetVal = BGAPI2_Interface_GetDeviceVendor(mpInterface.getInternalPtr(), new System.Text.StringBuilder( mDeviceId), pStrb, ref required)) != 0)
+				global::System.Text.StringBuilder pStrb = new global::System.Text.StringBuilder((int)required);
+				if((pRetVal = BGAPI2_Interface_GetDeviceVendor(mpInterface.getInternalPtr(), new global::System.Text.StringBuilder( mDeviceId), pStrb, ref required)) != 0)
 				{
-					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 				}
 
 				return pStrb.ToString();
@@ -778,12 +778,12 @@ namespace BGAPI2
 				int pRetVal = 0;
 				if((pRetVal = BGAPI2_Device_GetVendor(mpDevice, null, ref required)) != 0)
 				{
-					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 				}
-				System.Text.StringBuilder pStrb = new System.Text.StringBuilder((int)required);
+				global::System.Text.StringBuilder pStrb = new global::System.Text.StringBuilder((int)required);
 				if((pRetVal = BGAPI2_Device_GetVendor(mpDevice, pStrb, ref required)) != 0)
 				{
-					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 				}
 
 				return pStrb.ToString();
@@ -799,14 +799,14 @@ namespace BGAPI2
 			{
 				UInt64 required = 0;
 				int pRetVal = 0;
-				if((pRetVal = BGAPI2_Interface_GetDeviceModel(mpInterface.getInternalPtr(), new System.Text.StringBuilder(mDeviceId), null, ref required)) != 0)
+				if((pRetVal = BGAPI2_Interface_GetDeviceModel(mpInterface.getInternalPtr(), new global::System.Text.StringBuilder(mDeviceId), null, ref required)) != 0)
 				{
-					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 				}
-				System.Text.StringBuilder pStrb = new System.Text.StringBuilder((int)required);
-				if((pRetVal = BGAPI2_Interface_GetDeviceModel(mpInterface.getInternalPtr(), new System.Text.StringBuilder(mDeviceId), pStrb, ref required)) != 0)
+				global::System.Text.StringBuilder pStrb = new global::System.Text.StringBuilder((int)required);
+				if((pRetVal = BGAPI2_Interface_GetDeviceModel(mpInterface.getInternalPtr(), new global::System.Text.StringBuilder(mDeviceId), pStrb, ref required)) != 0)
 				{
-					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 				}
 
 				return pStrb.ToString();
@@ -817,12 +817,12 @@ namespace BGAPI2
 				int pRetVal = 0;
 				if((pRetVal = BGAPI2_Device_GetModel(mpDevice, null, ref required)) != 0)
 				{
-					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 				}
-				System.Text.StringBuilder pStrb = new System.Text.StringBuilder((int)required);
+				global::System.Text.StringBuilder pStrb = new global::System.Text.StringBuilder((int)required);
 				if((pRetVal = BGAPI2_Device_GetModel(mpDevice, pStrb, ref required)) != 0)
 				{
-					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 				}
 
 				return pStrb.ToString();
@@ -838,14 +838,14 @@ namespace BGAPI2
 			{
 				UInt64 required = 0;
 				int pRetVal = 0;
-				if((pRetVal = BGAPI2_Interface_GetDeviceSerialNumber(mpInterface.getInternalPtr(), new System.Text.StringBuilder(mDeviceId), null, ref required)) != 0)
+				if((pRetVal = BGAPI2_Interface_GetDeviceSerialNumber(mpInterface.getInternalPtr(), new global::System.Text.StringBuilder(mDeviceId), null, ref required)) != 0)
 				{
-					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 				}
-				System.Text.StringBuilder pStrb = new System.Text.StringBuilder((int)required);
-				if((pRetVal = BGAPI2_Interface_GetDeviceSerialNumber(mpInterface.getInternalPtr(), new System.Text.StringBuilder(mDeviceId), pStrb, ref required)) != 0)
+				global::System.Text.StringBuilder pStrb = new global::System.Text.StringBuilder((int)required);
+				if((pRetVal = BGAPI2_Interface_GetDeviceSerialNumber(mpInterface.getInternalPtr(), new global::System.Text.StringBuilder(mDeviceId), pStrb, ref required)) != 0)
 				{
-					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 				}
 
 				return pStrb.ToString();
@@ -856,12 +856,12 @@ namespace BGAPI2
 				int pRetVal = 0;
 				if((pRetVal = BGAPI2_Device_GetSerialNumber(mpDevice, null, ref required)) != 0)
 				{
-					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 				}
-				System.Text.StringBuilder pStrb = new System.Text.StringBuilder((int)required);
+				global::System.Text.StringBuilder pStrb = new global::System.Text.StringBuilder((int)required);
 				if((pRetVal = BGAPI2_Device_GetSerialNumber(mpDevice, pStrb, ref required)) != 0)
 				{
-					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 				}
 
 				return pStrb.ToString();
@@ -877,14 +877,14 @@ namespace BGAPI2
 			{
 				UInt64 required = 0;
 				int pRetVal = 0;
-				if((pRetVal = BGAPI2_Interface_GetDeviceTLType(mpInterface.getInternalPtr(), new System.Text.StringBuilder(mDeviceId), null, ref required)) != 0)
+				if((pRetVal = BGAPI2_Interface_GetDeviceTLType(mpInterface.getInternalPtr(), new global::System.Text.StringBuilder(mDeviceId), null, ref required)) != 0)
 				{
-					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 				}
-				System.Text.StringBuilder pStrb = new System.Text.StringBuilder((int)required);
-				if((pRetVal = BGAPI2_Interface_GetDeviceTLType(mpInterface.getInternalPtr(), new System.Text.StringBuilder(mDeviceId), pStrb, ref required)) != 0)
+				global::System.Text.StringBuilder pStrb = new global::System.Text.StringBuilder((int)required);
+				if((pRetVal = BGAPI2_Interface_GetDeviceTLType(mpInterface.getInternalPtr(), new global::System.Text.StringBuilder(mDeviceId), pStrb, ref required)) != 0)
 				{
-					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 				}
 
 				return pStrb.ToString();
@@ -895,12 +895,12 @@ namespace BGAPI2
 				int pRetVal = 0;
 				if((pRetVal = BGAPI2_Device_GetTLType(mpDevice, null, ref required)) != 0)
 				{
-					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 				}
-				System.Text.StringBuilder pStrb = new System.Text.StringBuilder((int)required);
+				global::System.Text.StringBuilder pStrb = new global::System.Text.StringBuilder((int)required);
 				if((pRetVal = BGAPI2_Device_GetTLType(mpDevice, pStrb, ref required)) != 0)
 				{
-					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 				}
 
 				return pStrb.ToString();
@@ -916,14 +916,14 @@ namespace BGAPI2
 			{
 				UInt64 required = 0;
 				int pRetVal = 0;
-				if((pRetVal = BGAPI2_Interface_GetDeviceDisplayName(mpInterface.getInternalPtr(), new System.Text.StringBuilder(mDeviceId), null, ref required)) != 0)
+				if((pRetVal = BGAPI2_Interface_GetDeviceDisplayName(mpInterface.getInternalPtr(), new global::System.Text.StringBuilder(mDeviceId), null, ref required)) != 0)
 				{
-					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 				}
-				System.Text.StringBuilder pStrb = new System.Text.StringBuilder((int)required);
-				if((pRetVal = BGAPI2_Interface_GetDeviceDisplayName(mpInterface.getInternalPtr(), new System.Text.StringBuilder(mDeviceId), pStrb, ref required)) != 0)
+				global::System.Text.StringBuilder pStrb = new global::System.Text.StringBuilder((int)required);
+				if((pRetVal = BGAPI2_Interface_GetDeviceDisplayName(mpInterface.getInternalPtr(), new global::System.Text.StringBuilder(mDeviceId), pStrb, ref required)) != 0)
 				{
-					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 				}
 
 				return pStrb.ToString();
@@ -934,12 +934,12 @@ namespace BGAPI2
 				int pRetVal = 0;
 				if((pRetVal = BGAPI2_Device_GetDisplayName(mpDevice, null, ref required)) != 0)
 				{
-					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 				}
-				System.Text.StringBuilder pStrb = new System.Text.StringBuilder((int)required);
+				global::System.Text.StringBuilder pStrb = new global::System.Text.StringBuilder((int)required);
 				if((pRetVal = BGAPI2_Device_GetDisplayName(mpDevice, pStrb, ref required)) != 0)
 				{
-					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 				}
 
 				return pStrb.ToString();
@@ -956,14 +956,14 @@ namespace BGAPI2
 			{
 				UInt64 required = 0;
 				int pRetVal = 0;
-				if((pRetVal = BGAPI2_Interface_GetDeviceAccessStatus(mpInterface.getInternalPtr(), new System.Text.StringBuilder(mDeviceId), null, ref required)) != 0)
+				if((pRetVal = BGAPI2_Interface_GetDeviceAccessStatus(mpInterface.getInternalPtr(), new global::System.Text.StringBuilder(mDeviceId), null, ref required)) != 0)
 				{
-					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 				}
-				System.Text.StringBuilder pStrb = new System.Text.StringBuilder((int)required);
-				if((pRetVal = BGAPI2_Interface_GetDeviceAccessStatus(mpInterface.getInternalPtr(), new System.Text.StringBuilder(mDeviceId), pStrb, ref required)) != 0)
+				global::System.Text.StringBuilder pStrb = new global::System.Text.StringBuilder((int)required);
+				if((pRetVal = BGAPI2_Interface_GetDeviceAccessStatus(mpInterface.getInternalPtr(), new global::System.Text.StringBuilder(mDeviceId), pStrb, ref required)) != 0)
 				{
-					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 				}
 
 				return pStrb.ToString();
@@ -974,12 +974,12 @@ namespace BGAPI2
 				int pRetVal = 0;
 				if((pRetVal = BGAPI2_Device_GetAccessStatus(mpDevice, null, ref required)) != 0)
 				{
-					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 				}
-				System.Text.StringBuilder pStrb = new System.Text.StringBuilder((int)required);
+				global::System.Text.StringBuilder pStrb = new global::System.Text.StringBuilder((int)required);
 				if((pRetVal = BGAPI2_Device_GetAccessStatus(mpDevice, pStrb, ref required)) != 0)
 				{
-					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 				}
 
 				return pStrb.ToString();
@@ -999,7 +999,7 @@ namespace BGAPI2
 			{
 				if((pRetVal = BGAPI2_Device_IsOpen(mpDevice, ref retval)) != 0)
 				{
-					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+					ThrowBGAPI2Exception.start(pRetVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 				}	
 			}
 

@@ -18,7 +18,7 @@ namespace BGAPI2
 
     private IntPtr mpEvent = new IntPtr(0);
 
-    internal EventFeatureChanged(System.IntPtr pEvent)
+    internal EventFeatureChanged(global::System.IntPtr pEvent)
     {
       mpEvent = pEvent;
     }

@@ -8,6 +8,11 @@ namespace BGAPI2
     /// </summary>
     internal class Global
     {
+        /// <summary>
+        /// The native library's name for the DllImport attributes.
+        /// </summary>
+        internal const string bgapi2_dll = common.DllName;
+
         static Global me = null;
 
         private Global()
@@ -38,14 +43,14 @@ namespace BGAPI2
             // The first call with a null buffer only reports the required size; the second call
             // fills a buffer of that size.
             if (bgapi2_GetLastError(ref errorcode, null, ref bufferSize) != 0)
-                return "Error in " + System.Reflection.MethodBase.GetCurrentMethod().ToString();
+                return "Error in " + global::System.Reflection.MethodBase.GetCurrentMethod().ToString();
 
             // The ulong size is cast to int for the capacity; a value above int.MaxValue would
             // wrap negative and make the constructor throw.
             StringBuilder sb = new StringBuilder((int)bufferSize);
 
             if (bgapi2_GetLastError(ref errorcode, sb, ref bufferSize) != 0)
-                return "Error in " + System.Reflection.MethodBase.GetCurrentMethod().ToString();
+                return "Error in " + global::System.Reflection.MethodBase.GetCurrentMethod().ToString();
 
             return sb.ToString();
         }
@@ -60,11 +65,11 @@ namespace BGAPI2
             ulong bufferSize = 0;
             int nRet;
             if ((nRet = bgapi2_GetLastError(ref errorcode, null, ref bufferSize)) != (int)Result.SUCCESS)
-                ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             StringBuilder sb = new StringBuilder((int)bufferSize);
 
             if ((nRet = bgapi2_GetLastError(ref errorcode, sb, ref bufferSize)) != (int)Result.SUCCESS)
-                ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 
             return sb.ToString();
         }

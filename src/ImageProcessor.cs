@@ -57,7 +57,7 @@ namespace BGAPI2
             int nRet = 0;
             if ((nRet = bgapi2_LoadImgProcessor(ref pImgProc)) != (int)Result.SUCCESS)
             {
-                ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(),System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(),global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
             this.mpImageProcessor = pImgProc;
         }
@@ -73,14 +73,14 @@ namespace BGAPI2
             int nRet = 0;
             if ((nRet = BGAPI2_ImageProcessor_GetVersion(mpImageProcessor, null, ref bufferSize)) != (int)Result.SUCCESS)
             {
-                ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
 
             StringBuilder sb = new StringBuilder((int)bufferSize);
 
             if ((nRet = BGAPI2_ImageProcessor_GetVersion(mpImageProcessor, sb, ref bufferSize)) != (int)Result.SUCCESS)
             {
-                ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
             return sb.ToString();
         }
@@ -98,7 +98,7 @@ namespace BGAPI2
             int nRet = 0;
             if ((nRet = BGAPI2_ImageProcessor_CreateImage(mpImageProcessor, width, height, pURL, pBuffer, uBufferSize, ref ppImage)) != (int)Result.SUCCESS)
             {
-                ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
 
             return new Image(this, ppImage);
@@ -177,7 +177,7 @@ namespace BGAPI2
                     nRet = result;
                     if (result != (int)Result.SUCCESS && nRet != (int)Result.NOT_INITIALIZED)
                     {
-                        ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                        ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
                     }
                 }
             }
@@ -194,11 +194,11 @@ namespace BGAPI2
             // assigns the handle or throws.
             if (this.mpImageProcessor == IntPtr.Zero)
             {
-                ThrowBGAPI2Exception.start((int)Result.NOT_INITIALIZED, "Nodetree is not available, because the node interface is not inizialized.", System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start((int)Result.NOT_INITIALIZED, "Nodetree is not available, because the node interface is not inizialized.", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
             if ((nRet = BGAPI2_ImageProcessor_GetNodeMap(mpImageProcessor, ref pNodeMap)) != (int)Result.SUCCESS)
             {
-                ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
 
             return new NodeMap(pNodeMap);
@@ -211,11 +211,11 @@ namespace BGAPI2
             int nRet = 0;
             if (mpImageProcessor == IntPtr.Zero)
             {
-                ThrowBGAPI2Exception.start((int)Result.NOT_INITIALIZED, "Nodelist is not available, because the node interface is not inizialized", System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start((int)Result.NOT_INITIALIZED, "Nodelist is not available, because the node interface is not inizialized", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
             if ((nRet = BGAPI2_ImageProcessor_GetNodeMapFlat(mpImageProcessor, ref pNodeMap)) != (int)Result.SUCCESS)
             {
-                ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
 
             return new NodeMap(pNodeMap);

@@ -13,7 +13,7 @@ namespace BGAPI2
 
 
 	/// <summary>
-	/// Wrapper for one GenTL interface of a System. It owns its device list and cached node maps.
+	/// Wrapper for one GenTL interface of a global::System. It owns its device list and cached node maps.
 	/// Its native handle is valid only between Open and Close.
 	/// </summary>
 	public class Interface : InterfaceEventControl
@@ -251,7 +251,7 @@ namespace BGAPI2
 
 
 		/// <summary>
-		/// the parent object, the System.
+		/// the parent object, the global::System.
 		/// </summary>
 		public System Parent
 		{

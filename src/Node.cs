@@ -17,19 +17,19 @@ namespace BGAPI2
 
         // Blue Node functions
         [DllImport("bgapi2_genicam.dll")]
-		static extern int BGAPI2_Node_getInterface(IntPtr node, System.Text.StringBuilder pInterface, ref UInt64 piStringLength);
+		static extern int BGAPI2_Node_getInterface(IntPtr node, global::System.Text.StringBuilder pInterface, ref UInt64 piStringLength);
         [DllImport("bgapi2_genicam.dll")]
-		static extern int BGAPI2_Node_getExtension(IntPtr node, System.Text.StringBuilder pExtension, ref UInt64 piStringLength);
+		static extern int BGAPI2_Node_getExtension(IntPtr node, global::System.Text.StringBuilder pExtension, ref UInt64 piStringLength);
         [DllImport("bgapi2_genicam.dll")]
-		static extern int BGAPI2_Node_getToolTip(IntPtr node, System.Text.StringBuilder pToolTip, ref UInt64 piStringLength);
+		static extern int BGAPI2_Node_getToolTip(IntPtr node, global::System.Text.StringBuilder pToolTip, ref UInt64 piStringLength);
         [DllImport("bgapi2_genicam.dll")]
-		static extern int BGAPI2_Node_getDescription(IntPtr node, System.Text.StringBuilder pDescription, ref UInt64 piStringLength);
+		static extern int BGAPI2_Node_getDescription(IntPtr node, global::System.Text.StringBuilder pDescription, ref UInt64 piStringLength);
         [DllImport("bgapi2_genicam.dll")]
-		static extern int BGAPI2_Node_getName(IntPtr node, System.Text.StringBuilder pName, ref UInt64 piStringLength);
+		static extern int BGAPI2_Node_getName(IntPtr node, global::System.Text.StringBuilder pName, ref UInt64 piStringLength);
         [DllImport("bgapi2_genicam.dll")]
-		static extern int BGAPI2_Node_getDisplayname(IntPtr node, System.Text.StringBuilder pDisplayname, ref UInt64 piStringLength);
+		static extern int BGAPI2_Node_getDisplayname(IntPtr node, global::System.Text.StringBuilder pDisplayname, ref UInt64 piStringLength);
         [DllImport("bgapi2_genicam.dll")]
-		static extern int BGAPI2_Node_getVisibility(IntPtr node, System.Text.StringBuilder pVisibility, ref UInt64 piStringLength);
+		static extern int BGAPI2_Node_getVisibility(IntPtr node, global::System.Text.StringBuilder pVisibility, ref UInt64 piStringLength);
         [DllImport("bgapi2_genicam.dll")]
 		static extern int BGAPI2_Node_getEventID(IntPtr node, ref Int64 pEventId);
         [DllImport("bgapi2_genicam.dll")]
@@ -39,17 +39,17 @@ namespace BGAPI2
         [DllImport("bgapi2_genicam.dll")]
 		static extern int BGAPI2_Node_getLocked(IntPtr node, ref bool pLocked);
         [DllImport("bgapi2_genicam.dll")]
-		static extern int BGAPI2_Node_getImposedAccessMode(IntPtr node, System.Text.StringBuilder pImposedAccessMode, ref UInt64 piStringLength);
+		static extern int BGAPI2_Node_getImposedAccessMode(IntPtr node, global::System.Text.StringBuilder pImposedAccessMode, ref UInt64 piStringLength);
         [DllImport("bgapi2_genicam.dll")]
-		static extern int BGAPI2_Node_getCurrentAccessMode(IntPtr node, System.Text.StringBuilder pCurrentAccessMode, ref UInt64 piStringLength);
+		static extern int BGAPI2_Node_getCurrentAccessMode(IntPtr node, global::System.Text.StringBuilder pCurrentAccessMode, ref UInt64 piStringLength);
         [DllImport("bgapi2_genicam.dll")]
-		static extern int BGAPI2_Node_getAlias(IntPtr node, System.Text.StringBuilder pAlias, ref UInt64 piStringLength);
+		static extern int BGAPI2_Node_getAlias(IntPtr node, global::System.Text.StringBuilder pAlias, ref UInt64 piStringLength);
         [DllImport("bgapi2_genicam.dll")]
-		static extern int BGAPI2_Node_getRepresentation(IntPtr node, System.Text.StringBuilder pRepresentation, ref UInt64 piStringLength);
+		static extern int BGAPI2_Node_getRepresentation(IntPtr node, global::System.Text.StringBuilder pRepresentation, ref UInt64 piStringLength);
         [DllImport("bgapi2_genicam.dll")]
 		static extern int BGAPI2_Node_hasUnit(IntPtr node, ref bool pHasUnit);
         [DllImport("bgapi2_genicam.dll")]
-		static extern int BGAPI2_Node_getUnit(IntPtr node, System.Text.StringBuilder pUnit, ref UInt64 piStringLength);
+		static extern int BGAPI2_Node_getUnit(IntPtr node, global::System.Text.StringBuilder pUnit, ref UInt64 piStringLength);
         [DllImport("bgapi2_genicam.dll")]
 		static extern int BGAPI2_Node_getEnumNodeMap(IntPtr node, ref IntPtr myEnumNodeMap);
         [DllImport("bgapi2_genicam.dll")]
@@ -75,17 +75,17 @@ namespace BGAPI2
         [DllImport("bgapi2_genicam.dll")]
 		static extern int BGAPI2_Node_setDouble(IntPtr node, double value);
         [DllImport("bgapi2_genicam.dll")]
-		static extern int BGAPI2_Node_getString(IntPtr node, System.Text.StringBuilder pValue, ref UInt64 piStringLength);
+		static extern int BGAPI2_Node_getString(IntPtr node, global::System.Text.StringBuilder pValue, ref UInt64 piStringLength);
         [DllImport("bgapi2_genicam.dll")]
-		static extern int BGAPI2_Node_setString(IntPtr node, System.Text.StringBuilder value);
+		static extern int BGAPI2_Node_setString(IntPtr node, global::System.Text.StringBuilder value);
         [DllImport("bgapi2_genicam.dll")]
 		static extern int BGAPI2_Node_getBool(IntPtr node, ref bool pValue);
         [DllImport("bgapi2_genicam.dll")]
 		static extern int BGAPI2_Node_setBool(IntPtr node, bool value);
         [DllImport("bgapi2_genicam.dll")]
-		static extern int BGAPI2_Node_getValue(IntPtr node, System.Text.StringBuilder pValue, ref UInt64 piStringLength);
+		static extern int BGAPI2_Node_getValue(IntPtr node, global::System.Text.StringBuilder pValue, ref UInt64 piStringLength);
         [DllImport("bgapi2_genicam.dll")]
-		static extern int BGAPI2_Node_setValue(IntPtr node, System.Text.StringBuilder Value);
+		static extern int BGAPI2_Node_setValue(IntPtr node, global::System.Text.StringBuilder Value);
         [DllImport("bgapi2_genicam.dll")]
 		static extern int BGAPI2_Node_getIntMin(IntPtr node, ref Int64 pMin);
         [DllImport("bgapi2_genicam.dll")]
@@ -132,10 +132,10 @@ namespace BGAPI2
         public void Execute()
         {
             int status = 0;
-            // Every native call in this class returns a status code where BGAPI2.Errors.SUCCESS
+            // Every native call in this class returns a status code where Result.SUCCESS
             // means success; any other code becomes an exception carrying the library's last error
             // text and this method's signature.
-            if ((status = BGAPI2_Node_execute(mpNode)) != (int)BGAPI2.Errors.SUCCESS)
+            if ((status = BGAPI2_Node_execute(mpNode)) != (int)Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
         }
 
@@ -246,7 +246,7 @@ namespace BGAPI2
                 // Passing null as the buffer is the length query. Reversing the two calls or
                 // skipping this one would leave the builder with capacity 0.
                 BGAPI2_Node_getInterface(mpNode, null, ref iStringLength);
-                System.Text.StringBuilder sb = new System.Text.StringBuilder((int)iStringLength);
+                global::System.Text.StringBuilder sb = new global::System.Text.StringBuilder((int)iStringLength);
                 BGAPI2_Node_getInterface(mpNode, sb, ref iStringLength);
                 return sb.ToString();
             }
@@ -263,7 +263,7 @@ namespace BGAPI2
             {
                 UInt64 iStringLength = 0;
                 BGAPI2_Node_getExtension(mpNode, null, ref iStringLength);
-                System.Text.StringBuilder sb = new System.Text.StringBuilder((int)iStringLength);
+                global::System.Text.StringBuilder sb = new global::System.Text.StringBuilder((int)iStringLength);
                 BGAPI2_Node_getExtension(mpNode, sb, ref iStringLength);
                 return sb.ToString();
             }
@@ -280,7 +280,7 @@ namespace BGAPI2
             {
                 UInt64 iStringLength = 0;
                 BGAPI2_Node_getToolTip(mpNode, null, ref iStringLength);
-                System.Text.StringBuilder sb = new System.Text.StringBuilder((int)iStringLength);
+                global::System.Text.StringBuilder sb = new global::System.Text.StringBuilder((int)iStringLength);
                 BGAPI2_Node_getToolTip(mpNode, sb, ref iStringLength);
                 return sb.ToString();
             }
@@ -297,7 +297,7 @@ namespace BGAPI2
             {
                 UInt64 iStringLength = 0;
                 BGAPI2_Node_getDescription(mpNode, null, ref iStringLength);
-                System.Text.StringBuilder sb = new System.Text.StringBuilder((int)iStringLength);
+                global::System.Text.StringBuilder sb = new global::System.Text.StringBuilder((int)iStringLength);
                 BGAPI2_Node_getDescription(mpNode, sb, ref iStringLength);
                 return sb.ToString();
             }
@@ -314,7 +314,7 @@ namespace BGAPI2
             {
                 UInt64 iStringLength = 0;
                 BGAPI2_Node_getName(mpNode, null, ref iStringLength);
-                System.Text.StringBuilder sb = new System.Text.StringBuilder((int)iStringLength);
+                global::System.Text.StringBuilder sb = new global::System.Text.StringBuilder((int)iStringLength);
                 BGAPI2_Node_getName(mpNode, sb, ref iStringLength);
                 return sb.ToString();
             }
@@ -331,7 +331,7 @@ namespace BGAPI2
             {
                 UInt64 iStringLength = 0;
                 BGAPI2_Node_getDisplayname(mpNode, null, ref iStringLength);
-                System.Text.StringBuilder sb = new System.Text.StringBuilder((int)iStringLength);
+                global::System.Text.StringBuilder sb = new global::System.Text.StringBuilder((int)iStringLength);
                 BGAPI2_Node_getDisplayname(mpNode, sb, ref iStringLength);
                 return sb.ToString();
             }
@@ -348,7 +348,7 @@ namespace BGAPI2
             {
                 UInt64 iStringLength = 0;
                 BGAPI2_Node_getVisibility(mpNode, null, ref iStringLength);
-                System.Text.StringBuilder sb = new System.Text.StringBuilder((int)iStringLength);
+                global::System.Text.StringBuilder sb = new global::System.Text.StringBuilder((int)iStringLength);
                 BGAPI2_Node_getVisibility(mpNode, sb, ref iStringLength);
                 return sb.ToString();
             }
@@ -359,7 +359,7 @@ namespace BGAPI2
         /// </summary>
         /// <exception cref="BGAPI2.ThrowBGAPI2Exception"></exception>
         /// <returns>Event id.</returns>
-        public System.Int64 EventID
+        public global::System.Int64 EventID
         {
             get
             {
@@ -431,7 +431,7 @@ namespace BGAPI2
             {
                 UInt64 iStringLength = 0;
                 BGAPI2_Node_getImposedAccessMode(mpNode, null, ref iStringLength);
-                System.Text.StringBuilder sb = new System.Text.StringBuilder((int)iStringLength);
+                global::System.Text.StringBuilder sb = new global::System.Text.StringBuilder((int)iStringLength);
                 BGAPI2_Node_getImposedAccessMode(mpNode, sb, ref iStringLength);
                 return sb.ToString();
             }
@@ -448,7 +448,7 @@ namespace BGAPI2
             {
                 UInt64 iStringLength = 0;
                 BGAPI2_Node_getCurrentAccessMode(mpNode, null, ref iStringLength);
-                System.Text.StringBuilder sb = new System.Text.StringBuilder((int)iStringLength);
+                global::System.Text.StringBuilder sb = new global::System.Text.StringBuilder((int)iStringLength);
                 BGAPI2_Node_getCurrentAccessMode(mpNode, sb, ref iStringLength);
                 return sb.ToString();
             }
@@ -465,7 +465,7 @@ namespace BGAPI2
             {
                 UInt64 iStringLength = 0;
                 BGAPI2_Node_getAlias(mpNode, null, ref iStringLength);
-                System.Text.StringBuilder sb = new System.Text.StringBuilder((int)iStringLength);
+                global::System.Text.StringBuilder sb = new global::System.Text.StringBuilder((int)iStringLength);
                 BGAPI2_Node_getAlias(mpNode, sb, ref iStringLength);
                 return sb.ToString();
             }
@@ -482,7 +482,7 @@ namespace BGAPI2
             {
                 UInt64 iStringLength = 0;
                 BGAPI2_Node_getRepresentation(mpNode, null, ref iStringLength);
-                System.Text.StringBuilder sb = new System.Text.StringBuilder((int)iStringLength);
+                global::System.Text.StringBuilder sb = new global::System.Text.StringBuilder((int)iStringLength);
                 BGAPI2_Node_getRepresentation(mpNode, sb, ref iStringLength);
                 return sb.ToString();
             }
@@ -516,7 +516,7 @@ namespace BGAPI2
             {
                 UInt64 iStringLength = 0;
                 BGAPI2_Node_getUnit(mpNode, null, ref iStringLength);
-                System.Text.StringBuilder sb = new System.Text.StringBuilder((int)iStringLength);
+                global::System.Text.StringBuilder sb = new global::System.Text.StringBuilder((int)iStringLength);
                 BGAPI2_Node_getUnit(mpNode, sb, ref iStringLength);
                 return sb.ToString();
             }
@@ -878,7 +878,7 @@ namespace BGAPI2
         {
             IntPtr pNodeMap = new IntPtr(0);
             int status = 0;
-            if ((status = BGAPI2_Node_getNodeMap(mpNode, ref pNodeMap)) != (int)BGAPI2.Errors.SUCCESS)
+            if ((status = BGAPI2_Node_getNodeMap(mpNode, ref pNodeMap)) != (int)Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             // A new NodeMap wrapper is created on every call. The NodeTree property caches it.
             return new NodeMap(pNodeMap);
@@ -893,7 +893,7 @@ namespace BGAPI2
         {
             IntPtr pNodeMap = new IntPtr(0);
             int status = 0;
-            if ((status = BGAPI2_Node_getNodeMapFlat(mpNode, ref pNodeMap)) != (int)BGAPI2.Errors.SUCCESS)
+            if ((status = BGAPI2_Node_getNodeMapFlat(mpNode, ref pNodeMap)) != (int)Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             return new NodeMap(pNodeMap);
         }
@@ -907,7 +907,7 @@ namespace BGAPI2
         {
             IntPtr pNodeMap = new IntPtr(0);
             int status = 0;
-            if ((status = BGAPI2_Node_getSelectedFeatures(mpNode, ref pNodeMap)) != (int)BGAPI2.Errors.SUCCESS)
+            if ((status = BGAPI2_Node_getSelectedFeatures(mpNode, ref pNodeMap)) != (int)Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             return new NodeMap(pNodeMap);
         }
@@ -921,7 +921,7 @@ namespace BGAPI2
         {
             IntPtr pEnumNodeMap = new IntPtr(0);
             int status = 0;
-            if ((status = BGAPI2_Node_getEnumNodeMap(mpNode, ref pEnumNodeMap)) != (int)BGAPI2.Errors.SUCCESS)
+            if ((status = BGAPI2_Node_getEnumNodeMap(mpNode, ref pEnumNodeMap)) != (int)Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             return new NodeMap(pEnumNodeMap);
         }
@@ -931,11 +931,11 @@ namespace BGAPI2
         /// </summary>
         /// <exception cref="BGAPI2.ThrowBGAPI2Exception"></exception>
         /// <returns>Value.</returns>
-        internal System.Int64 GetValueInt()
+        internal global::System.Int64 GetValueInt()
         {
             int status = 0;
             Int64 iValue = 0;
-            if ((status = BGAPI2_Node_getInt(mpNode, ref iValue)) != (int)BGAPI2.Errors.SUCCESS)
+            if ((status = BGAPI2_Node_getInt(mpNode, ref iValue)) != (int)Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             return iValue;
         }
@@ -948,7 +948,7 @@ namespace BGAPI2
         internal void SetValueInt(Int64 Value)
         {
             int status = 0;
-            if ((status = BGAPI2_Node_setInt(mpNode, Value)) != (int)BGAPI2.Errors.SUCCESS)
+            if ((status = BGAPI2_Node_setInt(mpNode, Value)) != (int)Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
         }
 
@@ -961,7 +961,7 @@ namespace BGAPI2
         {
             int status = 0;
             double dValue = 0;
-            if ((status = BGAPI2_Node_getDouble(mpNode, ref dValue)) != (int)BGAPI2.Errors.SUCCESS)
+            if ((status = BGAPI2_Node_getDouble(mpNode, ref dValue)) != (int)Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             return dValue;
         }
@@ -974,7 +974,7 @@ namespace BGAPI2
         internal void SetValueDouble(double Value)
         {
             int status = 0;
-            if ((status = BGAPI2_Node_setDouble(mpNode, Value)) != (int)BGAPI2.Errors.SUCCESS)
+            if ((status = BGAPI2_Node_setDouble(mpNode, Value)) != (int)Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
         }
 
@@ -989,12 +989,12 @@ namespace BGAPI2
             UInt64 iBufferLength = 0;
             // Unlike the descriptive string properties, both passes here check the status, so a
             // failed read throws instead of returning an empty string.
-            if ((status = BGAPI2_Node_getString(mpNode, null, ref iBufferLength)) != (int)BGAPI2.Errors.SUCCESS)
+            if ((status = BGAPI2_Node_getString(mpNode, null, ref iBufferLength)) != (int)Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             // The capacity comes from the first pass. If the value grows between the two calls,
             // the second call may fail or truncate.
-            System.Text.StringBuilder sValue = new System.Text.StringBuilder((int)iBufferLength);
-            if ((status = BGAPI2_Node_getString(mpNode, sValue, ref iBufferLength)) != (int)BGAPI2.Errors.SUCCESS)
+            global::System.Text.StringBuilder sValue = new global::System.Text.StringBuilder((int)iBufferLength);
+            if ((status = BGAPI2_Node_getString(mpNode, sValue, ref iBufferLength)) != (int)Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             return sValue.ToString();
         }
@@ -1010,7 +1010,7 @@ namespace BGAPI2
             // The string goes to native code through a StringBuilder. A null Value throws
             // ArgumentNullException-free here but ends as an empty builder, because new
             // StringBuilder(null) creates an empty one.
-            if ((status = BGAPI2_Node_setString(mpNode, new System.Text.StringBuilder(Value))) != (int)BGAPI2.Errors.SUCCESS)
+            if ((status = BGAPI2_Node_setString(mpNode, new global::System.Text.StringBuilder(Value))) != (int)Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
         }
 
@@ -1023,7 +1023,7 @@ namespace BGAPI2
         {
             int status = 0;
             bool bIsSet = false;
-            if ((status = BGAPI2_Node_getBool(mpNode, ref bIsSet)) != (int)BGAPI2.Errors.SUCCESS)
+            if ((status = BGAPI2_Node_getBool(mpNode, ref bIsSet)) != (int)Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             return bIsSet;
         }
@@ -1036,7 +1036,7 @@ namespace BGAPI2
         internal void SetBoolValue(bool Value)
         {
             int status = 0;
-            if ((status = BGAPI2_Node_setBool(mpNode, Value)) != (int)BGAPI2.Errors.SUCCESS)
+            if ((status = BGAPI2_Node_setBool(mpNode, Value)) != (int)Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
         }
 
@@ -1051,7 +1051,7 @@ namespace BGAPI2
                 // This is the generic string form of the value. Neither pass's status is checked,
                 // so a failure gives an empty string.
                 BGAPI2_Node_getValue(mpNode, null, ref iStringLength);
-                System.Text.StringBuilder sb = new System.Text.StringBuilder((int)iStringLength);
+                global::System.Text.StringBuilder sb = new global::System.Text.StringBuilder((int)iStringLength);
                 BGAPI2_Node_getValue(mpNode, sb, ref iStringLength);
                 return sb.ToString();
             }
@@ -1059,7 +1059,7 @@ namespace BGAPI2
             {
                 // The write status is discarded, so a rejected value is not reported to the
                 // caller.
-                BGAPI2_Node_setValue(mpNode, new System.Text.StringBuilder(value));
+                BGAPI2_Node_setValue(mpNode, new global::System.Text.StringBuilder(value));
             }
         }
 
@@ -1072,7 +1072,7 @@ namespace BGAPI2
         {
             int status = 0;
             Int64 iMin = 0;
-            if ((status = BGAPI2_Node_getIntMin(mpNode, ref iMin)) != (int)BGAPI2.Errors.SUCCESS)
+            if ((status = BGAPI2_Node_getIntMin(mpNode, ref iMin)) != (int)Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             return iMin;
         }
@@ -1086,7 +1086,7 @@ namespace BGAPI2
         {
             int status = 0;
             double dMin = 0;
-            if ((status = BGAPI2_Node_getDoubleMin(mpNode, ref dMin)) != (int)BGAPI2.Errors.SUCCESS)
+            if ((status = BGAPI2_Node_getDoubleMin(mpNode, ref dMin)) != (int)Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             return dMin;
         }
@@ -1100,7 +1100,7 @@ namespace BGAPI2
         {
             int status = 0;
             Int64 iMax = 0;
-            if ((status = BGAPI2_Node_getIntMax(mpNode, ref iMax)) != (int)BGAPI2.Errors.SUCCESS)
+            if ((status = BGAPI2_Node_getIntMax(mpNode, ref iMax)) != (int)Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             return iMax;
         }
@@ -1114,7 +1114,7 @@ namespace BGAPI2
         {
             int status = 0;
             double dMax = 0;
-            if ((status = BGAPI2_Node_getDoubleMax(mpNode, ref dMax)) != (int)BGAPI2.Errors.SUCCESS)
+            if ((status = BGAPI2_Node_getDoubleMax(mpNode, ref dMax)) != (int)Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             return dMax;
         }
@@ -1128,7 +1128,7 @@ namespace BGAPI2
         {
             int status = 0;
             Int64 iInc = 0;
-            if ((status = BGAPI2_Node_getIntInc(mpNode, ref iInc)) != (int)BGAPI2.Errors.SUCCESS)
+            if ((status = BGAPI2_Node_getIntInc(mpNode, ref iInc)) != (int)Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             return iInc;
         }
@@ -1142,7 +1142,7 @@ namespace BGAPI2
         {
             int status = 0;
             Int64 pr = 0;
-            if ((status = BGAPI2_Node_getDoublePrecision(mpNode, ref pr)) != (int)BGAPI2.Errors.SUCCESS)
+            if ((status = BGAPI2_Node_getDoublePrecision(mpNode, ref pr)) != (int)Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             return pr;
         }
@@ -1156,7 +1156,7 @@ namespace BGAPI2
         {
             int status = 0;
             double dInc = 0;
-            if ((status = BGAPI2_Node_getDoubleInc(mpNode, ref dInc)) != (int)BGAPI2.Errors.SUCCESS)
+            if ((status = BGAPI2_Node_getDoubleInc(mpNode, ref dInc)) != (int)Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             return dInc;
         }
@@ -1185,7 +1185,7 @@ namespace BGAPI2
         {
             int status = 0;
             Int64 iLength = 0;
-            if ((status = BGAPI2_Node_getLength(mpNode, ref iLength)) != (int)BGAPI2.Errors.SUCCESS)
+            if ((status = BGAPI2_Node_getLength(mpNode, ref iLength)) != (int)Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             return iLength;
         }
@@ -1199,7 +1199,7 @@ namespace BGAPI2
         {
             int status = 0;
             Int64 iAddress = 0;
-            if ((status = BGAPI2_Node_getAddress(mpNode, ref iAddress)) != (int)BGAPI2.Errors.SUCCESS)
+            if ((status = BGAPI2_Node_getAddress(mpNode, ref iAddress)) != (int)Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             return iAddress;
         }

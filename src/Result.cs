@@ -1,7 +1,7 @@
+using System;
+
 namespace BGAPI2
 {
-    using System;
-
     /// <summary>
     /// Native return codes; any value not listed here becomes a generic IException.
     /// </summary>

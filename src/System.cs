@@ -269,7 +269,7 @@ namespace BGAPI2
             }
             catch (Exception exception)
             {
-                Console.WriteLine(Environment.NewLine + Environment.NewLine + " Unexpected exception occurred in dtor System. ");
+                Console.WriteLine(Environment.NewLine + Environment.NewLine + " Unexpected exception occurred in dtor global::System. ");
                 Console.WriteLine(Environment.NewLine + "Exception type: " + exception.GetType());
 
             }

@@ -1,7 +1,7 @@
+using System;
+
 namespace BGAPI2
 {
-    using System;
-
     /// <summary>
     /// Maps a native error code to its typed exception.
     /// </summary>

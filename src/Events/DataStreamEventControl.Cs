@@ -62,13 +62,13 @@ namespace BGAPI2.Events
 
             if (eventMode < EventMode.UNREGISTERED || eventMode > EventMode.POLLING)
             {
-                ThrowBGAPI2Exception.start(-1009, "The input EventMode is out of range.", System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(-1009, "The input EventMode is out of range.", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
 
             backgroundWorker1.WorkerSupportsCancellation = true;
             if (mIsOpen == false)
             {
-                ThrowBGAPI2Exception.start(-1002, "The event interface is not inizialized. Possibly the object is not opened", System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(-1002, "The event interface is not inizialized. Possibly the object is not opened", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
             EventMode = eventMode;
             if (eventMode == EventMode.EVENT_HANDLER)
@@ -92,7 +92,7 @@ namespace BGAPI2.Events
             }
             else
             {
-                ThrowBGAPI2Exception.start(-1009, "The event mode " + eventmode + " is not implemented", System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(-1009, "The event mode " + eventmode + " is not implemented", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
         }
 
@@ -100,7 +100,7 @@ namespace BGAPI2.Events
         {
             if (mIsOpen == false)
             {
-                ThrowBGAPI2Exception.start(-1002, "The event interface is not inizialized. Possibly the object is not opened", System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(-1002, "The event interface is not inizialized. Possibly the object is not opened", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
             if (this.EventMode == EventMode.EVENT_HANDLER)
             {
@@ -127,12 +127,12 @@ namespace BGAPI2.Events
             IntPtr hBuffer = new IntPtr(0);
             IntPtr nullPtr = new IntPtr(0);
 
-            int values = (int)BGAPI2_ErrorCodes.EBGAPI2_NoError;
+            int values = (int)Result.SUCCESS;
 
             values = BGAPI2_DataStream_GetFilledBuffer(mBgapiBaseObj, ref hBuffer, iTimeout);
-            if (values != (int)BGAPI2_ErrorCodes.EBGAPI2_NoError && values != -1011)
+            if (values != (int)Result.SUCCESS && values != -1011)
             {
-                ThrowBGAPI2Exception.start(values, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(values, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
             if (hBuffer == nullPtr)
             {
@@ -147,7 +147,7 @@ namespace BGAPI2.Events
                         return bufferEntry.Value;
                     }
                 }
-                ThrowBGAPI2Exception.start(-1001, "No object found, that matches the given index.", System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(-1001, "No object found, that matches the given index.", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
                 return null;
             }
         }
@@ -156,10 +156,10 @@ namespace BGAPI2.Events
 
         public void CancelGetFilledBuffer()
         {
-            int va = (int)BGAPI2_ErrorCodes.EBGAPI2_NoError;
-            if ((va = BGAPI2_DataStream_CancelGetFilledBuffer(mBgapiBaseObj)) != (int)BGAPI2_ErrorCodes.EBGAPI2_NoError)
+            int va = (int)Result.SUCCESS;
+            if ((va = BGAPI2_DataStream_CancelGetFilledBuffer(mBgapiBaseObj)) != (int)Result.SUCCESS)
             {
-                ThrowBGAPI2Exception.start(va, Global.getInstance().GetLastError(), System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(va, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
         }
 
@@ -175,7 +175,7 @@ namespace BGAPI2.Events
                 {
                     comparand = newBufferEventHandler;
                     NewBufferEventHandler value2 = (NewBufferEventHandler)Delegate.Combine(comparand, value);
-                    newBufferEventHandler = System.Threading.Interlocked.CompareExchange(ref mEventTable_NewBuffer, value2, comparand);
+                    newBufferEventHandler = global::System.Threading.Interlocked.CompareExchange(ref mEventTable_NewBuffer, value2, comparand);
                 } while (newBufferEventHandler != comparand);
             }
             remove
@@ -187,7 +187,7 @@ namespace BGAPI2.Events
                 {
                     comparand = newBufferEventHandler;
                     NewBufferEventHandler value2 = (NewBufferEventHandler)Delegate.Remove(comparand, value);
-                    newBufferEventHandler = System.Threading.Interlocked.CompareExchange(ref mEventTable_NewBuffer, value2, comparand);
+                    newBufferEventHandler = global::System.Threading.Interlocked.CompareExchange(ref mEventTable_NewBuffer, value2, comparand);
                 } while (newBufferEventHandler != comparand);
             }
         }
@@ -196,7 +196,7 @@ namespace BGAPI2.Events
         {
             if (pEventHandler == null)
             {
-                ThrowBGAPI2Exception.start(-1009, "Invalid EventHandler argument passed", System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(-1009, "Invalid EventHandler argument passed", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
             mEventTable_NewBuffer = pEventHandler;
         }

@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.ComponentModel;
 
 using BGAPI2.Exceptions;
+using BGAPI2.Constants;
 
 namespace BGAPI2.Events
 {

@@ -17,10 +17,6 @@ namespace BGAPI2.Events
 	public partial class EventControl
 	{
 		[DllImport(Global.bgapi2_dll, CharSet = CharSet.Ansi)]
-		static extern int BGAPI2_RegisterEvent(IntPtr pBaseModule, UInt32 iEventType);
-		[DllImport(Global.bgapi2_dll, CharSet = CharSet.Ansi)]
-		static extern int BGAPI2_UnregisterEvent(IntPtr pBaseModule, UInt32 iEventType);
-		[DllImport(Global.bgapi2_dll, CharSet = CharSet.Ansi)]
 		static extern int BGAPI2_EventQueue_Length(IntPtr pEventQueue, out UInt32 pLength);
 
       
@@ -40,35 +36,6 @@ namespace BGAPI2.Events
 		{
 		
 	
-		}
-
-        /// <summary>
-        /// Registers one native event type on the module held in mBgapiBaseObj. That handle must
-        /// already be set, which Interface.Open does. A nonzero return becomes an exception
-        /// carrying the SDK's last error text.
-        /// </summary>
-        protected void RegisterEvent(int pParamEvent)
-		{
-			int returnValue = 0;
-            if ((returnValue = BGAPI2_RegisterEvent(mBgapiBaseObj, (UInt32)pParamEvent)) != 0)
-			{
-				ThrowBGAPI2Exception.start(returnValue, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
-			}
-		}
-
-      
-
-        /// <summary>
-        /// Counterpart of RegisterEvent, with the same handle precondition and the same error
-        /// handling.
-        /// </summary>
-        protected void UnregisterEvent(int pParamEvent)
-		{
-            int returnValue = 0;
-            if ((returnValue = BGAPI2_UnregisterEvent(mBgapiBaseObj, (UInt32)pParamEvent)) != 0)
-			{
-				ThrowBGAPI2Exception.start(returnValue, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
-			}
 		}
 
 

@@ -6,7 +6,7 @@ namespace BGAPI2.Events
     /// <summary>
     /// represents the events of the bgapi2
     /// </summary>
-    public class EventControl
+    public partial class EventControl
     {
         /// <summary>
         /// EventMode of the event.
