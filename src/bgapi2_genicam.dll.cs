@@ -114,6 +114,7 @@ namespace BGAPI2
                         instance = new SystemList();
                 }
             }
+            setEnviromentPath(producerpath);
             return instance;
         }
 

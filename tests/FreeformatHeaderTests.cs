@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 using BGAPI2;
 using Xunit;
 
-namespace BGAPI2.Tests
+namespace Bgapi2Tests
 {
     public class FreeformatHeaderTests
     {
