@@ -60,7 +60,7 @@ namespace BGAPI2.Events
         public void RegisterNewBufferEvent(EventMode eventMode)
         {
 
-            if (eventMode < EventMode.UNREGISTERED || eventMode > EventMode.POLLING)
+            if (eventMode < EventMode.UNREGISTERED || eventMode > EventMode.EVENT_HANDLER)
             {
                 ThrowBGAPI2Exception.start(-1009, "The input EventMode is out of range.", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
@@ -70,7 +70,9 @@ namespace BGAPI2.Events
             {
                 ThrowBGAPI2Exception.start(-1002, "The event interface is not inizialized. Possibly the object is not opened", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
-            EventMode = eventMode;
+            // UNREGISTERED keeps the current mode, which UnregisterNewBufferEvent needs.
+            if (eventMode != EventMode.UNREGISTERED)
+                EventMode = eventMode;
             if (eventMode == EventMode.EVENT_HANDLER)
             {
                 RegisterEvent(1);

@@ -44,8 +44,9 @@ namespace BGAPI2.Events
 			}
 
 			// Stored before registering, so UnregisterDeviceEvent knows whether a worker is
-			// running.
-			this.EventMode = eventMode;
+			// running; for UNREGISTERED it keeps the current mode, which UnregisterDeviceEvent needs.
+			if (eventMode != EventMode.UNREGISTERED)
+				this.EventMode = eventMode;
 
 			if (eventMode == EventMode.POLLING)
 			{

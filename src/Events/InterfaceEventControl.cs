@@ -50,8 +50,9 @@ namespace BGAPI2.Events
 			}
 
 			// The mode is stored before registering, so UnregisterPnPEvent can later tell whether
-			// a worker has to be stopped.
-			this.EventMode = eventMode;
+			// a worker has to be stopped; UNREGISTERED keeps the current mode for it.
+			if (eventMode != EventMode.UNREGISTERED)
+				this.EventMode = eventMode;
 		   
 			if (eventMode == EventMode.POLLING)
 			{
