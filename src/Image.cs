@@ -105,16 +105,28 @@ namespace BGAPI2
                      // The original image buffer is transformed to the bitmap's pixel format.
                      // Transformation will take a while...
                     DisposeBitmap();
-                    // The bitmap below wraps the transformed image's native buffer without copying
-                    // it, so transformedImage must stay alive as long as mBitmap is used.
+                    // The bitmap below gets a copy of the transformed image's rows; transformedImage
+                    // is kept until the next DisposeBitmap.
                     transformedImage = TransformImage(sTransformType);
 
                     global::System.Drawing.Imaging.PixelFormat bitmapPixelFormat = bColoredBitmap ? global::System.Drawing.Imaging.PixelFormat.Format24bppRgb : global::System.Drawing.Imaging.PixelFormat.Format8bppIndexed;
 
-                    // Bytes per pixel for the stride: 3 for BGR8 and 1 for Mono8, e.g. a 640 pixel
-                    // wide BGR8 image gives a stride of 1920. Rows are passed unpadded.
+                    // Bytes per pixel for the row size: 3 for BGR8 and 1 for Mono8, e.g. a 640 pixel
+                    // wide BGR8 image gives rows of 1920 bytes, unpadded in the image.
                     UInt32 PixelSize = bColoredBitmap ? (UInt32)3 : (UInt32)1;
-                    mBitmap = new Bitmap((int)transformedImage.GetWidth(), (int)transformedImage.GetHeight(), (int)(transformedImage.GetWidth() * PixelSize), bitmapPixelFormat, transformedImage.GetBuffer());
+                    // The rows are copied into the bitmap's own memory rather than wrapped: libgdiplus
+                    // reads a wrapped 24 bit buffer as 4 bytes a pixel, and GDI+ needs a stride that
+                    // is a multiple of 4.
+                    int width = (int)transformedImage.GetWidth(), height = (int)transformedImage.GetHeight(), rowSize = (int)(width * PixelSize);
+                    mBitmap = new Bitmap(width, height, bitmapPixelFormat);
+                    BitmapData bitmapData = mBitmap.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, bitmapPixelFormat);
+                    byte[] row = new byte[rowSize];
+                    for (int y = 0; y < height; y++)
+                    {
+                        Marshal.Copy(transformedImage.GetBuffer() + y * rowSize, row, 0, rowSize);
+                        Marshal.Copy(row, 0, bitmapData.Scan0 + y * bitmapData.Stride, rowSize);
+                    }
+                    mBitmap.UnlockBits(bitmapData);
 
                     // Workaround for displaying mono 8 bit on Windows Forms PictureBox.
                     // Needed to gray scale. http://support.microsoft.com/kb/319061 .
