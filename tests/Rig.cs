@@ -64,6 +64,29 @@ namespace Bgapi2Tests
             return rig;
         }
 
+        /// <summary>The camera's stream, open, with the given number of buffers queued.</summary>
+        public DataStream OpenStream(int buffers)
+        {
+            Device.DataStreams.Refresh();
+            DataStream stream = Device.DataStreams.Values.First();
+            stream.Open();
+            for (int i = 0; i < buffers; i++)
+            {
+                BGAPI2.Buffer buffer = new BGAPI2.Buffer();
+                stream.BufferList.Add(buffer);
+                buffer.QueueBuffer();
+            }
+            return stream;
+        }
+
+        /// <summary>Sets the image the camera sends.</summary>
+        public void Image(long width, long height, string format)
+        {
+            Feature("Width").Value = width;
+            Feature("Height").Value = height;
+            Feature("PixelFormat").Value = format;
+        }
+
         public Node Feature(string name)
         {
             return Device.RemoteNodeList[name];

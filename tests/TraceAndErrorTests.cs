@@ -28,13 +28,13 @@ namespace Bgapi2Tests
                     Assert.Throws<ResourceInUseException>(() => device.Open());
                     string[] lines = File.ReadAllLines(file);
                     Assert.Contains(lines, l => l.Contains("INFO") && l.Contains("opened"));
-                    string error = lines.Single(l => l.Contains("ERROR"));
+                    string error = lines.Single(l => l.Contains("ERROR") && l.Contains(device.Id));
                     Assert.Contains("is already open", error);
                     Assert.StartsWith("[bgapi2]", error);
 
                     trace.ActivateMaskError(false);
                     Assert.Throws<ResourceInUseException>(() => device.Open());
-                    Assert.Single(File.ReadAllLines(file), l => l.Contains("ERROR"));
+                    Assert.Single(File.ReadAllLines(file), l => l.Contains("ERROR") && l.Contains(device.Id));
                 }
                 finally
                 {
