@@ -19,22 +19,28 @@ namespace Bgapi2Tests
             using (Rig rig = Rig.WithCamera())
             {
                 DataStream stream = rig.OpenStream(2);
-                BlockingCollection<ulong> frames = new BlockingCollection<ulong>();
-                stream.RegisterNewBufferEventHandler((sender, e) =>
+                BlockingCollection<ulong> frames = new BlockingCollection<ulong>(), seen = new BlockingCollection<ulong>();
+                stream.RegisterNewBufferEventHandler((sender, e) => seen.Add(e.BufferObj.FrameID));
+                stream.NewBufferEvent += (sender, e) =>
                 {
                     frames.Add(e.BufferObj.FrameID);
                     e.BufferObj.QueueBuffer();
-                });
+                };
                 stream.RegisterNewBufferEvent(EventMode.EVENT_HANDLER);
                 Assert.True(stream.isWorking());
                 stream.StartAcquisition(3);
                 rig.Feature("AcquisitionStart").Execute();
                 for (int i = 0; i < 3; i++)
-                    Assert.True(frames.TryTake(out _, 2000));
+                {
+                    Assert.True(frames.TryTake(out ulong frame, 2000));
+                    Assert.True(seen.TryTake(out ulong same, 2000));
+                    Assert.Equal(frame, same);
+                }
 
                 stream.RegisterNewBufferEvent(EventMode.UNREGISTERED);
                 Assert.False(stream.isWorking());
                 Assert.Equal(EventMode.UNREGISTERED, stream.EventMode);
+
             }
         }
 
@@ -73,8 +79,9 @@ namespace Bgapi2Tests
                 Assert.True(seen.TryTake(out PnPEventArgs added, 2000));
                 Assert.Equal("SN3", added.SerialNumber);
                 Assert.Equal(PnPType.DEVICEADDED, added.PnPType);
-                ifc.UnregisterPnPEvent();
+                ifc.RegisterPnPEvent(EventMode.UNREGISTERED);
                 Assert.False(ifc.isWorking());
+                Assert.Equal(EventMode.UNREGISTERED, ifc.EventMode);
             }
         }
 
@@ -113,7 +120,7 @@ namespace Bgapi2Tests
                 Assert.True(seen.TryTake(out DeviceEventArgs args, 2000));
                 Assert.Equal("ExposureEnd", args.Name);
                 Assert.Equal(second.Timestamp, args.Timestamp);
-                device.UnregisterDeviceEvent();
+                device.RegisterDeviceEvent(EventMode.UNREGISTERED);
                 Assert.False(device.isWorking());
             }
         }

@@ -15,6 +15,7 @@ namespace Bgapi2Tests
             {
                 NodeMap tree = rig.Device.RemoteNodeTree, list = rig.Device.RemoteNodeList;
                 Assert.Equal(tree.Count, list.Count);
+                Assert.Equal(list.Count, rig.Device.GetRemoteNodeList().Count);
                 Assert.True(list.GetNodePresent("Width"));
                 Assert.False(list.GetNodePresent("NoSuchFeature"));
                 Assert.Equal("DeviceVendorName", list[0UL].Name);

@@ -33,6 +33,10 @@ namespace Bgapi2Tests
                 Assert.Equal(32u, image.Height);
                 Assert.Equal("Mono8", image.PixelFormat);
                 Assert.Equal(frame.MemPtr, image.Buffer);
+                Assert.Equal(64L, image.NodeList["Width"].Value);
+                Assert.Equal("Mono8", image.NodeTree["PixelFormat"].Value);
+                Assert.Equal(processor.NodeTree.Count, processor.NodeList.Count);
+                Assert.True(processor.NodeList.Count > 0);
 
                 BGAPI2.Image bgr = image.TransformImage("BGR8");
                 Assert.Equal("BGR8", bgr.PixelFormat);

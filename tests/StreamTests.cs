@@ -58,6 +58,12 @@ namespace Bgapi2Tests
                 rig.Feature("AcquisitionStop").Execute();
                 Assert.False(stream.IsGrabbing);
                 Assert.True(buffers.DeliveredCount >= 6);
+                Assert.Equal(3L, stream.NodeList["StreamAnnouncedBufferCount"].Value);
+                Assert.True((long)stream.NodeTree["StreamDeliveredFrameCount"].Value >= 6);
+                BGAPI2.Buffer any = buffers.Values.First();
+                Assert.Equal((long)any.FrameID, any.NodeList["BufferFrameID"].Value);
+                Assert.Equal(any.NodeList.Count, any.NodeTree.Count);
+                Assert.Equal(0UL, any.ChunkNodeTree.Count);
                 stream.Close();
                 Assert.Equal(0, buffers.Count);
                 Marshal.FreeHGlobal(external);

@@ -18,6 +18,7 @@ namespace Bgapi2Tests
                 rig.Producer("second", "# a comment", "", "SN3");
                 SystemList list = rig.Systems();
 
+                Assert.Same(SystemList.Instance, list);
                 Assert.Equal(2, list.Count);
                 Assert.Equal(new[] { "first.cti", "second.cti" }, list.Keys.OrderBy(k => k));
                 BGAPI2.System sys = list.find("first.cti").Value;

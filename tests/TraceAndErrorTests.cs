@@ -23,6 +23,7 @@ namespace Bgapi2Tests
                     trace.ActivateMaskError(true);
                     trace.ActivateMaskInformation(true);
                     trace.ActivateOutputOptionPrefix(true);
+                    trace.ActivateOutputOptionTimestamp(true);
                     trace.Enable(true);
                     device.Open();
                     Assert.Throws<ResourceInUseException>(() => device.Open());
@@ -30,7 +31,7 @@ namespace Bgapi2Tests
                     Assert.Contains(lines, l => l.Contains("INFO") && l.Contains("opened"));
                     string error = lines.Single(l => l.Contains("ERROR") && l.Contains(device.Id));
                     Assert.Contains("is already open", error);
-                    Assert.StartsWith("[bgapi2]", error);
+                    Assert.Matches(@"^\[bgapi2\] \d{4}-\d\d-\d\d \d\d:\d\d:\d\d\.\d{3} ERROR: ", error);
 
                     trace.ActivateMaskError(false);
                     Assert.Throws<ResourceInUseException>(() => device.Open());
@@ -42,6 +43,7 @@ namespace Bgapi2Tests
                     trace.ActivateOutputToFile(false, "");
                     trace.ActivateMaskError(true);
                     trace.ActivateOutputOptionPrefix(false);
+                    trace.ActivateOutputOptionTimestamp(false);
                 }
             }
         }

@@ -797,7 +797,6 @@ static Node *enumFeature(Device *d, const char *name, std::vector<std::string> e
     return n;
 }
 
-static void wakeStream(Device *d) { g_cv.notify_all(); }
 
 static void buildDevice(Device *d)
 {
@@ -824,11 +823,11 @@ static void buildDevice(Device *d)
     d->reverseX = feature(d, "ReverseX", "IBoolean", "Mirrors the image horizontally");
     d->triggerMode = enumFeature(d, "TriggerMode", {"Off", "On"}, "Frames only on a trigger when On");
     n = feature(d, "TriggerSoftware", "ICommand", "Releases one frame while TriggerMode is On");
-    n->exec = [d] { if (d->stream) d->stream->triggers++; wakeStream(d); return R_SUCCESS; };
+    n->exec = [d] { if (d->stream) d->stream->triggers++; g_cv.notify_all(); return R_SUCCESS; };
     n = feature(d, "AcquisitionStart", "ICommand", "Starts the camera's acquisition");
-    n->exec = [d] { d->acquisitionStarted = true; info("device '%s' acquisition started", d->id.c_str()); wakeStream(d); return R_SUCCESS; };
+    n->exec = [d] { d->acquisitionStarted = true; info("device '%s' acquisition started", d->id.c_str()); g_cv.notify_all(); return R_SUCCESS; };
     n = feature(d, "AcquisitionStop", "ICommand", "Stops the camera's acquisition");
-    n->exec = [d] { d->acquisitionStarted = false; info("device '%s' acquisition stopped", d->id.c_str()); wakeStream(d); return R_SUCCESS; };
+    n->exec = [d] { d->acquisitionStarted = false; info("device '%s' acquisition stopped", d->id.c_str()); g_cv.notify_all(); return R_SUCCESS; };
     n = feature(d, "PayloadSize", "IInteger", "Bytes of one image"); n->ro = true; n->imin = 0; n->imax = INT64_MAX; n->hasInc = true;
     n->liveI = [d] { return d->width->i * d->height->i * bytesPerPixel(entryOf(d->pixelFormat)->name); };
     n = feature(d, "UserData", "IRegister", "Free bytes for the user"); n->reg.assign(16, 0); n->address = 0x1000;
@@ -1323,12 +1322,12 @@ static void deliverFrame(DataStream *ds)
             e.id = "9001"; e.name = "ExposureEnd"; e.timestamp = b->timestamp;
             d->queues[EV_DEVICE].push_back(e);
         }
+        if (ds->remaining != UINT64_MAX && --ds->remaining == 0) {
+            ds->grabbing = false;
+            info("stream '%s' of device '%s' delivered its frames and stopped", ds->id.c_str(), d->id.c_str());
+        }
     }
     ds->frameCounter++;
-    if (ds->remaining != UINT64_MAX && --ds->remaining == 0) {
-        ds->grabbing = false;
-        info("stream '%s' of device '%s' acquired its frames and stopped", ds->id.c_str(), d->id.c_str());
-    }
     g_cv.notify_all();
 }
 
