@@ -908,40 +908,40 @@ EXPORT int BGAPI2_Device_WriteStack(void *h)
     return R_SUCCESS;
 }
 
-static NodeMap *findNodeIn(NodeMap *m, const char *name, Node **out)
+static Node *findNode(NodeMap *m, const char *name)
 {
-    for (Node *n : m->nodes) if (n->name == str(name)) { *out = n; return m; }
+    for (Node *n : m->nodes) if (n->name == str(name)) return n;
     return nullptr;
+}
+
+/* The node of that name in the map, else -1009. */
+static int nodeByName(NodeMap *m, const char *name, void **out, const char *func)
+{
+    Node *n = findNode(m, name);
+    if (!n) return fail(R_INVALID_PARAMETER, func, "no node '%s'", str(name).c_str());
+    *out = n;
+    return R_SUCCESS;
 }
 
 EXPORT int BGAPI2_Device_GetNode(void *h, const char *name, void **out)
 {
     Lock lk(g_mtx);
     GET(Device, d, h);
-    Node *n;
-    if (!findNodeIn(d->map, name, &n)) return FAIL(R_INVALID_PARAMETER, "no node '%s'", str(name).c_str());
-    *out = n;
-    return R_SUCCESS;
+    return nodeByName(d->map, name, out, __func__);
 }
 
 EXPORT int BGAPI2_Device_GetRemoteNode(void *h, const char *name, void **out)
 {
     Lock lk(g_mtx);
     OPEN_DEVICE(d, h);
-    Node *n;
-    if (!findNodeIn(d->remote, name, &n)) return FAIL(R_INVALID_PARAMETER, "no node '%s'", str(name).c_str());
-    *out = n;
-    return R_SUCCESS;
+    return nodeByName(d->remote, name, out, __func__);
 }
 
 EXPORT int BGAPI2_Interface_GetNode(void *h, const char *name, void **out)
 {
     Lock lk(g_mtx);
     OPEN_IFACE(i, h);
-    Node *n;
-    if (!findNodeIn(i->map, name, &n)) return FAIL(R_INVALID_PARAMETER, "no node '%s'", str(name).c_str());
-    *out = n;
-    return R_SUCCESS;
+    return nodeByName(i->map, name, out, __func__);
 }
 
 /* ------------------------------------------------------------------------------------------------
@@ -951,10 +951,7 @@ EXPORT int BGAPI2_NodeMap_getNode(void *h, const char *name, void **out)
 {
     Lock lk(g_mtx);
     GET(NodeMap, m, h);
-    Node *n;
-    if (!findNodeIn(m, name, &n)) return FAIL(R_INVALID_PARAMETER, "no node '%s'", str(name).c_str());
-    *out = n;
-    return R_SUCCESS;
+    return nodeByName(m, name, out, __func__);
 }
 
 EXPORT int BGAPI2_NodeMap_getNodeByIndex(void *h, uint64_t index, void **out)
@@ -972,8 +969,7 @@ EXPORT int BGAPI2_NodeMap_getNodePresent(void *h, const char *name, BOOL4 *prese
 {
     Lock lk(g_mtx);
     GET(NodeMap, m, h);
-    Node *n;
-    *present = findNodeIn(m, name, &n) != nullptr;
+    *present = findNode(m, name) != nullptr;
     return R_SUCCESS;
 }
 
@@ -1422,10 +1418,7 @@ EXPORT int BGAPI2_DataStream_GetNode(void *h, const char *name, void **out)
 {
     Lock lk(g_mtx);
     OPEN_STREAM(ds, h);
-    Node *n;
-    if (!findNodeIn(ds->map, name, &n)) return FAIL(R_INVALID_PARAMETER, "no node '%s'", str(name).c_str());
-    *out = n;
-    return R_SUCCESS;
+    return nodeByName(ds->map, name, out, __func__);
 }
 EXPORT int BGAPI2_DataStream_GetPayloadSize(void *h, uint64_t *v) { Lock lk(g_mtx); OPEN_STREAM(ds, h); *v = payloadSize(ds->dev); return R_SUCCESS; }
 EXPORT int BGAPI2_DataStream_GetIsGrabbing(void *h, BOOL4 *v) { Lock lk(g_mtx); OPEN_STREAM(ds, h); *v = ds->grabbing; return R_SUCCESS; }
@@ -1663,10 +1656,7 @@ EXPORT int BGAPI2_Buffer_GetNode(void *h, const char *name, void **out)
 {
     Lock lk(g_mtx);
     GET(Buffer, b, h);
-    Node *n;
-    if (!findNodeIn(b->map, name, &n)) return FAIL(R_INVALID_PARAMETER, "no node '%s'", str(name).c_str());
-    *out = n;
-    return R_SUCCESS;
+    return nodeByName(b->map, name, out, __func__);
 }
 
 /* ------------------------------------------------------------------------------------------------
