@@ -471,9 +471,17 @@ namespace BGAPI2
             // creation. It is received here into a local and not used afterwards.
             IntPtr pUserObj = default(global::System.IntPtr);
             // The finalizer releases the native buffer through the handle stored at construction.
-            if ((ret = BGAPI2_DeleteBuffer(mpBuffer, ref pUserObj)) != (int)Result.SUCCESS)
+            // A failed delete, as after a failed construction, is not thrown: an exception on the
+            // finalizer thread would end the process.
+            try
             {
-                ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
+                if ((ret = BGAPI2_DeleteBuffer(mpBuffer, ref pUserObj)) != (int)Result.SUCCESS)
+                {
+                    ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
+                }
+            }
+            catch (BGAPI2.Exceptions.IException)
+            {
             }
             // Dispose(true) runs after the native delete. In this class it only sets the
             // isDisposed flag.

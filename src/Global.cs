@@ -56,8 +56,8 @@ namespace BGAPI2
         }
 
         /// <summary>
-        /// If the error query fails, this recurses into itself to build the message and can repeat
-        /// while the native call keeps failing.
+        /// If the error query fails, the exception carries a fixed message, since asking this
+        /// method again for one would repeat while the native call keeps failing.
         /// </summary>
         internal string GetLastError()
         {
@@ -65,11 +65,11 @@ namespace BGAPI2
             ulong bufferSize = 0;
             int nRet;
             if ((nRet = bgapi2_GetLastError(ref errorcode, null, ref bufferSize)) != (int)Result.SUCCESS)
-                ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(nRet, "Error in " + global::System.Reflection.MethodBase.GetCurrentMethod().ToString(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             StringBuilder sb = new StringBuilder((int)bufferSize);
 
             if ((nRet = bgapi2_GetLastError(ref errorcode, sb, ref bufferSize)) != (int)Result.SUCCESS)
-                ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(nRet, "Error in " + global::System.Reflection.MethodBase.GetCurrentMethod().ToString(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 
             return sb.ToString();
         }

@@ -271,10 +271,17 @@ namespace BGAPI2
         //destructor
         ~Image()
         {
-            // The finalizer releases the native image if the user has not called Release.
+            // The finalizer releases the native image if the user has not called Release. A failed
+            // release is not thrown here, where it would end the process.
             lock (this) //for safety, we want to be sure that the user has done that by himself
             {
-                Release();
+                try
+                {
+                    Release();
+                }
+                catch (BGAPI2.Exceptions.IException)
+                {
+                }
             }
         }
 

@@ -39,11 +39,17 @@ namespace BGAPI2
 
         /// <summary>
         /// The finalizer passes true, so the native processor is unloaded from the finalizer thread
-        /// as well.
+        /// as well; a failed unload is not thrown there, where it would end the process.
         /// </summary>
         ~ImageProcessor()
         {
-            Dispose(true);
+            try
+            {
+                Dispose(true);
+            }
+            catch (BGAPI2.Exceptions.IException)
+            {
+            }
         }
 
         /// <summary>
@@ -163,7 +169,8 @@ namespace BGAPI2
 
         /// <summary>
         /// Unload runs only when isDisposing is true. NOT_INITIALIZED is accepted as already
-        /// unloaded, and any other failure throws before isDisposed is set.
+        /// unloaded, and any other failure throws before isDisposed is set. After an unload,
+        /// Instance loads a new processor.
         /// </summary>
         public void Dispose(bool isDisposing)
         {
@@ -179,6 +186,8 @@ namespace BGAPI2
                     {
                         ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
                     }
+                    if (me == this)
+                        me = null;
                 }
             }
             // Set last, so a second call after a successful unload does nothing.

@@ -56,6 +56,12 @@ namespace Bgapi2Tests
                 bgr.Release();
                 image.Release();
                 Assert.Throws<InvalidHandleException>(() => image.Width);
+                Assert.Same(colored, image.CreateBitmap(true));
+                Assert.Equal(Color.FromArgb(grey, grey, grey).ToArgb(), colored.GetPixel(10, 3).ToArgb());
+
+                processor.Dispose(true);
+                Assert.NotSame(processor, ImageProcessor.Instance);
+                Assert.NotEmpty(ImageProcessor.Instance.GetVersion());
             }
         }
 

@@ -25,6 +25,10 @@ namespace Bgapi2Tests
                 buffers.Add(new BGAPI2.Buffer());
                 buffers.Add(new BGAPI2.Buffer("mine"));
                 buffers.Add(new BGAPI2.Buffer(external, 64 * 32, IntPtr.Zero));
+                // the refused buffer's finalizer must not take the process down
+                Assert.Throws<InvalidParameterException>(() => new BGAPI2.Buffer(IntPtr.Zero, 0, IntPtr.Zero));
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
                 foreach (BGAPI2.Buffer b in buffers.Values)
                     b.QueueBuffer();
                 Assert.Equal(3UL, buffers.AnnouncedCount);

@@ -60,12 +60,18 @@ namespace BGAPI2.Events
     }
 
     /// <summary>
-    /// The finalizer passes true, so releasePnPEvent runs on the finalizer thread and any native
-    /// failure there throws from the finalizer.
+    /// The finalizer passes true, so releasePnPEvent runs on the finalizer thread; a native
+    /// failure there is not thrown, as it would end the process.
     /// </summary>
     ~PnPEvent()
     {
-      Dispose(true);
+      try
+      {
+        Dispose(true);
+      }
+      catch (BGAPI2.Exceptions.IException)
+      {
+      }
     }
 
     public String ID
@@ -328,11 +334,17 @@ namespace BGAPI2.Events
     }
 
     /// <summary>
-    /// Like PnPEvent, the finalizer releases the native handle and can throw on release failure.
+    /// Like PnPEvent, the finalizer releases the native handle and throws no release failure.
     /// </summary>
     ~DeviceEvent()
     {
-      Dispose(true);
+      try
+      {
+        Dispose(true);
+      }
+      catch (BGAPI2.Exceptions.IException)
+      {
+      }
     }
 
     public String ID
