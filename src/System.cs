@@ -196,9 +196,8 @@ namespace BGAPI2
                 ThrowBGAPI2Exception.start(i_retval, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
 
-            // After closing, the handle is zeroed, so node maps, Dispose and the native getters no
-            // longer reach the native system; the cached node maps are dropped too.
-            mpSystem = IntPtr.Zero;
+            // The handle is kept, so the system can be opened again and Dispose still unloads the
+            // producer; the cached node maps are dropped.
             mIsOpen = false;
             mNodeList = null;
             mNodeTree = null;
@@ -274,11 +273,11 @@ namespace BGAPI2
 
             }
         }
-        protected virtual void Dispose(Boolean isDisposing)
+        protected internal virtual void Dispose(Boolean isDisposing)
         {
             if (!isDisposed)
             {
-                // A zero handle, for example after Close, means nothing is unloaded here.
+                // A zero handle means nothing is unloaded here.
                 if (mpSystem != IntPtr.Zero)
                 {
                     if (isDisposing)
@@ -313,7 +312,7 @@ namespace BGAPI2
             IntPtr pNodeMap = new IntPtr(0);
             int i_retval;
 
-            // Node maps need a live handle, which is zero after Close or Dispose.
+            // Node maps need a live handle, which is zero after Dispose.
             if (mpSystem == IntPtr.Zero)
             {
                 ThrowBGAPI2Exception.start(-1002, "Nodetree is not available, because the node interface is not inizialized. Possibly the object is not opened", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());

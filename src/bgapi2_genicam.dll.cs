@@ -265,6 +265,9 @@ namespace BGAPI2
                 {
                     right.Value.Close();
                 }
+                // The producer is unloaded too, so the next Refresh loads it anew instead of giving
+                // its handle to a second System that this one's finalizer would unload.
+                right.Value.Dispose(true);
             }
             mSystemList.Clear();
             PointerProducerMap.Clear();
@@ -694,6 +697,7 @@ namespace BGAPI2
         {
             if (UpdateBgapiObjects(iTimeout))
             {
+                Dictionary<string, Device> oldDeviceList = new Dictionary<string, Device>(mDeviceList);
                 mDeviceList.Clear();
                 uint numberOfBgapiObjects = NumberOfBgapiObjects();
                 string id;
@@ -702,13 +706,12 @@ namespace BGAPI2
                     id = GetId(i);
                     mDeviceList[id] = createBgapi2Object(id);
                 }
-                // Every key being enumerated is in the dictionary, so the condition is always
-                // false and the body never runs.
-                foreach (KeyValuePair<string, Device> right in mDeviceList)
+                // A device still listed keeps its object, and with it whether it is open.
+                foreach (KeyValuePair<string, Device> right in oldDeviceList)
                 {
-                    if (!mDeviceList.ContainsKey(right.Key))
+                    if (mDeviceList.ContainsKey(right.Key))
                     {
-                        mDeviceList[right.Key] = mDeviceList[right.Key];
+                        mDeviceList[right.Key] = right.Value;
                     }
                 }
             }
@@ -874,7 +877,9 @@ namespace BGAPI2
                 for (uint i = 0; i < numberOfBgapiObjects; i++)
                 {
                     id = GetId(i);
-                    mDatastreamList[id] = createBgapi2Object(id);
+                    // A data stream already listed keeps its object, and with it whether it is open.
+                    if (!mDatastreamList.ContainsKey(id))
+                        mDatastreamList[id] = createBgapi2Object(id);
                 }
                 foreach (KeyValuePair<string, DataStream> right in mDatastreamList)
                 {

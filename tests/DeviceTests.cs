@@ -56,12 +56,12 @@ namespace Bgapi2Tests
             using (Rig rig = Rig.WithInterface("SN1"))
             {
                 Device first = rig.Interface.Devices.Values.Single();
+                first.Open();
                 File.AppendAllLines(rig.System.PathName, new[] { "SN2" });
                 rig.Interface.Devices.Refresh(100);
                 Assert.Equal(new[] { "SN1", "SN2" }, rig.Interface.Devices.Values.Select(d => d.SerialNumber).OrderBy(s => s));
-                // the same camera keeps its handle: the new object sees the old one's open
-                first.Open();
-                Assert.True(rig.Interface.Devices[first.Id].IsOpen);
+                Assert.Same(first, rig.Interface.Devices[first.Id]);
+                Assert.True(first.IsOpen);
                 first.Close();
 
                 File.WriteAllLines(rig.System.PathName, new[] { "SN2" });

@@ -19,6 +19,8 @@ namespace Bgapi2Tests
                 rig.Device.DataStreams.Refresh();
                 DataStream stream = rig.Device.DataStreams["Stream0"];
                 stream.Open();
+                rig.Device.DataStreams.Refresh();
+                Assert.Same(stream, rig.Device.DataStreams["Stream0"]);
                 Assert.Equal(64UL * 32, stream.PayloadSize);
                 IntPtr external = Marshal.AllocHGlobal(64 * 32);
                 BufferList buffers = stream.BufferList;

@@ -39,6 +39,14 @@ namespace Bgapi2Tests
                 File.Delete(first);
                 list.Refresh();
                 Assert.Equal(new[] { "second.cti" }, list.Keys);
+
+                // after Clear, the system found again is not unloaded by the one cleared
+                list.Clear();
+                list.Refresh();
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+                list["second.cti"].Open();
+                list["second.cti"].Close();
             }
         }
 
@@ -95,6 +103,9 @@ namespace Bgapi2Tests
                 Assert.Equal(0, sys.Interfaces.Count);
                 sys.Close();
                 Assert.False(sys.IsOpen);
+                sys.Open();
+                Assert.True(sys.IsOpen);
+                sys.Close();
             }
         }
 
