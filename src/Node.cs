@@ -154,15 +154,21 @@ namespace BGAPI2
             IntPtr udata = Marshal.AllocHGlobal((Int32)uiLength);
 
             int err = BGAPI2_Node_get(mpNode, udata, uiLength);
-            if (err == 0)
+            try
             {
-                // Bytes are copied back only on success, so after a failed read arrayBytes keeps
-                // whatever it held before.
-                Marshal.Copy(udata, arrayBytes, 0, (Int32)uiLength);
+                if (err == 0)
+                {
+                    // Bytes are copied back only on success, so after a failed read arrayBytes keeps
+                    // whatever it held before.
+                    Marshal.Copy(udata, arrayBytes, 0, (Int32)uiLength);
+                }
             }
-            // The buffer is freed before the status is checked, so the throw below cannot leak it.
-            // An exception thrown by Marshal.Copy itself would still skip this free.
-            Marshal.FreeHGlobal(udata);
+            finally
+            {
+                // The buffer is freed before the status is checked, and also when Marshal.Copy
+                // throws, so neither leaks it.
+                Marshal.FreeHGlobal(udata);
+            }
             if (err != 0)
                 ThrowBGAPI2Exception.start(err, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
         }
@@ -239,15 +245,17 @@ namespace BGAPI2
             {
                 // Native strings are read in two passes. The first call, with a null buffer, only
                 // reports the required length into iStringLength, and the second fills a
-                // StringBuilder of that capacity. The status of both calls is ignored here, so a
-                // failure yields an empty or partial string rather than an exception, despite the
-                // documented exception.
+                // StringBuilder of that capacity. A failure of either throws, so Value, Min, Max
+                // and Inc report the real error rather than an invalid interface.
                 UInt64 iStringLength = 0;
+                int status;
                 // Passing null as the buffer is the length query. Reversing the two calls or
                 // skipping this one would leave the builder with capacity 0.
-                BGAPI2_Node_getInterface(mpNode, null, ref iStringLength);
+                if ((status = BGAPI2_Node_getInterface(mpNode, null, ref iStringLength)) != (int)Result.SUCCESS)
+                    ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
                 global::System.Text.StringBuilder sb = new global::System.Text.StringBuilder((int)iStringLength);
-                BGAPI2_Node_getInterface(mpNode, sb, ref iStringLength);
+                if ((status = BGAPI2_Node_getInterface(mpNode, sb, ref iStringLength)) != (int)Result.SUCCESS)
+                    ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
                 return sb.ToString();
             }
         }
@@ -775,14 +783,18 @@ namespace BGAPI2
                 {
                     case "IEnumeration":
                         // Only Int32 and Int64 are accepted. Any other type, for example a string
-                        // or a short, is ignored without error, so nothing is written and nothing
-                        // is thrown. A null value throws NullReferenceException.
+                        // or a short, throws, so no write is lost without error. A null value
+                        // throws NullReferenceException.
                         if ((typeof(Int64) == value.GetType()) || (typeof(Int32) == value.GetType()))
                         {
                             // Convert.ToInt64 widens an Int32 without loss, so 5 and 5L write the
                             // same entry.
                             SetValueInt(Convert.ToInt64(value));
                         }
+                        else
+                            ThrowBGAPI2Exception.start(-1009,
+                                "Invalid value type. Valid types are Int32 and Int64.",
+                                "BGAPI2.Node.EnumerationValue.set");
                         break;
                     default:
                         ThrowBGAPI2Exception.start(-1009,

@@ -94,7 +94,7 @@ namespace BGAPI2.Events
             }
             else
             {
-                ThrowBGAPI2Exception.start(-1009, "The event mode " + eventmode + " is not implemented", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(-1009, "The event mode " + eventMode + " is not implemented", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
         }
 
@@ -205,9 +205,11 @@ namespace BGAPI2.Events
 
         protected virtual void RaiseNewBufferEvent()
         {
-            if (mEventTable_NewBuffer != null)
+            // Read once, since another thread may remove the handler meanwhile.
+            NewBufferEventHandler newBufferEventHandler = mEventTable_NewBuffer;
+            if (newBufferEventHandler != null)
             {
-                mEventTable_NewBuffer(this, new NewBufferEventArgs(null));
+                newBufferEventHandler(this, new NewBufferEventArgs(null));
             }
             else
             {
@@ -218,9 +220,11 @@ namespace BGAPI2.Events
 
         protected virtual void RaiseNewBufferEvent(ref Buffer newBuffer)
         {
-            if (mEventTable_NewBuffer != null)
+            // Read once, since another thread may remove the handler meanwhile.
+            NewBufferEventHandler newBufferEventHandler = mEventTable_NewBuffer;
+            if (newBufferEventHandler != null)
             {
-                mEventTable_NewBuffer(this, new NewBufferEventArgs(newBuffer));
+                newBufferEventHandler(this, new NewBufferEventArgs(newBuffer));
             }
             else
             {

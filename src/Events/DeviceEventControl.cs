@@ -69,7 +69,7 @@ namespace BGAPI2.Events
 			}
 			else
 			{
-				ThrowBGAPI2Exception.start((int)ErrorList.BGAPI2_RETVAL.BGAPI2_RETVAL_ERROR_INVALIDPARAMETER, "The event mode "+eventmode+" is not implemented", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
+				ThrowBGAPI2Exception.start((int)ErrorList.BGAPI2_RETVAL.BGAPI2_RETVAL_ERROR_INVALIDPARAMETER, "The event mode "+eventMode+" is not implemented", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 			}
 		}
 
@@ -226,10 +226,12 @@ namespace BGAPI2.Events
 		/// <param name="devevent">the Event structure containig the information</param>
 		protected virtual void RaiseDeviceEvent(ref DeviceEvent devevent)
 		{
-			// Runs on the worker thread. A slow handler delays the next fetch.
-			if (mDeviceEventCallback != null)
+			// Runs on the worker thread. A slow handler delays the next fetch. The handler is read
+			// once, since another thread may remove it meanwhile.
+			DeviceEventHandler deviceEventCallback = mDeviceEventCallback;
+			if (deviceEventCallback != null)
 			{
-				mDeviceEventCallback(this, new DeviceEventArgs(devevent.ID, devevent.Name, devevent.Timestamp));
+				deviceEventCallback(this, new DeviceEventArgs(devevent.ID, devevent.Name, devevent.Timestamp));
 			}
 			else
 			{

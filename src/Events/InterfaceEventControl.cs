@@ -75,7 +75,7 @@ namespace BGAPI2.Events
 			}
 			else
 			{
-				ThrowBGAPI2Exception.start((int)ErrorList.BGAPI2_RETVAL.BGAPI2_RETVAL_ERROR_INVALIDPARAMETER, "The event mode " + eventmode + " is not implemented", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
+				ThrowBGAPI2Exception.start((int)ErrorList.BGAPI2_RETVAL.BGAPI2_RETVAL_ERROR_INVALIDPARAMETER, "The event mode " + eventMode + " is not implemented", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 			}
 		}
 
@@ -290,10 +290,12 @@ namespace BGAPI2.Events
 		/// <param name="newPnPEvent">the received pnp event</param>
 		protected virtual void RaisePnPEvent(ref PnPEvent newPnPEvent)
 		{
-			// Runs on the worker thread. No further event is fetched until the handlers return.
-			if (mPnPEventCallback != null)
+			// Runs on the worker thread. No further event is fetched until the handlers return. The
+			// handler is read once, since another thread may remove it meanwhile.
+			PnPEventHandler pnpEventCallback = mPnPEventCallback;
+			if (pnpEventCallback != null)
 			{
-				mPnPEventCallback(this, new PnPEventArgs(newPnPEvent.ID, newPnPEvent.SerialNumber, newPnPEvent.GetPnPType()));
+				pnpEventCallback(this, new PnPEventArgs(newPnPEvent.ID, newPnPEvent.SerialNumber, newPnPEvent.GetPnPType()));
 			}
 			else
 			{
