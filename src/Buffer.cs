@@ -386,7 +386,7 @@ namespace BGAPI2
             // The native library writes the new handle into mpBuffer through the ref parameter.
             // Any status other than OK goes to ThrowBGAPI2Exception together with the library's
             // last error text and the name of this constructor.
-            if ((ret = BGAPI2_CreateBuffer(ref mpBuffer)) != (int)Result.SUCCESS)
+            if ((ret = BGAPI2_CreateBuffer(ref mpBuffer)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -419,7 +419,7 @@ namespace BGAPI2
 
             Int32 ret = 0;
             // Creation here is identical to the parameterless constructor. Only mUserObj differs.
-            if ((ret = BGAPI2_CreateBuffer(ref mpBuffer)) != (int)Result.SUCCESS)
+            if ((ret = BGAPI2_CreateBuffer(ref mpBuffer)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -447,7 +447,7 @@ namespace BGAPI2
             // The caller's memory pointer, its size in bytes and the private pointer are passed
             // through unchanged to the native create call. The memory itself is allocated by the
             // caller, not by this class.
-            if ((ret = BGAPI2_CreateBufferWithExternalMemory(ref mpBuffer, pUserBuffer, iSize, pPrivate)) != (int)Result.SUCCESS)
+            if ((ret = BGAPI2_CreateBufferWithExternalMemory(ref mpBuffer, pUserBuffer, iSize, pPrivate)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -475,7 +475,7 @@ namespace BGAPI2
             // finalizer thread would end the process.
             try
             {
-                if ((ret = BGAPI2_DeleteBuffer(mpBuffer, ref pUserObj)) != (int)Result.SUCCESS)
+                if ((ret = BGAPI2_DeleteBuffer(mpBuffer, ref pUserObj)) != Result.SUCCESS)
                 {
                     ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
                 }
@@ -502,7 +502,7 @@ namespace BGAPI2
             // This call uses mpDataStream, so the buffer must already be attached to a data stream
             // before it is queued. If the field is null, .NET raises a NullReferenceException on
             // this line before the native call is reached.
-            if ((ret = BGAPI2_DataStream_QueueBuffer(mpDataStream.getInternalPtr(), mpBuffer)) != (int)Result.SUCCESS)
+            if ((ret = BGAPI2_DataStream_QueueBuffer(mpDataStream.getInternalPtr(), mpBuffer)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -913,7 +913,7 @@ namespace BGAPI2
                        Global.getInstance().GetLastError(),
                        MethodBase.GetCurrentMethod().ToString());
             }
-            else if ((ret = BGAPI2_DataStream_AnnounceBuffer(mpDataStream.getInternalPtr(), mpBuffer)) != (int)Result.SUCCESS)
+            else if ((ret = BGAPI2_DataStream_AnnounceBuffer(mpDataStream.getInternalPtr(), mpBuffer)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -955,7 +955,7 @@ namespace BGAPI2
             }
             // The node name is passed as a new StringBuilder built from the string. The found
             // node's pointer is written into pNode and wrapped in a new Node on every call.
-            if ((ret = BGAPI2_Buffer_GetNode(mpBuffer, new StringBuilder(name), ref pNode)) != (int)Result.SUCCESS)
+            if ((ret = BGAPI2_Buffer_GetNode(mpBuffer, new StringBuilder(name), ref pNode)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -978,7 +978,7 @@ namespace BGAPI2
                     "Nodetree is not available, because the node interface is not inizialized. Possibly the object is not valid",
                     MethodBase.GetCurrentMethod().ToString());
             }
-            if ((ret = BGAPI2_Buffer_GetNodeMap(mpBuffer, ref pNodeMap)) != (int)Result.SUCCESS)
+            if ((ret = BGAPI2_Buffer_GetNodeMap(mpBuffer, ref pNodeMap)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -1006,7 +1006,7 @@ namespace BGAPI2
             }
             // The flat list is read through BGAPI2_Buffer_GetNodeMapFlat, while GetNodeTree uses
             // BGAPI2_Buffer_GetNodeMap.
-            if ((ret = BGAPI2_Buffer_GetNodeMapFlat(mpBuffer, ref pNodeMap)) != (int)Result.SUCCESS)
+            if ((ret = BGAPI2_Buffer_GetNodeMapFlat(mpBuffer, ref pNodeMap)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -1024,7 +1024,7 @@ namespace BGAPI2
             Int32 ret = 0;
             // No zero-handle check comes first here, so the handle goes to the native call as it
             // is. Any error comes back only through the returned status.
-            if ((ret = BGAPI2_Buffer_GetChunkNodeMapFlat(mpBuffer, ref pNodeMap)) != (int)Result.SUCCESS)
+            if ((ret = BGAPI2_Buffer_GetChunkNodeMapFlat(mpBuffer, ref pNodeMap)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -1041,7 +1041,7 @@ namespace BGAPI2
         {
             IntPtr pBuffer = new IntPtr(0);
             Int32 ret = 0;
-            if ((ret = BGAPI2_Buffer_GetMemPtr(mpBuffer, ref pBuffer)) != (int)Result.SUCCESS)
+            if ((ret = BGAPI2_Buffer_GetMemPtr(mpBuffer, ref pBuffer)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -1055,9 +1055,9 @@ namespace BGAPI2
         /// <returns>The memory size</returns>
         internal ulong GetBufferMemSize()
         {
-            UInt64 iMemSize = (ulong)0;
+            UInt64 iMemSize = 0;
             Int32 ret = 0;
-            if ((ret = BGAPI2_Buffer_GetMemSize(mpBuffer, ref iMemSize)) != (int)Result.SUCCESS)
+            if ((ret = BGAPI2_Buffer_GetMemSize(mpBuffer, ref iMemSize)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -1076,7 +1076,7 @@ namespace BGAPI2
             IntPtr pUErObject = new IntPtr(0);
             Int32 ret = 0;
 
-            if ((ret = BGAPI2_Buffer_GetUserPtr(mpBuffer, ref pUErObject)) != (int)Result.SUCCESS)
+            if ((ret = BGAPI2_Buffer_GetUserPtr(mpBuffer, ref pUErObject)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -1091,10 +1091,10 @@ namespace BGAPI2
         internal ulong GetBufferTimestamp()
         {
             // The timestamp starts at 0 and is overwritten by the native call through ref.
-            ulong timestamp = (ulong)0;
+            ulong timestamp = 0;
             int ret = 0;
 
-            if ((ret = BGAPI2_Buffer_GetTimestamp(mpBuffer, ref timestamp)) != (int)Result.SUCCESS)
+            if ((ret = BGAPI2_Buffer_GetTimestamp(mpBuffer, ref timestamp)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -1111,7 +1111,7 @@ namespace BGAPI2
             bool newData = false;
             int ret = 0;
 
-            if ((ret = BGAPI2_Buffer_GetNewData(mpBuffer, ref newData)) != (int)Result.SUCCESS)
+            if ((ret = BGAPI2_Buffer_GetNewData(mpBuffer, ref newData)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -1127,7 +1127,7 @@ namespace BGAPI2
             bool isQueued = false;
             int ret = 0;
 
-            if ((ret = BGAPI2_Buffer_GetIsQueued(mpBuffer, ref isQueued)) != (int)Result.SUCCESS)
+            if ((ret = BGAPI2_Buffer_GetIsQueued(mpBuffer, ref isQueued)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -1143,7 +1143,7 @@ namespace BGAPI2
             bool isAcquiring = false;
             int ret = 0;
 
-            if ((ret = BGAPI2_Buffer_GetIsAcquiring(mpBuffer, ref isAcquiring)) != (int)Result.SUCCESS)
+            if ((ret = BGAPI2_Buffer_GetIsAcquiring(mpBuffer, ref isAcquiring)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -1159,7 +1159,7 @@ namespace BGAPI2
             bool isIncomplete = false;
             int ret = 0;
 
-            if ((ret = BGAPI2_Buffer_GetIsIncomplete(mpBuffer, ref isIncomplete)) != (int)Result.SUCCESS)
+            if ((ret = BGAPI2_Buffer_GetIsIncomplete(mpBuffer, ref isIncomplete)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -1180,7 +1180,7 @@ namespace BGAPI2
             // fills a builder of that capacity. For example, if the first call reports 4, a
             // builder with capacity 4 is allocated and handed over. Both calls must check the
             // status, because a failed first call leaves isize at 0.
-            if ((ret = BGAPI2_Buffer_GetTLType( mpBuffer, null, ref isize)) != (int)Result.SUCCESS)
+            if ((ret = BGAPI2_Buffer_GetTLType( mpBuffer, null, ref isize)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -1189,7 +1189,7 @@ namespace BGAPI2
             // narrowed to Int32 for the StringBuilder constructor. The same isize is passed again
             // by reference, so the native side can update it on the second call.
             StringBuilder pTLType = new StringBuilder((Int32)isize);
-            if ((ret = BGAPI2_Buffer_GetTLType( mpBuffer, pTLType, ref isize)) != (int)Result.SUCCESS)
+            if ((ret = BGAPI2_Buffer_GetTLType( mpBuffer, pTLType, ref isize)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -1207,12 +1207,11 @@ namespace BGAPI2
             UInt64 iSize = 0;
             int ret = 0;
 
-            if ((ret = BGAPI2_Buffer_GetSizeFilled( mpBuffer, ref iSize)) != (int)Result.SUCCESS)
+            if ((ret = BGAPI2_Buffer_GetSizeFilled( mpBuffer, ref iSize)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
-            // The cast is an identity conversion, since ulong and UInt64 are the same type.
-            return (ulong)iSize;
+            return iSize;
         }
 
         /// <summary>
@@ -1224,11 +1223,11 @@ namespace BGAPI2
             UInt64 iWidth = 0;
             int ret = 0;
 
-            if ((ret = BGAPI2_Buffer_GetWidth( mpBuffer, ref iWidth)) != (int)Result.SUCCESS)
+            if ((ret = BGAPI2_Buffer_GetWidth( mpBuffer, ref iWidth)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
-            return (UInt64)iWidth;
+            return iWidth;
         }
 
         /// <summary>
@@ -1240,11 +1239,11 @@ namespace BGAPI2
             UInt64 iHeight = 0;
             int ret = 0;
 
-            if ((ret = BGAPI2_Buffer_GetHeight( mpBuffer, ref iHeight)) != (int)Result.SUCCESS)
+            if ((ret = BGAPI2_Buffer_GetHeight( mpBuffer, ref iHeight)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
-            return (ulong)iHeight;
+            return iHeight;
         }
 
         /// <summary>
@@ -1256,11 +1255,11 @@ namespace BGAPI2
             UInt64 iXOffset = 0;
             int ret = 0;
 
-            if ((ret = BGAPI2_Buffer_GetXOffset( mpBuffer, ref iXOffset)) != (int)Result.SUCCESS)
+            if ((ret = BGAPI2_Buffer_GetXOffset( mpBuffer, ref iXOffset)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
-            return (ulong)iXOffset;
+            return iXOffset;
         }
 
         /// <summary>
@@ -1272,11 +1271,11 @@ namespace BGAPI2
             UInt64 iYOffset = 0;
             int ret = 0;
 
-            if ((ret = BGAPI2_Buffer_GetYOffset( mpBuffer, ref iYOffset)) != (int)Result.SUCCESS)
+            if ((ret = BGAPI2_Buffer_GetYOffset( mpBuffer, ref iYOffset)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
-            return (ulong)iYOffset;
+            return iYOffset;
         }
 
         /// <summary>
@@ -1288,11 +1287,11 @@ namespace BGAPI2
             UInt64 iXPadding = 0;
             int ret = 0;
 
-            if ((ret = BGAPI2_Buffer_GetXPadding( mpBuffer, ref iXPadding)) != (int)Result.SUCCESS)
+            if ((ret = BGAPI2_Buffer_GetXPadding( mpBuffer, ref iXPadding)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
-            return (ulong)iXPadding;
+            return iXPadding;
         }
 
         /// <summary>
@@ -1304,11 +1303,11 @@ namespace BGAPI2
             UInt64 iYPadding = 0;
             int ret = 0;
 
-            if ((ret = BGAPI2_Buffer_GetYPadding( mpBuffer, ref iYPadding)) != (int)Result.SUCCESS)
+            if ((ret = BGAPI2_Buffer_GetYPadding( mpBuffer, ref iYPadding)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
-            return (ulong)iYPadding;
+            return iYPadding;
         }
 
         /// <summary>
@@ -1320,11 +1319,11 @@ namespace BGAPI2
             UInt64 iFrameID = 0;
             int ret = 0;
 
-            if ((ret = BGAPI2_Buffer_GetFrameID( mpBuffer, ref iFrameID)) != (int)Result.SUCCESS)
+            if ((ret = BGAPI2_Buffer_GetFrameID( mpBuffer, ref iFrameID)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
-            return (ulong)iFrameID;
+            return iFrameID;
         }
 
         /// <summary>
@@ -1336,7 +1335,7 @@ namespace BGAPI2
             bool bImagePresent = false;
             int ret = 0;
 
-            if ((ret = BGAPI2_Buffer_GetImagePresent( mpBuffer, ref bImagePresent)) != (int)Result.SUCCESS)
+            if ((ret = BGAPI2_Buffer_GetImagePresent( mpBuffer, ref bImagePresent)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -1352,11 +1351,11 @@ namespace BGAPI2
             UInt64 iImageOffset = 0;
             int ret = 0;
 
-            if ((ret = BGAPI2_Buffer_GetImageOffset( mpBuffer, ref iImageOffset)) != (int)Result.SUCCESS)
+            if ((ret = BGAPI2_Buffer_GetImageOffset( mpBuffer, ref iImageOffset)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
-            return (UInt64)iImageOffset;
+            return iImageOffset;
         }
 
         /// <summary>
@@ -1370,14 +1369,14 @@ namespace BGAPI2
 
             // This follows the same two-call pattern as GetBufferTLType. The first call, with a
             // null builder, only asks for the length of the payload type string.
-            if ((ret = BGAPI2_Buffer_GetPayloadType( mpBuffer, null, ref isize)) != (int)Result.SUCCESS)
+            if ((ret = BGAPI2_Buffer_GetPayloadType( mpBuffer, null, ref isize)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
 
             StringBuilder pPayloadType = new StringBuilder((Int32)isize);
 
-            if ((ret = BGAPI2_Buffer_GetPayloadType( mpBuffer, pPayloadType, ref isize)) != (int)Result.SUCCESS)
+            if ((ret = BGAPI2_Buffer_GetPayloadType( mpBuffer, pPayloadType, ref isize)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -1396,13 +1395,13 @@ namespace BGAPI2
 
             // This follows the same two-call pattern. The length is queried first with a null
             // builder, then the pixel format text is read into a builder sized from it.
-            if ((ret = BGAPI2_Buffer_GetPixelFormat( mpBuffer, null, ref isize)) != (int)Result.SUCCESS)
+            if ((ret = BGAPI2_Buffer_GetPixelFormat( mpBuffer, null, ref isize)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
 
             StringBuilder pPixelFormat = new StringBuilder((Int32)isize);
-            if ((ret = BGAPI2_Buffer_GetPixelFormat( mpBuffer, pPixelFormat, ref isize)) != (int)Result.SUCCESS)
+            if ((ret = BGAPI2_Buffer_GetPixelFormat( mpBuffer, pPixelFormat, ref isize)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
@@ -1420,11 +1419,11 @@ namespace BGAPI2
             int ret = 0;
 
             // The local is named as a payload size but receives the delivered image height.
-            if ((ret = BGAPI2_Buffer_GetDeliveredImageHeight( mpBuffer, ref iDeliveredPayloadSize)) != (int)Result.SUCCESS)
+            if ((ret = BGAPI2_Buffer_GetDeliveredImageHeight( mpBuffer, ref iDeliveredPayloadSize)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
-            return (UInt64)iDeliveredPayloadSize;
+            return iDeliveredPayloadSize;
         }
 
         /// <summary>
@@ -1437,11 +1436,11 @@ namespace BGAPI2
             int ret = 0;
 
             // The native call writes the delivered chunk payload size in bytes into this local.
-            if ((ret = BGAPI2_Buffer_GetDeliveredChunkPayloadSize( mpBuffer, ref iDeliveredChunkPayloadSize)) != (int)Result.SUCCESS)
+            if ((ret = BGAPI2_Buffer_GetDeliveredChunkPayloadSize( mpBuffer, ref iDeliveredChunkPayloadSize)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
-            return (UInt64)iDeliveredChunkPayloadSize;
+            return iDeliveredChunkPayloadSize;
         }
 
         /// <summary>
@@ -1455,11 +1454,11 @@ namespace BGAPI2
 
             // The local is named as delivered but holds the chunk layout ID returned by the native
             // call.
-            if ((ret = BGAPI2_Buffer_GetChunkLayoutID( mpBuffer, ref iDeliveredChunkLayoutID)) != (int)Result.SUCCESS)
+            if ((ret = BGAPI2_Buffer_GetChunkLayoutID( mpBuffer, ref iDeliveredChunkLayoutID)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
-            return (UInt64)iDeliveredChunkLayoutID;
+            return iDeliveredChunkLayoutID;
         }
 
         /// <summary>
@@ -1473,14 +1472,14 @@ namespace BGAPI2
 
             // This follows the same two-call pattern. The filename length is queried first, then
             // the text is read into a builder of that capacity.
-            if ((ret = BGAPI2_Buffer_GetFileName( mpBuffer, null, ref isize)) != (int)Result.SUCCESS)
+            if ((ret = BGAPI2_Buffer_GetFileName( mpBuffer, null, ref isize)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
 
             StringBuilder pFileName = new StringBuilder((Int32)isize);
 
-            if ((ret = BGAPI2_Buffer_GetFileName( mpBuffer, pFileName, ref isize)) != (int)Result.SUCCESS)
+            if ((ret = BGAPI2_Buffer_GetFileName( mpBuffer, pFileName, ref isize)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }

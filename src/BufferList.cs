@@ -99,7 +99,7 @@ namespace BGAPI2
             catch (ArgumentNullException)
             {
                 // Exception auszuloesen
-                ThrowBGAPI2Exception.start((int)Result.INVALID_PARAMETER, "Null value was passed", "BufferList.find");
+                ThrowBGAPI2Exception.start(Result.INVALID_PARAMETER, "Null value was passed", "BufferList.find");
             }
 
             return kvp;
@@ -112,7 +112,7 @@ namespace BGAPI2
         public void FlushInputToOutputQueue()
         {
 		    int nRet = 0;
-            if ((nRet = BGAPI2_DataStream_FlushInputToOutputQueue(mpDataStream.getInternalPtr())) != (int)Result.SUCCESS)
+            if ((nRet = BGAPI2_DataStream_FlushInputToOutputQueue(mpDataStream.getInternalPtr())) != Result.SUCCESS)
 			{
 				ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(),global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 			}
@@ -121,7 +121,7 @@ namespace BGAPI2
         public void FlushAllToInputQueue()
         {
 			int nRet = 0;
-			if ((nRet = BGAPI2_DataStream_FlushAllToInputQueue(mpDataStream.getInternalPtr())) != (int)Result.SUCCESS)
+			if ((nRet = BGAPI2_DataStream_FlushAllToInputQueue(mpDataStream.getInternalPtr())) != Result.SUCCESS)
 			{
 				ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(),global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 			}
@@ -130,7 +130,7 @@ namespace BGAPI2
         public void FlushUnqueuedToInputQueue()
         {
             int nRet = 0;
-            if ((nRet = BGAPI2_DataStream_FlushUnqueuedToInputQueue(mpDataStream.getInternalPtr())) != (int)Result.SUCCESS)
+            if ((nRet = BGAPI2_DataStream_FlushUnqueuedToInputQueue(mpDataStream.getInternalPtr())) != Result.SUCCESS)
 			{
 				ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(),global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 			}
@@ -139,7 +139,7 @@ namespace BGAPI2
         public void DiscardOutputBuffers()
         {
             int nRet = 0;
-            if ((nRet = BGAPI2_DataStream_DiscardOutputBuffers(mpDataStream.getInternalPtr())) != (int)Result.SUCCESS)
+            if ((nRet = BGAPI2_DataStream_DiscardOutputBuffers(mpDataStream.getInternalPtr())) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
@@ -148,7 +148,7 @@ namespace BGAPI2
         public void DiscardAllBuffers()
         {
             int nRet = 0;
-            if ((nRet = BGAPI2_DataStream_DiscardAllBuffers(mpDataStream.getInternalPtr())) != (int)Result.SUCCESS)
+            if ((nRet = BGAPI2_DataStream_DiscardAllBuffers(mpDataStream.getInternalPtr())) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
@@ -185,7 +185,7 @@ namespace BGAPI2
             {
                 buffer_ptr = buffer.getInternalPtr();
             }
-            if ((nRet = BGAPI2_DataStream_RevokeBuffer(this.mpDataStream.getInternalPtr(), buffer_ptr, ref phUserData)) != (int)Result.SUCCESS)
+            if ((nRet = BGAPI2_DataStream_RevokeBuffer(this.mpDataStream.getInternalPtr(), buffer_ptr, ref phUserData)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }

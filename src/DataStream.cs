@@ -101,11 +101,11 @@ namespace BGAPI2
         public void Open()
         {
             IntPtr hDataStream = new IntPtr(0);
-            int err = (int)Result.SUCCESS;
+            int err = Result.SUCCESS;
 
             if ((err = BGAPI2_Device_OpenDataStream(mpDevice.getInternalPtr(),
                 new StringBuilder(mDataStreamId),
-                ref hDataStream)) != (int)Result.SUCCESS)
+                ref hDataStream)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(err, Global.getInstance().GetLastError(), MethodInfo.GetCurrentMethod().ToString());
             }
@@ -147,9 +147,9 @@ namespace BGAPI2
                     "Description: " + ex.GetErrorDescription() + Environment.NewLine +
                     "In Function: " + ex.GetFunctionName());
             }
-            err = (int)Result.SUCCESS;
+            err = Result.SUCCESS;
 
-            if ((err = BGAPI2_Device_CloseDataStream(mpDevice.getInternalPtr(), mpDataStream)) != (int)Result.SUCCESS)
+            if ((err = BGAPI2_Device_CloseDataStream(mpDevice.getInternalPtr(), mpDataStream)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(err, Global.getInstance().GetLastError(), MethodInfo.GetCurrentMethod().ToString());
             }
@@ -163,9 +163,9 @@ namespace BGAPI2
         /// <summary>This function starts the acquisition of iNumToAcquire buffers. This method is to be called before a call to image acquisition.</summary>
         public void StartAcquisition(ulong iNumToAcquire)
         {
-            int err = (int)Result.SUCCESS;
+            int err = Result.SUCCESS;
 
-            if ((err = BGAPI2_DataStream_StartAcquisition(mpDataStream, iNumToAcquire)) != (int)Result.SUCCESS)
+            if ((err = BGAPI2_DataStream_StartAcquisition(mpDataStream, iNumToAcquire)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(err, Global.getInstance().GetLastError(), MethodInfo.GetCurrentMethod().ToString());
             }
@@ -174,9 +174,9 @@ namespace BGAPI2
         /// <summary>This function starts the acquisition infinitely. This method is to be called before a call to image acquisitio.</summary>
         public void StartAcquisition()
         {
-            int err = (int)Result.SUCCESS;
+            int err = Result.SUCCESS;
 
-            if ((err = BGAPI2_DataStream_StartAcquisitionContinuous(mpDataStream)) != (int)Result.SUCCESS)
+            if ((err = BGAPI2_DataStream_StartAcquisitionContinuous(mpDataStream)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(err, Global.getInstance().GetLastError(), MethodInfo.GetCurrentMethod().ToString());
             }
@@ -186,9 +186,9 @@ namespace BGAPI2
         /// <summary>This function stops the acquisition of the stream</summary>
         public void StopAcquisition()
         {
-            int err = (int)Result.SUCCESS;
+            int err = Result.SUCCESS;
 
-            if ((err = BGAPI2_DataStream_StopAcquisition(mpDataStream)) != (int)Result.SUCCESS)
+            if ((err = BGAPI2_DataStream_StopAcquisition(mpDataStream)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(err, Global.getInstance().GetLastError(), MethodInfo.GetCurrentMethod().ToString());
             }
@@ -198,9 +198,9 @@ namespace BGAPI2
         /// <summary>This function aborts the acquisition of the stream</summary>
         public void AbortAcquisition()
         {
-            int err = (int)Result.SUCCESS;
+            int err = Result.SUCCESS;
 
-            if ((err = BGAPI2_DataStream_AbortAcquisition(mpDataStream)) != (int)Result.SUCCESS)
+            if ((err = BGAPI2_DataStream_AbortAcquisition(mpDataStream)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(err, Global.getInstance().GetLastError(), MethodInfo.GetCurrentMethod().ToString());
             }
@@ -305,14 +305,14 @@ namespace BGAPI2
         internal Node GetNode(string name)
         {
             IntPtr nodePtr = new IntPtr(0);
-            int err = (int)Result.SUCCESS;
+            int err = Result.SUCCESS;
 
             if (mpDataStream == IntPtr.Zero)
             {
                 ThrowBGAPI2Exception.start(-1002, "Node '" + name + "' is not available, because the node interface is not inizialized. Possibly the object is not opened", MethodInfo.GetCurrentMethod().ToString());
             }
 
-            if ((err = BGAPI2_DataStream_GetNode(mpDataStream, new StringBuilder(name), ref nodePtr)) != (int)Result.SUCCESS)
+            if ((err = BGAPI2_DataStream_GetNode(mpDataStream, new StringBuilder(name), ref nodePtr)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(err, Global.getInstance().GetLastError(), MethodInfo.GetCurrentMethod().ToString());
             }
@@ -323,14 +323,14 @@ namespace BGAPI2
         internal NodeMap GetNodeTree()
         {
             IntPtr nodemapPtr = new IntPtr(0);
-            int err = (int)Result.SUCCESS;
+            int err = Result.SUCCESS;
 
             if (mpDataStream == IntPtr.Zero)
             {
                 ThrowBGAPI2Exception.start(-1002, "Nodetree is not available, because the node interface is not inizialized. Possibly the object is not opened", MethodInfo.GetCurrentMethod().ToString());
             }
 
-            if ((err = BGAPI2_DataStream_GetNodeMap(mpDataStream, ref nodemapPtr)) != (int)Result.SUCCESS)
+            if ((err = BGAPI2_DataStream_GetNodeMap(mpDataStream, ref nodemapPtr)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(err, Global.getInstance().GetLastError(), MethodInfo.GetCurrentMethod().ToString());
             }
@@ -341,14 +341,14 @@ namespace BGAPI2
         internal NodeMap GetNodeList()
         {
             IntPtr nodelistPtr = new IntPtr(0);
-            int err = (int)Result.SUCCESS;
+            int err = Result.SUCCESS;
 
             if (mpDataStream == IntPtr.Zero)
             {
                 ThrowBGAPI2Exception.start(-1002, "Nodelist is not available, because the node interface is not inizialized. Possibly the object is not opened", MethodInfo.GetCurrentMethod().ToString());
             }
 
-            if ((err = BGAPI2_DataStream_GetNodeMapFlat(mpDataStream, ref nodelistPtr)) != (int)Result.SUCCESS)
+            if ((err = BGAPI2_DataStream_GetNodeMapFlat(mpDataStream, ref nodelistPtr)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(err, Global.getInstance().GetLastError(), MethodInfo.GetCurrentMethod().ToString());
             }
@@ -359,9 +359,9 @@ namespace BGAPI2
         internal ulong GetPayloadSize()
         {
             ulong psize = 0;
-            int err = (int)Result.SUCCESS;
+            int err = Result.SUCCESS;
 
-            if ((err = BGAPI2_DataStream_GetPayloadSize(mpDataStream, ref psize)) != (int)Result.SUCCESS)
+            if ((err = BGAPI2_DataStream_GetPayloadSize(mpDataStream, ref psize)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(err, Global.getInstance().GetLastError(), MethodInfo.GetCurrentMethod().ToString());
             }
@@ -371,9 +371,9 @@ namespace BGAPI2
         internal bool GetIsGrabbing()
         {
             bool isgrabbing = false;
-            int err = (int)Result.SUCCESS;
+            int err = Result.SUCCESS;
 
-            if ((err = BGAPI2_DataStream_GetIsGrabbing(mpDataStream, ref isgrabbing)) != (int)Result.SUCCESS)
+            if ((err = BGAPI2_DataStream_GetIsGrabbing(mpDataStream, ref isgrabbing)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(err, Global.getInstance().GetLastError(), MethodInfo.GetCurrentMethod().ToString());
             }
@@ -383,9 +383,9 @@ namespace BGAPI2
         internal bool GetDefinesPayloadSize()
         {
             bool definesPayload = false;
-            int err = (int)Result.SUCCESS;
+            int err = Result.SUCCESS;
 
-            if ((err = BGAPI2_DataStream_GetDefinesPayloadSize(mpDataStream, ref definesPayload)) != (int)Result.SUCCESS)
+            if ((err = BGAPI2_DataStream_GetDefinesPayloadSize(mpDataStream, ref definesPayload)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(err, Global.getInstance().GetLastError(), MethodInfo.GetCurrentMethod().ToString());
             }
@@ -395,15 +395,15 @@ namespace BGAPI2
         internal string GetTLType()
         {
             ulong tlTypeSize = 0;
-            int err = (int)Result.SUCCESS;
+            int err = Result.SUCCESS;
 
-            if ((err = BGAPI2_DataStream_GetTLType(mpDataStream, null, ref tlTypeSize)) != (int)Result.SUCCESS)
+            if ((err = BGAPI2_DataStream_GetTLType(mpDataStream, null, ref tlTypeSize)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(err, Global.getInstance().GetLastError(), MethodInfo.GetCurrentMethod().ToString());
             }
             StringBuilder tmp = new StringBuilder((int)tlTypeSize);
 
-            if ((err = BGAPI2_DataStream_GetTLType(mpDataStream, tmp, ref tlTypeSize)) != (int)Result.SUCCESS)
+            if ((err = BGAPI2_DataStream_GetTLType(mpDataStream, tmp, ref tlTypeSize)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(err, Global.getInstance().GetLastError(), MethodInfo.GetCurrentMethod().ToString());
             }

@@ -64,11 +64,11 @@ namespace BGAPI2
             int errorcode = 0;
             ulong bufferSize = 0;
             int nRet;
-            if ((nRet = bgapi2_GetLastError(ref errorcode, null, ref bufferSize)) != (int)Result.SUCCESS)
+            if ((nRet = bgapi2_GetLastError(ref errorcode, null, ref bufferSize)) != Result.SUCCESS)
                 ThrowBGAPI2Exception.start(nRet, "Error in " + global::System.Reflection.MethodBase.GetCurrentMethod().ToString(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             StringBuilder sb = new StringBuilder((int)bufferSize);
 
-            if ((nRet = bgapi2_GetLastError(ref errorcode, sb, ref bufferSize)) != (int)Result.SUCCESS)
+            if ((nRet = bgapi2_GetLastError(ref errorcode, sb, ref bufferSize)) != Result.SUCCESS)
                 ThrowBGAPI2Exception.start(nRet, "Error in " + global::System.Reflection.MethodBase.GetCurrentMethod().ToString(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 
             return sb.ToString();

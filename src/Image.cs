@@ -141,7 +141,7 @@ namespace BGAPI2
                             // Builds a linear grey ramp: entry i maps to grey level i, e.g. entry
                             // 128 gives (128*255)/255 = 128.
                             UInt32 col = (UInt32)(((i * 255) / (entriesCount - 1)) & 0xFF);
-                            UInt32 alpha = (UInt32)0xFF;  // opaque
+                            UInt32 alpha = 0xFF;  // opaque
                             pal.Entries[i] = Color.FromArgb((int)alpha, (int)col, (int)col, (int)col);
                         }
                         mBitmap.Palette = pal;

@@ -61,7 +61,7 @@ namespace BGAPI2
             IntPtr pImgProc = new IntPtr(0);
 
             int nRet = 0;
-            if ((nRet = bgapi2_LoadImgProcessor(ref pImgProc)) != (int)Result.SUCCESS)
+            if ((nRet = bgapi2_LoadImgProcessor(ref pImgProc)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(),global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
@@ -77,14 +77,14 @@ namespace BGAPI2
             ulong bufferSize = 0;
 
             int nRet = 0;
-            if ((nRet = BGAPI2_ImageProcessor_GetVersion(mpImageProcessor, null, ref bufferSize)) != (int)Result.SUCCESS)
+            if ((nRet = BGAPI2_ImageProcessor_GetVersion(mpImageProcessor, null, ref bufferSize)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
 
             StringBuilder sb = new StringBuilder((int)bufferSize);
 
-            if ((nRet = BGAPI2_ImageProcessor_GetVersion(mpImageProcessor, sb, ref bufferSize)) != (int)Result.SUCCESS)
+            if ((nRet = BGAPI2_ImageProcessor_GetVersion(mpImageProcessor, sb, ref bufferSize)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
@@ -102,7 +102,7 @@ namespace BGAPI2
             StringBuilder pURL = new StringBuilder(pixelformat);
 
             int nRet = 0;
-            if ((nRet = BGAPI2_ImageProcessor_CreateImage(mpImageProcessor, width, height, pURL, pBuffer, uBufferSize, ref ppImage)) != (int)Result.SUCCESS)
+            if ((nRet = BGAPI2_ImageProcessor_CreateImage(mpImageProcessor, width, height, pURL, pBuffer, uBufferSize, ref ppImage)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
@@ -182,7 +182,7 @@ namespace BGAPI2
                     int result = bgapi2_UnloadImgProcessor(this.mpImageProcessor);
 
                     nRet = result;
-                    if (result != (int)Result.SUCCESS && nRet != (int)Result.NOT_INITIALIZED)
+                    if (result != Result.SUCCESS && nRet != Result.NOT_INITIALIZED)
                     {
                         ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
                     }
@@ -203,9 +203,9 @@ namespace BGAPI2
             // assigns the handle or throws.
             if (this.mpImageProcessor == IntPtr.Zero)
             {
-                ThrowBGAPI2Exception.start((int)Result.NOT_INITIALIZED, "Nodetree is not available, because the node interface is not inizialized.", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(Result.NOT_INITIALIZED, "Nodetree is not available, because the node interface is not inizialized.", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
-            if ((nRet = BGAPI2_ImageProcessor_GetNodeMap(mpImageProcessor, ref pNodeMap)) != (int)Result.SUCCESS)
+            if ((nRet = BGAPI2_ImageProcessor_GetNodeMap(mpImageProcessor, ref pNodeMap)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
@@ -220,9 +220,9 @@ namespace BGAPI2
             int nRet = 0;
             if (mpImageProcessor == IntPtr.Zero)
             {
-                ThrowBGAPI2Exception.start((int)Result.NOT_INITIALIZED, "Nodelist is not available, because the node interface is not inizialized", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(Result.NOT_INITIALIZED, "Nodelist is not available, because the node interface is not inizialized", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
-            if ((nRet = BGAPI2_ImageProcessor_GetNodeMapFlat(mpImageProcessor, ref pNodeMap)) != (int)Result.SUCCESS)
+            if ((nRet = BGAPI2_ImageProcessor_GetNodeMapFlat(mpImageProcessor, ref pNodeMap)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }

@@ -135,7 +135,7 @@ namespace BGAPI2
             // Every native call in this class returns a status code where Result.SUCCESS
             // means success; any other code becomes an exception carrying the library's last error
             // text and this method's signature.
-            if ((status = BGAPI2_Node_execute(mpNode)) != (int)Result.SUCCESS)
+            if ((status = BGAPI2_Node_execute(mpNode)) != Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
         }
 
@@ -251,10 +251,10 @@ namespace BGAPI2
                 int status;
                 // Passing null as the buffer is the length query. Reversing the two calls or
                 // skipping this one would leave the builder with capacity 0.
-                if ((status = BGAPI2_Node_getInterface(mpNode, null, ref iStringLength)) != (int)Result.SUCCESS)
+                if ((status = BGAPI2_Node_getInterface(mpNode, null, ref iStringLength)) != Result.SUCCESS)
                     ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
                 global::System.Text.StringBuilder sb = new global::System.Text.StringBuilder((int)iStringLength);
-                if ((status = BGAPI2_Node_getInterface(mpNode, sb, ref iStringLength)) != (int)Result.SUCCESS)
+                if ((status = BGAPI2_Node_getInterface(mpNode, sb, ref iStringLength)) != Result.SUCCESS)
                     ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
                 return sb.ToString();
             }
@@ -890,7 +890,7 @@ namespace BGAPI2
         {
             IntPtr pNodeMap = new IntPtr(0);
             int status = 0;
-            if ((status = BGAPI2_Node_getNodeMap(mpNode, ref pNodeMap)) != (int)Result.SUCCESS)
+            if ((status = BGAPI2_Node_getNodeMap(mpNode, ref pNodeMap)) != Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             // A new NodeMap wrapper is created on every call. The NodeTree property caches it.
             return new NodeMap(pNodeMap);
@@ -905,7 +905,7 @@ namespace BGAPI2
         {
             IntPtr pNodeMap = new IntPtr(0);
             int status = 0;
-            if ((status = BGAPI2_Node_getNodeMapFlat(mpNode, ref pNodeMap)) != (int)Result.SUCCESS)
+            if ((status = BGAPI2_Node_getNodeMapFlat(mpNode, ref pNodeMap)) != Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             return new NodeMap(pNodeMap);
         }
@@ -919,7 +919,7 @@ namespace BGAPI2
         {
             IntPtr pNodeMap = new IntPtr(0);
             int status = 0;
-            if ((status = BGAPI2_Node_getSelectedFeatures(mpNode, ref pNodeMap)) != (int)Result.SUCCESS)
+            if ((status = BGAPI2_Node_getSelectedFeatures(mpNode, ref pNodeMap)) != Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             return new NodeMap(pNodeMap);
         }
@@ -933,7 +933,7 @@ namespace BGAPI2
         {
             IntPtr pEnumNodeMap = new IntPtr(0);
             int status = 0;
-            if ((status = BGAPI2_Node_getEnumNodeMap(mpNode, ref pEnumNodeMap)) != (int)Result.SUCCESS)
+            if ((status = BGAPI2_Node_getEnumNodeMap(mpNode, ref pEnumNodeMap)) != Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             return new NodeMap(pEnumNodeMap);
         }
@@ -947,7 +947,7 @@ namespace BGAPI2
         {
             int status = 0;
             Int64 iValue = 0;
-            if ((status = BGAPI2_Node_getInt(mpNode, ref iValue)) != (int)Result.SUCCESS)
+            if ((status = BGAPI2_Node_getInt(mpNode, ref iValue)) != Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             return iValue;
         }
@@ -960,7 +960,7 @@ namespace BGAPI2
         internal void SetValueInt(Int64 Value)
         {
             int status = 0;
-            if ((status = BGAPI2_Node_setInt(mpNode, Value)) != (int)Result.SUCCESS)
+            if ((status = BGAPI2_Node_setInt(mpNode, Value)) != Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
         }
 
@@ -973,7 +973,7 @@ namespace BGAPI2
         {
             int status = 0;
             double dValue = 0;
-            if ((status = BGAPI2_Node_getDouble(mpNode, ref dValue)) != (int)Result.SUCCESS)
+            if ((status = BGAPI2_Node_getDouble(mpNode, ref dValue)) != Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             return dValue;
         }
@@ -986,7 +986,7 @@ namespace BGAPI2
         internal void SetValueDouble(double Value)
         {
             int status = 0;
-            if ((status = BGAPI2_Node_setDouble(mpNode, Value)) != (int)Result.SUCCESS)
+            if ((status = BGAPI2_Node_setDouble(mpNode, Value)) != Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
         }
 
@@ -1001,12 +1001,12 @@ namespace BGAPI2
             UInt64 iBufferLength = 0;
             // Unlike the descriptive string properties, both passes here check the status, so a
             // failed read throws instead of returning an empty string.
-            if ((status = BGAPI2_Node_getString(mpNode, null, ref iBufferLength)) != (int)Result.SUCCESS)
+            if ((status = BGAPI2_Node_getString(mpNode, null, ref iBufferLength)) != Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             // The capacity comes from the first pass. If the value grows between the two calls,
             // the second call may fail or truncate.
             global::System.Text.StringBuilder sValue = new global::System.Text.StringBuilder((int)iBufferLength);
-            if ((status = BGAPI2_Node_getString(mpNode, sValue, ref iBufferLength)) != (int)Result.SUCCESS)
+            if ((status = BGAPI2_Node_getString(mpNode, sValue, ref iBufferLength)) != Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             return sValue.ToString();
         }
@@ -1022,7 +1022,7 @@ namespace BGAPI2
             // The string goes to native code through a StringBuilder. A null Value throws
             // ArgumentNullException-free here but ends as an empty builder, because new
             // StringBuilder(null) creates an empty one.
-            if ((status = BGAPI2_Node_setString(mpNode, new global::System.Text.StringBuilder(Value))) != (int)Result.SUCCESS)
+            if ((status = BGAPI2_Node_setString(mpNode, new global::System.Text.StringBuilder(Value))) != Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
         }
 
@@ -1035,7 +1035,7 @@ namespace BGAPI2
         {
             int status = 0;
             bool bIsSet = false;
-            if ((status = BGAPI2_Node_getBool(mpNode, ref bIsSet)) != (int)Result.SUCCESS)
+            if ((status = BGAPI2_Node_getBool(mpNode, ref bIsSet)) != Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             return bIsSet;
         }
@@ -1048,7 +1048,7 @@ namespace BGAPI2
         internal void SetBoolValue(bool Value)
         {
             int status = 0;
-            if ((status = BGAPI2_Node_setBool(mpNode, Value)) != (int)Result.SUCCESS)
+            if ((status = BGAPI2_Node_setBool(mpNode, Value)) != Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
         }
 
@@ -1084,7 +1084,7 @@ namespace BGAPI2
         {
             int status = 0;
             Int64 iMin = 0;
-            if ((status = BGAPI2_Node_getIntMin(mpNode, ref iMin)) != (int)Result.SUCCESS)
+            if ((status = BGAPI2_Node_getIntMin(mpNode, ref iMin)) != Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             return iMin;
         }
@@ -1098,7 +1098,7 @@ namespace BGAPI2
         {
             int status = 0;
             double dMin = 0;
-            if ((status = BGAPI2_Node_getDoubleMin(mpNode, ref dMin)) != (int)Result.SUCCESS)
+            if ((status = BGAPI2_Node_getDoubleMin(mpNode, ref dMin)) != Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             return dMin;
         }
@@ -1112,7 +1112,7 @@ namespace BGAPI2
         {
             int status = 0;
             Int64 iMax = 0;
-            if ((status = BGAPI2_Node_getIntMax(mpNode, ref iMax)) != (int)Result.SUCCESS)
+            if ((status = BGAPI2_Node_getIntMax(mpNode, ref iMax)) != Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             return iMax;
         }
@@ -1126,7 +1126,7 @@ namespace BGAPI2
         {
             int status = 0;
             double dMax = 0;
-            if ((status = BGAPI2_Node_getDoubleMax(mpNode, ref dMax)) != (int)Result.SUCCESS)
+            if ((status = BGAPI2_Node_getDoubleMax(mpNode, ref dMax)) != Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             return dMax;
         }
@@ -1140,7 +1140,7 @@ namespace BGAPI2
         {
             int status = 0;
             Int64 iInc = 0;
-            if ((status = BGAPI2_Node_getIntInc(mpNode, ref iInc)) != (int)Result.SUCCESS)
+            if ((status = BGAPI2_Node_getIntInc(mpNode, ref iInc)) != Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             return iInc;
         }
@@ -1154,7 +1154,7 @@ namespace BGAPI2
         {
             int status = 0;
             Int64 pr = 0;
-            if ((status = BGAPI2_Node_getDoublePrecision(mpNode, ref pr)) != (int)Result.SUCCESS)
+            if ((status = BGAPI2_Node_getDoublePrecision(mpNode, ref pr)) != Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             return pr;
         }
@@ -1168,7 +1168,7 @@ namespace BGAPI2
         {
             int status = 0;
             double dInc = 0;
-            if ((status = BGAPI2_Node_getDoubleInc(mpNode, ref dInc)) != (int)Result.SUCCESS)
+            if ((status = BGAPI2_Node_getDoubleInc(mpNode, ref dInc)) != Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             return dInc;
         }
@@ -1197,7 +1197,7 @@ namespace BGAPI2
         {
             int status = 0;
             Int64 iLength = 0;
-            if ((status = BGAPI2_Node_getLength(mpNode, ref iLength)) != (int)Result.SUCCESS)
+            if ((status = BGAPI2_Node_getLength(mpNode, ref iLength)) != Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             return iLength;
         }
@@ -1211,7 +1211,7 @@ namespace BGAPI2
         {
             int status = 0;
             Int64 iAddress = 0;
-            if ((status = BGAPI2_Node_getAddress(mpNode, ref iAddress)) != (int)Result.SUCCESS)
+            if ((status = BGAPI2_Node_getAddress(mpNode, ref iAddress)) != Result.SUCCESS)
                 ThrowBGAPI2Exception.start(status, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             return iAddress;
         }

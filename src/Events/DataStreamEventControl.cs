@@ -113,7 +113,7 @@ namespace BGAPI2.Events
                 }
                 backgroundWorker1.DoWork -= new DoWorkEventHandler(backgroundWorker1_DoWork);
                 backgroundWorker1.RunWorkerCompleted -= new RunWorkerCompletedEventHandler(backgroundWorker1_RunWorkerCompleted);
-                mEventTable_NewBuffer = (DataStreamEventControl.NewBufferEventHandler)null; // remove event
+                mEventTable_NewBuffer = null; // remove event
             }
             if (this.EventMode != EventMode.UNREGISTERED)
             {
@@ -129,10 +129,10 @@ namespace BGAPI2.Events
             IntPtr hBuffer = new IntPtr(0);
             IntPtr nullPtr = new IntPtr(0);
 
-            int values = (int)Result.SUCCESS;
+            int values = Result.SUCCESS;
 
             values = BGAPI2_DataStream_GetFilledBuffer(mBgapiBaseObj, ref hBuffer, iTimeout);
-            if (values != (int)Result.SUCCESS && values != -1011)
+            if (values != Result.SUCCESS && values != -1011)
             {
                 ThrowBGAPI2Exception.start(values, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
@@ -158,8 +158,8 @@ namespace BGAPI2.Events
 
         public void CancelGetFilledBuffer()
         {
-            int va = (int)Result.SUCCESS;
-            if ((va = BGAPI2_DataStream_CancelGetFilledBuffer(mBgapiBaseObj)) != (int)Result.SUCCESS)
+            int va = Result.SUCCESS;
+            if ((va = BGAPI2_DataStream_CancelGetFilledBuffer(mBgapiBaseObj)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(va, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
