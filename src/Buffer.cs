@@ -949,7 +949,7 @@ namespace BGAPI2
             if (mpBuffer == global::System.IntPtr.Zero)
             {
                 ThrowBGAPI2Exception.start(
-                    -1002,
+                    Result.NOT_INITIALIZED,
                     "Node '" + name + "' is not available, because the node interface is not inizialized. Possibly the object is not valid",
                     MethodBase.GetCurrentMethod().ToString());
             }
@@ -974,7 +974,7 @@ namespace BGAPI2
             if (mpBuffer == global::System.IntPtr.Zero)
             {
                 ThrowBGAPI2Exception.start(
-                    -1002,
+                    Result.NOT_INITIALIZED,
                     "Nodetree is not available, because the node interface is not inizialized. Possibly the object is not valid",
                     MethodBase.GetCurrentMethod().ToString());
             }
@@ -1000,7 +1000,7 @@ namespace BGAPI2
             if (mpBuffer == global::System.IntPtr.Zero)
             {
                 ThrowBGAPI2Exception.start(
-                    -1002,
+                    Result.NOT_INITIALIZED,
                     "Nodelist is not available, because the node interface is not inizialized. Possibly the object is not valid",
                     MethodBase.GetCurrentMethod().ToString());
             }

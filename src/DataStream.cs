@@ -309,7 +309,7 @@ namespace BGAPI2
 
             if (mpDataStream == IntPtr.Zero)
             {
-                ThrowBGAPI2Exception.start(-1002, "Node '" + name + "' is not available, because the node interface is not inizialized. Possibly the object is not opened", MethodInfo.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(Result.NOT_INITIALIZED, "Node '" + name + "' is not available, because the node interface is not inizialized. Possibly the object is not opened", MethodInfo.GetCurrentMethod().ToString());
             }
 
             if ((err = BGAPI2_DataStream_GetNode(mpDataStream, new StringBuilder(name), ref nodePtr)) != Result.SUCCESS)
@@ -327,7 +327,7 @@ namespace BGAPI2
 
             if (mpDataStream == IntPtr.Zero)
             {
-                ThrowBGAPI2Exception.start(-1002, "Nodetree is not available, because the node interface is not inizialized. Possibly the object is not opened", MethodInfo.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(Result.NOT_INITIALIZED, "Nodetree is not available, because the node interface is not inizialized. Possibly the object is not opened", MethodInfo.GetCurrentMethod().ToString());
             }
 
             if ((err = BGAPI2_DataStream_GetNodeMap(mpDataStream, ref nodemapPtr)) != Result.SUCCESS)
@@ -345,7 +345,7 @@ namespace BGAPI2
 
             if (mpDataStream == IntPtr.Zero)
             {
-                ThrowBGAPI2Exception.start(-1002, "Nodelist is not available, because the node interface is not inizialized. Possibly the object is not opened", MethodInfo.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(Result.NOT_INITIALIZED, "Nodelist is not available, because the node interface is not inizialized. Possibly the object is not opened", MethodInfo.GetCurrentMethod().ToString());
             }
 
             if ((err = BGAPI2_DataStream_GetNodeMapFlat(mpDataStream, ref nodelistPtr)) != Result.SUCCESS)

@@ -576,7 +576,7 @@ namespace BGAPI2
 			// the requested node.
 			if(mpDevice == IntPtr.Zero)
 			{
-				ThrowBGAPI2Exception.start(-1002, "Node '" + name + "' is not available, because the node interface is not inizialized. Possibly the object is not opened.", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
+				ThrowBGAPI2Exception.start(Result.NOT_INITIALIZED, "Node '" + name + "' is not available, because the node interface is not inizialized. Possibly the object is not opened.", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 			}
 			
 			if((pRetVal = BGAPI2_Device_GetNode(mpDevice, new global::System.Text.StringBuilder(name), ref newNode)) != 0)
@@ -593,7 +593,7 @@ namespace BGAPI2
 			int pRetVal = 0;
 			if(mpDevice == IntPtr.Zero)
 			{
-				ThrowBGAPI2Exception.start(-1002, "Nodetree is not available, because the node interface is not inizialized. Possibly the object is not opened", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
+				ThrowBGAPI2Exception.start(Result.NOT_INITIALIZED, "Nodetree is not available, because the node interface is not inizialized. Possibly the object is not opened", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 			}
 			
 			if((pRetVal = BGAPI2_Device_GetNodeMap(mpDevice, ref newNodeMap)) != 0)
@@ -610,7 +610,7 @@ namespace BGAPI2
 			int pRetVal = 0;
 			if(mpDevice == IntPtr.Zero)
 			{
-				ThrowBGAPI2Exception.start(-1002, "Nodelist is not available, because the node interface is not inizialized. Possibly the object is not opened", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
+				ThrowBGAPI2Exception.start(Result.NOT_INITIALIZED, "Nodelist is not available, because the node interface is not inizialized. Possibly the object is not opened", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 			}
 			
 			if((pRetVal = BGAPI2_Device_GetNodeMapFlat(mpDevice, ref newNodeMap)) != 0)

@@ -155,7 +155,7 @@ namespace BGAPI2
             {
                 // Any failure while transforming or building the bitmap is reported as error -1001
                 // with a fixed message; the original exception is dropped.
-                ThrowBGAPI2Exception.start(-1001, "Could not create bitmap.", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(Result.ERROR, "Could not create bitmap.", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
                 return null;
             }
         }
@@ -368,7 +368,7 @@ namespace BGAPI2
             // A zero handle is rejected before calling into the native library.
             if (mpImage == IntPtr.Zero)
             {
-                ThrowBGAPI2Exception.start( -1002, "Nodetree is not available, because the node interface is not inizialized.", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(Result.NOT_INITIALIZED, "Nodetree is not available, because the node interface is not inizialized.", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
 
             i_retval = BGAPI2_Image_GetNodeMap(mpImage, ref pNodeMap);
@@ -390,7 +390,7 @@ namespace BGAPI2
 
             if (mpImage == IntPtr.Zero)
             {
-                ThrowBGAPI2Exception.start( -1002, "Nodelist is not available, because the node interface is not inizialized", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(Result.NOT_INITIALIZED, "Nodelist is not available, because the node interface is not inizialized", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
 
             i_retval = BGAPI2_Image_GetNodeMapFlat(mpImage, ref pNodeMap);

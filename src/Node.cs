@@ -624,7 +624,7 @@ namespace BGAPI2
                     default:
                         // ThrowBGAPI2Exception.start is expected to throw, so the break and the
                         // return null below are reached only if it returns.
-                        ThrowBGAPI2Exception.start(-1009, "Node has invalid Interface. Valid Interfaces are IInteger, IFloat, IString and IBoolean.", "BGAPI2.Node.Value.get");
+                        ThrowBGAPI2Exception.start(Result.INVALID_PARAMETER, "Node has invalid Interface. Valid Interfaces are IInteger, IFloat, IString and IBoolean.", "BGAPI2.Node.Value.get");
                         break;
                 }
                 return null;
@@ -658,7 +658,7 @@ namespace BGAPI2
                             this.SetValueInt((Int64)value);
                         break;
                     default:
-                        ThrowBGAPI2Exception.start(-1009,
+                        ThrowBGAPI2Exception.start(Result.INVALID_PARAMETER,
                             "Node has invalid Interface. Valid Interfaces are IInteger, IFloat, IString and IBoolean.",
                             "BGAPI2.Node.Value.get");
                         break;
@@ -682,7 +682,7 @@ namespace BGAPI2
                     case "IFloat":
                         return GetDoubleMin();
                     default:
-                        ThrowBGAPI2Exception.start(-1009,
+                        ThrowBGAPI2Exception.start(Result.INVALID_PARAMETER,
                             "Node has invalid Interface. Valid Interfaces are IInteger and IFloat.",
                             "BGAPI2.Node.Min.get");
                         break;
@@ -707,7 +707,7 @@ namespace BGAPI2
                     case "IFloat":
                         return GetDoubleMax();
                     default:
-                        ThrowBGAPI2Exception.start(-1009,
+                        ThrowBGAPI2Exception.start(Result.INVALID_PARAMETER,
                             "Node has invalid Interface. Valid Interfaces are IInteger and IFloat.",
                             "BGAPI2.Node.Max.get");
                         break;
@@ -747,7 +747,7 @@ namespace BGAPI2
                     case "IFloat":
                         return GetDoubleInc();
                     default:
-                        ThrowBGAPI2Exception.start(-1009,
+                        ThrowBGAPI2Exception.start(Result.INVALID_PARAMETER,
                             "Node has invalid Interface. Valid Interface is IInteger and IFloat.",
                             "BGAPI2.Node.Inc.get");
                         break;
@@ -770,7 +770,7 @@ namespace BGAPI2
                     case "IEnumeration":
                         return GetValueInt();
                     default:
-                        ThrowBGAPI2Exception.start(-1009,
+                        ThrowBGAPI2Exception.start(Result.INVALID_PARAMETER,
                             "Node has invalid Interface. Valid Interfaces are IEnumeration.",
                             "BGAPI2.Node.Value.get");
                         break;
@@ -792,12 +792,12 @@ namespace BGAPI2
                             SetValueInt(Convert.ToInt64(value));
                         }
                         else
-                            ThrowBGAPI2Exception.start(-1009,
+                            ThrowBGAPI2Exception.start(Result.INVALID_PARAMETER,
                                 "Invalid value type. Valid types are Int32 and Int64.",
                                 "BGAPI2.Node.EnumerationValue.set");
                         break;
                     default:
-                        ThrowBGAPI2Exception.start(-1009,
+                        ThrowBGAPI2Exception.start(Result.INVALID_PARAMETER,
                             "Node has invalid Interface. Valid Interfaces are IEnumeration.",
                             "BGAPI2.Node.Value.get");
                         break;
@@ -821,7 +821,7 @@ namespace BGAPI2
                     case "IRegister":
                         return GetLength();
                     default:
-                        ThrowBGAPI2Exception.start(-1009,
+                        ThrowBGAPI2Exception.start(Result.INVALID_PARAMETER,
                             "Node has invalid Interface. Valid Interface is IRegister.",
                             "BGAPI2.Node.Length.get");
                         break;
@@ -844,7 +844,7 @@ namespace BGAPI2
                     case "IRegister":
                         return getAddress();
                     default:
-                        ThrowBGAPI2Exception.start(-1009,
+                        ThrowBGAPI2Exception.start(Result.INVALID_PARAMETER,
                             "Node has invalid Interface. Valid Interface is IRegister.",
                             "BGAPI2.Node.Address.get");
                         break;

@@ -285,7 +285,7 @@ namespace BGAPI2
                         int i_retval = bgapi2_UnloadTLProducer(mpSystem);
 
                         // Error -1002 from unloading is tolerated and not thrown.
-                        if (i_retval != 0 && i_retval != -1002)
+                        if (i_retval != 0 && i_retval != Result.NOT_INITIALIZED)
                         {
                             ThrowBGAPI2Exception.start(i_retval, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
                         }
@@ -315,7 +315,7 @@ namespace BGAPI2
             // Node maps need a live handle, which is zero after Dispose.
             if (mpSystem == IntPtr.Zero)
             {
-                ThrowBGAPI2Exception.start(-1002, "Nodetree is not available, because the node interface is not inizialized. Possibly the object is not opened", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(Result.NOT_INITIALIZED, "Nodetree is not available, because the node interface is not inizialized. Possibly the object is not opened", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
 
             i_retval = BGAPI2_System_GetNodeMap(mpSystem, ref pNodeMap);
@@ -337,7 +337,7 @@ namespace BGAPI2
 
             if (mpSystem == IntPtr.Zero)
             {
-                ThrowBGAPI2Exception.start(-1002, "Nodelist is not available, because the node interface is not inizialized. Possibly the object is not opened", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(Result.NOT_INITIALIZED, "Nodelist is not available, because the node interface is not inizialized. Possibly the object is not opened", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
 
             i_retval = BGAPI2_System_GetNodeMapFlat(mpSystem, ref pNodeMap);

@@ -171,7 +171,7 @@ namespace BGAPI2
             }
             catch (ArgumentNullException e)
             {
-                ThrowBGAPI2Exception.start(-1009, "Null value was passed", "SystemList.find");
+                ThrowBGAPI2Exception.start(BGAPI2.Result.INVALID_PARAMETER, "Null value was passed", "SystemList.find");
             }
             return Result;
         }
@@ -296,7 +296,7 @@ namespace BGAPI2
                 IntPtr pSys = new IntPtr();
                 // A return of -1004 from loading a producer is tolerated and the handle is still
                 // recorded in the found list; any other non-zero code aborts the whole refresh.
-                if ((0 != (ret = bgapi2_LoadTLProducerByIndex(producerIndex, ref pSys))) && (ret != -1004))
+                if ((0 != (ret = bgapi2_LoadTLProducerByIndex(producerIndex, ref pSys))) && (ret != Result.RESOURCE_IN_USE))
                 {
                     ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
                 }
@@ -512,7 +512,7 @@ namespace BGAPI2
             }
             catch (ArgumentNullException e)
             {
-                ThrowBGAPI2Exception.start(-1009, "Null value was passed", "InterfaceList.find");
+                ThrowBGAPI2Exception.start(BGAPI2.Result.INVALID_PARAMETER, "Null value was passed", "InterfaceList.find");
             }
             return Result;
         }
@@ -733,7 +733,7 @@ namespace BGAPI2
             }
             catch (ArgumentNullException e)
             {
-                ThrowBGAPI2Exception.start(-1009, "Null value was passed", "DeviceList.find");
+                ThrowBGAPI2Exception.start(BGAPI2.Result.INVALID_PARAMETER, "Null value was passed", "DeviceList.find");
             }
             return Result;
         }
@@ -962,7 +962,7 @@ namespace BGAPI2
             }
             catch (ArgumentNullException e)
             {
-                ThrowBGAPI2Exception.start(-1009, "Null value was passed", "DataStreamList.find");
+                ThrowBGAPI2Exception.start(BGAPI2.Result.INVALID_PARAMETER, "Null value was passed", "DataStreamList.find");
             }
             return returnVal;
         }

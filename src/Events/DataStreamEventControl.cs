@@ -62,20 +62,20 @@ namespace BGAPI2.Events
 
             if (eventMode < EventMode.UNREGISTERED || eventMode > EventMode.EVENT_HANDLER)
             {
-                ThrowBGAPI2Exception.start(-1009, "The input EventMode is out of range.", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(Result.INVALID_PARAMETER, "The input EventMode is out of range.", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
 
             backgroundWorker1.WorkerSupportsCancellation = true;
             if (mIsOpen == false)
             {
-                ThrowBGAPI2Exception.start(-1002, "The event interface is not inizialized. Possibly the object is not opened", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(Result.NOT_INITIALIZED, "The event interface is not inizialized. Possibly the object is not opened", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
             // UNREGISTERED keeps the current mode, which UnregisterNewBufferEvent needs.
             if (eventMode != EventMode.UNREGISTERED)
                 EventMode = eventMode;
             if (eventMode == EventMode.EVENT_HANDLER)
             {
-                RegisterEvent(1);
+                RegisterEvent(EventIds.NEW_BUFFER_EVENT);
                 backgroundWorker1.DoWork += new DoWorkEventHandler(backgroundWorker1_DoWork);
                 backgroundWorker1.RunWorkerCompleted += new RunWorkerCompletedEventHandler(backgroundWorker1_RunWorkerCompleted);
                 backgroundWorker1.RunWorkerAsync();
@@ -86,7 +86,7 @@ namespace BGAPI2.Events
             }
             else if (eventMode == EventMode.POLLING)
             {
-                RegisterEvent(1);
+                RegisterEvent(EventIds.NEW_BUFFER_EVENT);
             }
             else if (eventMode == EventMode.UNREGISTERED)
             {
@@ -94,7 +94,7 @@ namespace BGAPI2.Events
             }
             else
             {
-                ThrowBGAPI2Exception.start(-1009, "The event mode " + eventMode + " is not implemented", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(Result.INVALID_PARAMETER, "The event mode " + eventMode + " is not implemented", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
         }
 
@@ -102,7 +102,7 @@ namespace BGAPI2.Events
         {
             if (mIsOpen == false)
             {
-                ThrowBGAPI2Exception.start(-1002, "The event interface is not inizialized. Possibly the object is not opened", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(Result.NOT_INITIALIZED, "The event interface is not inizialized. Possibly the object is not opened", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
             if (this.EventMode == EventMode.EVENT_HANDLER)
             {
@@ -117,7 +117,7 @@ namespace BGAPI2.Events
             }
             if (this.EventMode != EventMode.UNREGISTERED)
             {
-                UnregisterEvent(1);
+                UnregisterEvent(EventIds.NEW_BUFFER_EVENT);
             }
             this.EventMode = EventMode.UNREGISTERED;
         }
@@ -132,7 +132,7 @@ namespace BGAPI2.Events
             int values = Result.SUCCESS;
 
             values = BGAPI2_DataStream_GetFilledBuffer(mBgapiBaseObj, ref hBuffer, iTimeout);
-            if (values != Result.SUCCESS && values != -1011)
+            if (values != Result.SUCCESS && values != Result.TIMEOUT)
             {
                 ThrowBGAPI2Exception.start(values, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
@@ -149,7 +149,7 @@ namespace BGAPI2.Events
                         return bufferEntry.Value;
                     }
                 }
-                ThrowBGAPI2Exception.start(-1001, "No object found, that matches the given index.", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(Result.ERROR, "No object found, that matches the given index.", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
                 return null;
             }
         }
@@ -198,7 +198,7 @@ namespace BGAPI2.Events
         {
             if (pEventHandler == null)
             {
-                ThrowBGAPI2Exception.start(-1009, "Invalid EventHandler argument passed", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(Result.INVALID_PARAMETER, "Invalid EventHandler argument passed", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
             mEventTable_NewBuffer = pEventHandler;
         }

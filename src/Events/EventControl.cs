@@ -30,7 +30,7 @@ namespace BGAPI2.Events
         {
             if (!mIsOpen)
             {
-                ThrowBGAPI2Exception.start(-1002, "The event interface is not inizialized. Possibly the object is not opened", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(Result.NOT_INITIALIZED, "The event interface is not inizialized. Possibly the object is not opened", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
 
             // Ids below 1000 are refused with error -1009, so custom events cannot use the range
@@ -41,7 +41,7 @@ namespace BGAPI2.Events
             }
             else
             {
-                ThrowBGAPI2Exception.start(-1009,Global.getInstance().GetLastError(),global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(Result.INVALID_PARAMETER,Global.getInstance().GetLastError(),global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
         }
 
@@ -54,7 +54,7 @@ namespace BGAPI2.Events
         {
             if (!mIsOpen)
             {
-                ThrowBGAPI2Exception.start(-1002, "The event interface is not inizialized. Possibly the object is not opened", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(Result.NOT_INITIALIZED, "The event interface is not inizialized. Possibly the object is not opened", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
 
             if (custom_id >= 1000)
@@ -63,7 +63,7 @@ namespace BGAPI2.Events
             }
             else
             {
-                ThrowBGAPI2Exception.start(-1009, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(Result.INVALID_PARAMETER, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
         }
 
@@ -78,10 +78,11 @@ namespace BGAPI2.Events
 
             if (!mIsOpen) 
             {
-                ThrowBGAPI2Exception.start(-1002, "The event interface is not inizialized. Possibly the object is not opened", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(Result.NOT_INITIALIZED, "The event interface is not inizialized. Possibly the object is not opened", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
 
-            // Events are always registered with the mode held in eventmode, which defaults to 2.
+            // Events are always registered with the mode held in eventmode, which defaults to
+            // EVENT_HANDLER.
             i_retval = BGAPI2_RegisterEvent(mBgapiBaseObj, id, ref pphEvent, eventmode);
             
             if (i_retval != 0) 
@@ -105,7 +106,7 @@ namespace BGAPI2.Events
 
             if (!mIsOpen) 
             {
-                ThrowBGAPI2Exception.start(-1002, "The event interface is not inizialized. Possibly the object is not opened", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(Result.NOT_INITIALIZED, "The event interface is not inizialized. Possibly the object is not opened", global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
 
             i_retval = BGAPI2_UnregisterEvent(mBgapiBaseObj, id);
@@ -132,7 +133,7 @@ namespace BGAPI2.Events
 
         internal IntPtr mBgapiBaseObj;
         internal IntPtr mpEvent;
-        internal IntPtr eventmode = (IntPtr)2;
+        internal IntPtr eventmode = (IntPtr)EventMode.EVENT_HANDLER;
         internal Boolean mIsOpen;
         protected bool bIsWorking;
   }

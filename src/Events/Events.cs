@@ -18,10 +18,10 @@ namespace BGAPI2.Events
   public class PnPEvent
   {
     /// <summary>
-    /// Must match EventIds.PNP_EVENT; the same id is passed to both create and release so the
-    /// native side frees the right kind of event.
+    /// The same id is passed to both create and release so the native side frees the right kind
+    /// of event.
     /// </summary>
-    private const int ID_PNP_EVENT = 1000;
+    private const int ID_PNP_EVENT = EventIds.PNP_EVENT;
 
     [DllImport("bgapi2_genicam.dll")]
     private static extern Int32 BGAPI2_CreateEvent(
@@ -140,7 +140,7 @@ namespace BGAPI2.Events
       {
         // A return code of -1014 is treated as no serial number and yields an empty string instead
         // of an exception.
-        if (rc == -1014)
+        if (rc == Result.NOT_AVAILABLE)
         {
           return "";
         }
@@ -294,9 +294,9 @@ namespace BGAPI2.Events
   public class DeviceEvent
   {
     /// <summary>
-    /// Must match EventIds.DEVICE_EVENT for create and release.
+    /// The id for create and release.
     /// </summary>
-    private const int ID_DEVICE_EVENT = 4;
+    private const int ID_DEVICE_EVENT = EventIds.DEVICE_EVENT;
 
     [DllImport("bgapi2_genicam.dll")]
     private static extern Int32 BGAPI2_CreateEvent(
