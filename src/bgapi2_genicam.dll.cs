@@ -185,9 +185,7 @@ namespace BGAPI2
         {
             get
             {
-                System returnVal;
-                returnVal = mSystemList[SystemId];
-                return returnVal;
+                return mSystemList[SystemId];
             }
         }
 
@@ -259,15 +257,15 @@ namespace BGAPI2
         /// </summary>
         public void Clear()
         {
-            foreach (KeyValuePair<string, System> right in mSystemList)
+            foreach (KeyValuePair<string, System> element in mSystemList)
             {
-                if (right.Value.IsOpen)
+                if (element.Value.IsOpen)
                 {
-                    right.Value.Close();
+                    element.Value.Close();
                 }
                 // The producer is unloaded too, so the next Refresh loads it anew instead of giving
                 // its handle to a second System that this one's finalizer would unload.
-                right.Value.Dispose(true);
+                element.Value.Dispose(true);
             }
             mSystemList.Clear();
             PointerProducerMap.Clear();
@@ -317,12 +315,12 @@ namespace BGAPI2
                         {
                             ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
                         }
-                        StringBuilder sizeBuf = new StringBuilder((int)size);
-                        if ((ret = BGAPI2_System_GetID(pSys, sizeBuf, ref size)) != 0)
+                        StringBuilder idBuf = new StringBuilder((int)size);
+                        if ((ret = BGAPI2_System_GetID(pSys, idBuf, ref size)) != 0)
                         {
                             ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
                         }
-                        string id = sizeBuf.ToString();
+                        string id = idBuf.ToString();
                         System sys = new System(id , pSys);
                         // Indexer assignment replaces any entry with the same id instead of
                         // throwing, so two handles that report the same id leave only the later
@@ -363,12 +361,12 @@ namespace BGAPI2
             {
                 ThrowBGAPI2Exception.start(err, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
-            StringBuilder sizeBuf = new StringBuilder((int)size);
-            if ((err = BGAPI2_System_GetID(system.getInternalPtr(), sizeBuf, ref size)) != 0)
+            StringBuilder idBuf = new StringBuilder((int)size);
+            if ((err = BGAPI2_System_GetID(system.getInternalPtr(), idBuf, ref size)) != 0)
             {
                 ThrowBGAPI2Exception.start(err, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
-            string id = sizeBuf.ToString();
+            string id = idBuf.ToString();
             mSystemList[id] = system;
         }
 
@@ -431,9 +429,7 @@ namespace BGAPI2
         {
             get
             {
-                Interface returnVal;
-                returnVal = mInterfaceList[InterfaceId];
-                return returnVal;
+                return mInterfaceList[InterfaceId];
             }
         }
 
@@ -551,11 +547,11 @@ namespace BGAPI2
         /// </summary>
         public void Clear()
         {
-            foreach (KeyValuePair<string, Interface> right in mInterfaceList)
+            foreach (KeyValuePair<string, Interface> element in mInterfaceList)
             {
-                if (right.Value.IsOpen)
+                if (element.Value.IsOpen)
                 {
-                    right.Value.Close();
+                    element.Value.Close();
                 }
             }
             mInterfaceList.Clear();
@@ -591,20 +587,20 @@ namespace BGAPI2
 
         private string GetId(uint index)
         {
-            ulong lenght = 0;
+            ulong length = 0;
             int ret = 0;
-            if ((ret = BGAPI2_System_GetInterfaceID(mpSystem.getInternalPtr(), index, null, ref lenght)) != 0)
+            if ((ret = BGAPI2_System_GetInterfaceID(mpSystem.getInternalPtr(), index, null, ref length)) != 0)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
             // Same two-call length query as for system ids: the first call returns the needed
             // size, the second fills the buffer.
-            StringBuilder lenghtBuf = new StringBuilder((int)lenght);
-            if ((ret = BGAPI2_System_GetInterfaceID(mpSystem.getInternalPtr(), index, lenghtBuf, ref lenght)) != 0)
+            StringBuilder idBuf = new StringBuilder((int)length);
+            if ((ret = BGAPI2_System_GetInterfaceID(mpSystem.getInternalPtr(), index, idBuf, ref length)) != 0)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
-            return lenghtBuf.ToString();
+            return idBuf.ToString();
         }
 
         private Interface createBgapi2Object(string id)
@@ -661,9 +657,7 @@ namespace BGAPI2
         {
             get
             {
-                Device returnVal;
-                returnVal = mDeviceList[DeviceId];
-                return returnVal;
+                return mDeviceList[DeviceId];
             }
         }
 
@@ -707,11 +701,11 @@ namespace BGAPI2
                     mDeviceList[id] = createBgapi2Object(id);
                 }
                 // A device still listed keeps its object, and with it whether it is open.
-                foreach (KeyValuePair<string, Device> right in oldDeviceList)
+                foreach (KeyValuePair<string, Device> element in oldDeviceList)
                 {
-                    if (mDeviceList.ContainsKey(right.Key))
+                    if (mDeviceList.ContainsKey(element.Key))
                     {
-                        mDeviceList[right.Key] = right.Value;
+                        mDeviceList[element.Key] = element.Value;
                     }
                 }
             }
@@ -771,11 +765,11 @@ namespace BGAPI2
         /// </summary>
         public void Clear()
         {
-            foreach (KeyValuePair<string, Device> right in mDeviceList)
+            foreach (KeyValuePair<string, Device> element in mDeviceList)
             {
-                if (right.Value.IsOpen)
+                if (element.Value.IsOpen)
                 {
-                    right.Value.Close();
+                    element.Value.Close();
                 }
             }
             mDeviceList.Clear();
@@ -807,18 +801,18 @@ namespace BGAPI2
 
         private string GetId(uint index)
         {
-            ulong lenght = 0;
+            ulong length = 0;
             int ret = 0;
-            if ((ret = BGAPI2_Interface_GetDeviceID(mpInterface.getInternalPtr(), index, null, ref lenght)) != 0)
+            if ((ret = BGAPI2_Interface_GetDeviceID(mpInterface.getInternalPtr(), index, null, ref length)) != 0)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
-            StringBuilder lenghtBuf = new StringBuilder((int)lenght);
-            if ((ret = BGAPI2_Interface_GetDeviceID(mpInterface.getInternalPtr(), index, lenghtBuf, ref lenght)) != 0)
+            StringBuilder idBuf = new StringBuilder((int)length);
+            if ((ret = BGAPI2_Interface_GetDeviceID(mpInterface.getInternalPtr(), index, idBuf, ref length)) != 0)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
-            return lenghtBuf.ToString();
+            return idBuf.ToString();
         }
 
         private Device createBgapi2Object(string id)
@@ -881,11 +875,11 @@ namespace BGAPI2
                     if (!mDatastreamList.ContainsKey(id))
                         mDatastreamList[id] = createBgapi2Object(id);
                 }
-                foreach (KeyValuePair<string, DataStream> right in mDatastreamList)
+                foreach (KeyValuePair<string, DataStream> element in mDatastreamList)
                 {
-                    if (!mDatastreamList.ContainsKey(right.Key))
+                    if (!mDatastreamList.ContainsKey(element.Key))
                     {
-                        mDatastreamList[right.Key] = mDatastreamList[right.Key];
+                        mDatastreamList[element.Key] = mDatastreamList[element.Key];
                     }
                 }
 
@@ -895,11 +889,11 @@ namespace BGAPI2
                 do
                 {
                     bContinue = false;
-                    foreach (KeyValuePair<string, DataStream> right in mDatastreamList)
+                    foreach (KeyValuePair<string, DataStream> element in mDatastreamList)
                     {
-                        if (!mDatastreamList.ContainsKey(right.Key))
+                        if (!mDatastreamList.ContainsKey(element.Key))
                         {
-                            mDatastreamList.Remove(right.Key);
+                            mDatastreamList.Remove(element.Key);
                             bContinue = true;
                             break;
                         }
@@ -918,9 +912,7 @@ namespace BGAPI2
         {
             get
             {
-                DataStream returnVal;
-                returnVal = mDatastreamList[DataStreamId];
-                return returnVal;
+                return mDatastreamList[DataStreamId];
             }
         }
 
@@ -1000,11 +992,11 @@ namespace BGAPI2
         /// </summary>
         public void Clear()
         {
-            foreach (KeyValuePair<string, DataStream> right in mDatastreamList)
+            foreach (KeyValuePair<string, DataStream> element in mDatastreamList)
             {
-                if (right.Value.IsOpen)
+                if (element.Value.IsOpen)
                 {
-                    right.Value.Close();
+                    element.Value.Close();
                 }
             }
             mDatastreamList.Clear();
@@ -1033,18 +1025,18 @@ namespace BGAPI2
 
         private string GetId(uint index)
         {
-            ulong lenght = 0;
+            ulong length = 0;
             int ret = 0;
-            if ((ret = BGAPI2_Device_GetDataStreamID(mpDevice.getInternalPtr(), index, null, ref lenght)) != 0)
+            if ((ret = BGAPI2_Device_GetDataStreamID(mpDevice.getInternalPtr(), index, null, ref length)) != 0)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
-            StringBuilder lenghtBuf = new StringBuilder((int)lenght);
-            if ((ret = BGAPI2_Device_GetDataStreamID(mpDevice.getInternalPtr(), index, lenghtBuf, ref lenght)) != 0)
+            StringBuilder idBuf = new StringBuilder((int)length);
+            if ((ret = BGAPI2_Device_GetDataStreamID(mpDevice.getInternalPtr(), index, idBuf, ref length)) != 0)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
-            return lenghtBuf.ToString();
+            return idBuf.ToString();
         }
 
         private DataStream createBgapi2Object(string id)
