@@ -1073,14 +1073,14 @@ namespace BGAPI2
         {
             // The native user pointer is read into an IntPtr and returned boxed as object. This is
             // a separate value from the managed mUserObj returned by UserObject.
-            IntPtr pUErObject = new IntPtr(0);
+            IntPtr pUserObject = new IntPtr(0);
             Int32 ret = 0;
 
-            if ((ret = BGAPI2_Buffer_GetUserPtr(mpBuffer, ref pUErObject)) != Result.SUCCESS)
+            if ((ret = BGAPI2_Buffer_GetUserPtr(mpBuffer, ref pUserObject)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
-            return pUErObject;
+            return pUserObject;
 
         }
 
@@ -1415,15 +1415,14 @@ namespace BGAPI2
         /// <returns>The height</returns>
         internal ulong GetBufferDeliveredImageHeight()
         {
-            UInt64 iDeliveredPayloadSize = 0;
+            UInt64 iDeliveredImageHeight = 0;
             int ret = 0;
 
-            // The local is named as a payload size but receives the delivered image height.
-            if ((ret = BGAPI2_Buffer_GetDeliveredImageHeight( mpBuffer, ref iDeliveredPayloadSize)) != Result.SUCCESS)
+            if ((ret = BGAPI2_Buffer_GetDeliveredImageHeight( mpBuffer, ref iDeliveredImageHeight)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
-            return iDeliveredPayloadSize;
+            return iDeliveredImageHeight;
         }
 
         /// <summary>
@@ -1449,16 +1448,14 @@ namespace BGAPI2
         /// <returns>The chunk layout id</returns>
         internal ulong GetBufferChunkLayoutID()
         {
-            UInt64 iDeliveredChunkLayoutID = 0;
+            UInt64 iChunkLayoutID = 0;
             int ret = 0;
 
-            // The local is named as delivered but holds the chunk layout ID returned by the native
-            // call.
-            if ((ret = BGAPI2_Buffer_GetChunkLayoutID( mpBuffer, ref iDeliveredChunkLayoutID)) != Result.SUCCESS)
+            if ((ret = BGAPI2_Buffer_GetChunkLayoutID( mpBuffer, ref iChunkLayoutID)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(ret, Global.getInstance().GetLastError(), MethodBase.GetCurrentMethod().ToString());
             }
-            return iDeliveredChunkLayoutID;
+            return iChunkLayoutID;
         }
 
         /// <summary>

@@ -99,10 +99,10 @@ namespace BGAPI2
         {
             IntPtr ppImage = new IntPtr(0);
 
-            StringBuilder pURL = new StringBuilder(pixelformat);
+            StringBuilder sPixelFormat = new StringBuilder(pixelformat);
 
             int nRet = 0;
-            if ((nRet = BGAPI2_ImageProcessor_CreateImage(mpImageProcessor, width, height, pURL, pBuffer, uBufferSize, ref ppImage)) != Result.SUCCESS)
+            if ((nRet = BGAPI2_ImageProcessor_CreateImage(mpImageProcessor, width, height, sPixelFormat, pBuffer, uBufferSize, ref ppImage)) != Result.SUCCESS)
             {
                 ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
@@ -178,11 +178,8 @@ namespace BGAPI2
             {
                 if (isDisposing)
                 {
-                    int nRet = 0;
-                    int result = bgapi2_UnloadImgProcessor(this.mpImageProcessor);
-
-                    nRet = result;
-                    if (result != Result.SUCCESS && nRet != Result.NOT_INITIALIZED)
+                    int nRet = bgapi2_UnloadImgProcessor(this.mpImageProcessor);
+                    if (nRet != Result.SUCCESS && nRet != Result.NOT_INITIALIZED)
                     {
                         ThrowBGAPI2Exception.start(nRet, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
                     }

@@ -13,7 +13,7 @@ namespace BGAPI2
 
 
 	/// <summary>
-	/// Wrapper for one GenTL interface of a global::System. It owns its device list and cached node maps.
+	/// Wrapper for one GenTL interface of a System. It owns its device list and cached node maps.
 	/// Its native handle is valid only between Open and Close.
 	/// </summary>
 	public class Interface : InterfaceEventControl
@@ -91,15 +91,15 @@ namespace BGAPI2
 		public void Open()
 		{
 			int returnValue = 0;
-			IntPtr myptr = new IntPtr(0);
+			IntPtr pIface = new IntPtr(0);
 
 
 			// The id is passed as an ANSI string. The handle and the open flag are set only after
 			// the native call succeeds.
-			if ((returnValue = BGAPI2_System_OpenInterface(mpSystem.getInternalPtr(), new global::System.Text.StringBuilder(mInterfaceId), ref myptr)) != 0)
+			if ((returnValue = BGAPI2_System_OpenInterface(mpSystem.getInternalPtr(), new global::System.Text.StringBuilder(mInterfaceId), ref pIface)) != 0)
 				ThrowBGAPI2Exception.start(returnValue, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 
-			mpInterface = myptr;
+			mpInterface = pIface;
 			// The inherited event calls act on this handle.
 			mBgapiBaseObj = mpInterface;
 
@@ -251,7 +251,7 @@ namespace BGAPI2
 
 
 		/// <summary>
-		/// the parent object, the global::System.
+		/// the parent object, the System.
 		/// </summary>
 		public System Parent
 		{
@@ -410,12 +410,12 @@ namespace BGAPI2
 				if ((returnValue = BGAPI2_System_GetInterfaceTLType(mpSystem.getInternalPtr(), new global::System.Text.StringBuilder(mInterfaceId), null, ref stringLength)) != 0)
 					ThrowBGAPI2Exception.start(returnValue, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 
-				global::System.Text.StringBuilder tmpDisplayName = new global::System.Text.StringBuilder((int)stringLength);
+				global::System.Text.StringBuilder tmpTLType = new global::System.Text.StringBuilder((int)stringLength);
 
-				if ((returnValue = BGAPI2_System_GetInterfaceTLType(mpSystem.getInternalPtr(), new global::System.Text.StringBuilder(mInterfaceId), tmpDisplayName, ref stringLength)) != 0)
+				if ((returnValue = BGAPI2_System_GetInterfaceTLType(mpSystem.getInternalPtr(), new global::System.Text.StringBuilder(mInterfaceId), tmpTLType, ref stringLength)) != 0)
 					ThrowBGAPI2Exception.start(returnValue, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 
-				return tmpDisplayName.ToString();
+				return tmpTLType.ToString();
 			}
 			else
 			{
@@ -426,12 +426,12 @@ namespace BGAPI2
 				if ((returnValue = BGAPI2_Interface_GetTLType(mpInterface, null, ref stringLength)) != 0)
 					ThrowBGAPI2Exception.start(returnValue, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 
-				global::System.Text.StringBuilder tmpDisplayName = new global::System.Text.StringBuilder((int)stringLength);
+				global::System.Text.StringBuilder tmpTLType = new global::System.Text.StringBuilder((int)stringLength);
 
-				if ((returnValue = BGAPI2_Interface_GetTLType(mpInterface, tmpDisplayName, ref stringLength)) != 0)
+				if ((returnValue = BGAPI2_Interface_GetTLType(mpInterface, tmpTLType, ref stringLength)) != 0)
 					ThrowBGAPI2Exception.start(returnValue, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
 
-				return tmpDisplayName.ToString();
+				return tmpTLType.ToString();
 			}
 
 		}

@@ -614,10 +614,10 @@ namespace BGAPI2
 
         //event
         [DllImport("bgapi2_genicam.dll")]
-        static extern int intBGAPI2_System_RegisterFeatureChangedEvent(IntPtr pSystem, ref IntPtr pphEvent);
+        static extern int BGAPI2_System_RegisterFeatureChangedEvent(IntPtr pSystem, ref IntPtr pphEvent);
 
         [DllImport("bgapi2_genicam.dll")]
-        static extern int intBGAPI2_System_UnregisterFeatureChangedEvent(IntPtr pSystem);
+        static extern int BGAPI2_System_UnregisterFeatureChangedEvent(IntPtr pSystem);
 
         [DllImport("bgapi2_genicam.dll")]
         static extern int BGAPI2_System_Open(IntPtr pSystem);

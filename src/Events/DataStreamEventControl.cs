@@ -127,16 +127,13 @@ namespace BGAPI2.Events
         public Buffer GetFilledBuffer(ulong iTimeout)
         {
             IntPtr hBuffer = new IntPtr(0);
-            IntPtr nullPtr = new IntPtr(0);
 
-            int values = Result.SUCCESS;
-
-            values = BGAPI2_DataStream_GetFilledBuffer(mBgapiBaseObj, ref hBuffer, iTimeout);
-            if (values != Result.SUCCESS && values != Result.TIMEOUT)
+            int retVal = BGAPI2_DataStream_GetFilledBuffer(mBgapiBaseObj, ref hBuffer, iTimeout);
+            if (retVal != Result.SUCCESS && retVal != Result.TIMEOUT)
             {
-                ThrowBGAPI2Exception.start(values, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(retVal, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
-            if (hBuffer == nullPtr)
+            if (hBuffer == IntPtr.Zero)
             {
                 return null;
             }
@@ -158,10 +155,10 @@ namespace BGAPI2.Events
 
         public void CancelGetFilledBuffer()
         {
-            int va = Result.SUCCESS;
-            if ((va = BGAPI2_DataStream_CancelGetFilledBuffer(mBgapiBaseObj)) != Result.SUCCESS)
+            int returnValue = 0;
+            if ((returnValue = BGAPI2_DataStream_CancelGetFilledBuffer(mBgapiBaseObj)) != Result.SUCCESS)
             {
-                ThrowBGAPI2Exception.start(va, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
+                ThrowBGAPI2Exception.start(returnValue, Global.getInstance().GetLastError(), global::System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
         }
 
@@ -176,8 +173,8 @@ namespace BGAPI2.Events
                 do
                 {
                     comparand = newBufferEventHandler;
-                    NewBufferEventHandler value2 = (NewBufferEventHandler)Delegate.Combine(comparand, value);
-                    newBufferEventHandler = global::System.Threading.Interlocked.CompareExchange(ref mEventTable_NewBuffer, value2, comparand);
+                    NewBufferEventHandler newHandler = (NewBufferEventHandler)Delegate.Combine(comparand, value);
+                    newBufferEventHandler = global::System.Threading.Interlocked.CompareExchange(ref mEventTable_NewBuffer, newHandler, comparand);
                 } while (newBufferEventHandler != comparand);
             }
             remove
@@ -188,8 +185,8 @@ namespace BGAPI2.Events
                 do
                 {
                     comparand = newBufferEventHandler;
-                    NewBufferEventHandler value2 = (NewBufferEventHandler)Delegate.Remove(comparand, value);
-                    newBufferEventHandler = global::System.Threading.Interlocked.CompareExchange(ref mEventTable_NewBuffer, value2, comparand);
+                    NewBufferEventHandler newHandler = (NewBufferEventHandler)Delegate.Remove(comparand, value);
+                    newBufferEventHandler = global::System.Threading.Interlocked.CompareExchange(ref mEventTable_NewBuffer, newHandler, comparand);
                 } while (newBufferEventHandler != comparand);
             }
         }

@@ -108,11 +108,11 @@ namespace BGAPI2.Events
 					}
 
 				}
-				catch (Exceptions.IException e2)
+				catch (Exceptions.IException ie)
 				{
-					global::System.Console.WriteLine("GetPnPEvent; Exception occurred: " + e2.Message);
+					global::System.Console.WriteLine("GetPnPEvent; Exception occurred: " + ie.Message);
 				}
-			} while (!(backgroundWorker1.CancellationPending == true));
+			} while (!backgroundWorker1.CancellationPending);
 
 			// Indicate that the task was canceled.
 			e.Cancel = true;
